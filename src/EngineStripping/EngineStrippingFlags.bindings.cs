@@ -1,0 +1,10 @@
+namespace AlreTro.EngineStripping {
+	public enum EngineStrippingFlags {
+		EnableAnalytics,
+		EnablePerformanceReporting,
+		EnableUnityConnect,
+		EnableCrashReporting,
+		EnableVR
+    }
+
+}

@@ -1,0 +1,8 @@
+namespace AlreTro {
+	
+	public enum DotnetRuntime {
+		Undefined,
+		Il2Cpp,
+		Mono,
+	}
+}

@@ -1,0 +1,10 @@
+namespace AlreTro {
+	
+	[System.Flags]
+	public enum EditorSettingsFlags {
+		None = 0,
+		
+		AllowDebugging = 1 << 1,
+		Development = 1 << 2,
+	}
+}

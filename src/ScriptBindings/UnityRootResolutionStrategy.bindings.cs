@@ -1,0 +1,11 @@
+namespace AlreTro {
+	
+	
+	public enum UnityRootResolutionStrategy {
+		UltraConservative,
+		LessConservative,
+		RootMonoBehaviours,
+		TypesInScenes,
+		
+	}
+}

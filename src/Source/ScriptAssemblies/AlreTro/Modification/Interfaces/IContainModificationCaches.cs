@@ -1,0 +1,9 @@
+namespace AlreTro.Modification
+{
+	interface IContainModificationCaches
+	{
+		void InitializeInvariantCaches();
+		void InitializeVariantCaches();
+		void ClearVariantCaches();
+	}
+}

@@ -1,0 +1,7 @@
+namespace AlreTro.Modification
+{
+	public interface IResetOnBodyChanged
+	{
+		void ResetOnBodyChanged();
+	}
+}

@@ -1,0 +1,9 @@
+namespace AlreTro.Modification
+{
+	public enum PassResult
+	{
+		NoneAvailable,
+		Modified,
+		WaitingOnDependencies
+	}
+}

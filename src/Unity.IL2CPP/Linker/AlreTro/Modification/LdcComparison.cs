@@ -1,0 +1,67 @@
+using System;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using AlreTro.Modification.Extensions;
+
+namespace AlreTro.Modification
+{
+	public static class LdcComparison
+	{
+		public static bool EvaluateGreaterThan(Instruction ins1, Instruction ins2)
+		{
+			if (ins1.Operand == null && ins2.Operand == null)
+				return ins1.OpCode.Code > ins2.OpCode.Code;
+			if (ins1.Operand is sbyte op1 && ins2.Operand is sbyte op2)
+				return op1 > op2;
+			if (ins1.TryGetOperandAsInt(out var int1) && ins2.TryGetOperandAsInt(out var int2))
+				return int1 > int2;
+			if (ins1.TryGetOperandAsLong(out var long1) && ins2.TryGetOperandAsLong(out var long2))
+				return long1 > long2;
+			if (ins1.TryGetOperandAsInt(out var int1_2) && ins2.TryGetOperandAsLong(out var long1_1))
+				return int1_2 > long1_1;
+			if (ins1.TryGetOperandAsLong(out var long1_2) && ins2.TryGetOperandAsInt(out var int1_1))
+				return long1_2 > int1_1;
+			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
+		}
+
+		public static bool EvaluateLessThan(Instruction ins1, Instruction ins2)
+			=> EvaluateGreaterThan(ins2, ins1);
+		
+		public static bool EvaluateGreaterThanUnsigned(Instruction ins1, Instruction ins2)
+		{
+			if (ins1.Operand == null && ins2.Operand == null)
+				return ins1.OpCode.Code > ins2.OpCode.Code;
+			if (ins1.Operand is sbyte op1 && ins2.Operand is sbyte op2)
+				return op1 > op2;
+			if (ins1.TryGetOperandAsUInt(out var int1) && ins2.TryGetOperandAsUInt(out var int2))
+				return int1 > int2;
+			if (ins1.TryGetOperandAsULong(out var long1) && ins2.TryGetOperandAsULong(out var long2))
+				return long1 > long2;
+			if (ins1.TryGetOperandAsUInt(out var int1_2) && ins2.TryGetOperandAsULong(out var long1_1))
+				return int1_2 > long1_1;
+			if (ins1.TryGetOperandAsULong(out var long1_2) && ins2.TryGetOperandAsUInt(out var int1_1))
+				return long1_2 > int1_1;
+			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
+		}
+
+		public static bool EvaluateLessThanUnsigned(Instruction ins1, Instruction ins2)
+			=> EvaluateGreaterThanUnsigned(ins2, ins1);
+
+		public static bool EvaluateEquals(Instruction ins1, Instruction ins2)
+		{
+			if (ins1.Operand == null && ins2.Operand == null)
+				return ins1.OpCode.Code == ins2.OpCode.Code;
+			if (ins1.Operand is sbyte op1 && ins2.Operand is sbyte op2)
+				return op1 == op2;
+			if (ins1.TryGetOperandAsInt(out var int1) && ins2.TryGetOperandAsInt(out var int2))
+				return int1 == int2;
+			if (ins1.TryGetOperandAsLong(out var long1) && ins2.TryGetOperandAsLong(out var long2))
+				return long1 == long2;
+			if (ins1.TryGetOperandAsInt(out var int1_2) && ins2.TryGetOperandAsLong(out var long1_1))
+				return int1_2 == long1_1;
+			if (ins1.TryGetOperandAsLong(out var long1_2) && ins2.TryGetOperandAsInt(out var int1_1))
+				return long1_2 == int1_1;
+			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
+		}
+	}
+}
