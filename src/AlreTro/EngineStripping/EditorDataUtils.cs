@@ -3,7 +3,6 @@ using System.IO;
 using System.Web.Script.Serialization;
 using NiceIO;
 using UnityEditorInternal;
-using UnityEngine;
 
 namespace AlreTro.EngineStripping
 {

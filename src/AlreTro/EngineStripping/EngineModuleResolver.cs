@@ -5,7 +5,6 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Linker;
 using Mono.Linker.Steps;
-using Mono.Linker.Tracer;
 using MethodBody = Mono.Cecil.Cil.MethodBody;
 
 namespace AlreTro.EngineStripping

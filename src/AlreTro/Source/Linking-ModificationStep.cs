@@ -6,9 +6,7 @@ using Mono.Cecil;
 using Mono.Linker;
 using Mono.Linker.Steps;
 using NiceIO;
-using Unity.Cecil.Awesome;
 using Unity.IL2CPP.Common;
-using AlreTro.Condition;
 using AlreTro.Modification;
 using Unity.MiniProfiling;
 
@@ -138,7 +136,7 @@ namespace AlreTro.Steps
 				case PassResult.Modified:
 					Enqueue(method);
 					break;
-				case PassResult.Complete:
+				case PassResult.NoneAvailable:
 					_completed.Add(method.Method);
 					break;
 				case PassResult.WaitingOnDependencies:

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
 using NiceIO;
+using Mono.Linker;
 using Mono.Linker.Steps;
 using Mono.Collections.Generic;
 using System.Diagnostics;

@@ -1,10 +1,8 @@
 using Mono.Cecil;
 using AlreTro.Modification;
 using Mono.Cecil.Cil;
-using Unity.Cecil.Visitor;
 using Mono.Linker;
 using Mono.Linker.Steps;
-using Mono.Linker.Steps.Integration;
 
 namespace AlreTro.Steps
 {

@@ -19,7 +19,7 @@ namespace AlreTro
 			EngineStripping = new AlreTro.EngineStripping.EngineStrippingAnnotations(context);
 		}
 
-		public IL2CPP.Common.ReadOnlyHashSet<IMetadataTokenProvider> Marked { get { return marked.AsReadOnly(); } }
+		public Unity.IL2CPP.Common.ReadOnlyHashSet<IMetadataTokenProvider> Marked { get { return marked.AsReadOnly(); } }
 		public ReadOnlyDictionary<AssemblyDefinition, Mono.Linker.AssemblyAction> AssemblyActions { get { return assembly_actions.AsReadOnly(); } }
 		public ReadOnlyDictionary<MethodDefinition, Mono.Linker.MethodAction> MethodActions { get { return method_actions.AsReadOnly(); } }
 		public ReadOnlyDictionary<TypeDefinition, Mono.Linker.TypePreserve> TypePreserves { get { return preserved_types.AsReadOnly(); } }

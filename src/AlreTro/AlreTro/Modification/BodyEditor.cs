@@ -160,11 +160,12 @@ namespace AlreTro.Modification
                 _pendingModifications.Clear();
                 _modificationContextCallbacks.ChangesApplied();
 
-                return methodWasModified ? PassResult.Applied : PassResult.NoneAvailable;
+                return methodWasModified ? PassResult.Modified : PassResult.NoneAvailable;
             }
             catch (AbortedEditException e)
             {
-                _context.ModificationTracker.RecordAborted(new AbortedAction(_body, failedAction, _associatedFeature, failedCapturedBefore, e));
+                if (reportingEnabled)
+                    _context.ModificationTracker.RecordAborted(new AbortedAction(_body, failedAction, _associatedFeature, failedCapturedBefore, e));
                 throw;
             }
         }

@@ -4,10 +4,7 @@ using Mono.Cecil.Cil;
 using Unity.IL2CPP.Common;
 using AlreTro.Modification;
 using AlreTro.Modification.Extensions;
-using AlreTro.Modification.Patterns;
-using AlreTro.Modification.Patterns.Matches;
 using AlreTro.Modification.Stack;
-using AlreTro.Modification.Stack.ItemContext;
 
 namespace AlreTro.Steps.Modification
 {

@@ -3,11 +3,7 @@ using Mono.Cecil;
 using Unity.IL2CPP;
 using AlreTro.Modification;
 using AlreTro.Modification.Extensions;
-using AlreTro.Modification.Inspection;
-using AlreTro.Modification.Patterns;
-using AlreTro.Modification.Patterns.Matches;
 using AlreTro.Modification.Stack;
-using AlreTro.Modification.Stack.ItemContext;
 
 namespace AlreTro.Steps.Modification
 {

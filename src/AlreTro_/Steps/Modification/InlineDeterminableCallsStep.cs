@@ -95,7 +95,7 @@ namespace AlreTro.Steps.Modification
                     info = new ReplacementMethodCall(call.Known, instructions[0]);
                     return true;
                 default:
-                    if (Unity.IL2CPP.Extensions.IsEnum(typeDef) == false)
+                    if (typeDef.IsEnum == false)
                         return false;
 
                     // Must be a constant that can be replaced.

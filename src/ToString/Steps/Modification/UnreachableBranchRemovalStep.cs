@@ -7,7 +7,6 @@ using AlreTro.Modification;
 using AlreTro.Modification.Branching;
 using AlreTro.Modification.Stack;
 using AlreTro.Modification.Extensions;
-using Inspection = AlreTro.Modification.Inspection;
 
 namespace AlreTro.Steps.Modification
 {

@@ -82,7 +82,7 @@ namespace AlreTro.Steps.Marking
                 var unityTlsInterfaceStruct = type.NestedTypes.FirstOrDefault(t => t.Name == "unitytls_interface_struct");
                 if (unityTlsInterfaceStruct == null)
                     throw new InvalidOperationException($"Unable to locate `{"unitytls_interface_struct"}` as nested type on `{type}`");
-                MarkTypeAndMembers(unityTlsInterfaceStruct, constructors: true, methods: false, fields: false, others: false);
+                MarkTypeAndMembers(unityTlsInterfaceStruct, methods: false, fields: false);
                 MarkDefaultConstructor(unityTlsInterfaceStruct);
             }
         }
@@ -769,7 +769,7 @@ namespace AlreTro.Steps.Marking
 
         private bool IsMethodNeeded(MethodDefinition method)
         {
-            if (Context.UnityRootStrategy == UnityRootStrategy.Unknown)
+            if (Context.UnityRootStrategy == UnityRootResolutionStrategy.UltraConservative)
                 return true;
 
             if (method.NoOrEmptyBody())

@@ -8,7 +8,7 @@ namespace AlreTro.Modification
 {
 	public static class LightBodyEditor
 	{
-		public static void ReplaceBody(UnityLinkContext context, MethodDefinition method, string feature, ReplacementInstruction[] replacementSequence)
+		public static void ReplaceBody(UnityLinkContext context, MethodDefinition method, string feature, params ReplacementInstruction[] replacementSequence)
 		{
 			EditMethod(context, method, feature, (modContext, pendingEdits) =>
 			{

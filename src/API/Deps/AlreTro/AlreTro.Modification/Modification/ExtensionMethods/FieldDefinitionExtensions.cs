@@ -1,6 +1,5 @@
 using Mono.Cecil;
 using AlreTro.Modification.Extensions;
-using Unity.IL2CPP.Contexts;
 using Unity.IL2CPP.Extensions;
 using Debug = System.Diagnostics.Debug;
 
@@ -8,12 +7,12 @@ namespace AlreTro.Modification.Extensions
 {
 	public static class FieldDefinitionExtensions
 	{
-		public static bool IsVisibileTo(this FieldDefinition field, ReadOnlyContext context, MethodDefinition caller)
+		public static bool IsVisibileTo(this FieldDefinition field, MethodDefinition caller)
 		{
 			if (!field.IsPublic
 			    && caller.DeclaringType != field.DeclaringType
 			    && !caller.DeclaringType.IsNestedTypeUnder(field.DeclaringType)
-			    && (!field.IsProtected() || !caller.DeclaringType.DerivesFrom(context, field.DeclaringType))
+			    && (!field.IsProtected() || !caller.DeclaringType.DerivesFrom(field.DeclaringType, false))
 			    && (!field.IsInternal() || field.DeclaringType.Module != caller.DeclaringType.Module))
 				return false;
 			return true;
