@@ -1,5 +1,6 @@
 // Stands in for Mono.Linker.Steps.OutputStep: writes, copies or removes each assembly in the output directory per its action.
 using System.IO;
+using System.Linq;
 using Mono.Cecil;
 
 namespace Mono.Linker.Steps
@@ -50,30 +51,26 @@ namespace Mono.Linker.Steps
         protected virtual void CopyAssembly(AssemblyDefinition assembly)
         {
             var source = assembly.MainModule.FileName;
-            var target = GetOutputPath(assembly);
-            if (Path.GetFullPath(source) == Path.GetFullPath(target))
+            if (Path.GetFullPath(source) == Path.GetFullPath(GetOutputPath(assembly)))
                 return;
-            File.Copy(source, target, true);
-            if (!Context.LinkSymbols)
-                return;
-            foreach (var symbols in new[] { Path.ChangeExtension(source, ".pdb"), source + ".mdb" })
-            {
-                if (File.Exists(symbols))
-                    File.Copy(symbols, Path.Combine(Context.OutputDirectory, Path.GetFileName(symbols)), true);
-            }
+            foreach (var file in WithSymbols(source).Take(Context.LinkSymbols ? 3 : 1).Where(File.Exists))
+                File.Copy(file, Path.Combine(Context.OutputDirectory, Path.GetFileName(file)), true);
         }
 
         // A deleted assembly must not linger from an earlier run.
         protected virtual void DeleteAssembly(AssemblyDefinition assembly)
         {
             var target = GetOutputPath(assembly);
-            if (Path.GetFullPath(assembly.MainModule.FileName) == Path.GetFullPath(target))
-                return;
-            foreach (var file in new[] { target, Path.ChangeExtension(target, ".pdb"), target + ".mdb" })
+            if (Path.GetFullPath(assembly.MainModule.FileName) != Path.GetFullPath(target))
             {
-                if (File.Exists(file))
+                foreach (var file in WithSymbols(target).Where(File.Exists))
                     File.Delete(file);
             }
+        }
+
+        static string[] WithSymbols(string path)
+        {
+            return new[] { path, Path.ChangeExtension(path, ".pdb"), path + ".mdb" };
         }
     }
 }

@@ -33,19 +33,7 @@ namespace Mono.Linker.Steps
             var type = owner.DeclaringType;
             if (args.Length > 1 && args[1] != null)
             {
-                var assembly = type.Module.Assembly;
-                if (args.Length > 2 && args[2] != null)
-                {
-                    try
-                    {
-                        assembly = Context.Resolve(AssemblyNameReference.Parse(args[2]));
-                    }
-                    catch (AssemblyResolutionException)
-                    {
-                        assembly = null;
-                    }
-                }
-                type = assembly?.MainModule.GetType(args[1].Replace('+', '/'));
+                type = Context.GetType(args[1] + ", " + (args.Length > 2 && args[2] != null ? args[2] : type.Module.Assembly.Name.Name));
                 if (type == null)
                 {
                     Context.LogMessage($"Could not find the target {args[1]} of a PreserveDependency on {owner.FullName}");

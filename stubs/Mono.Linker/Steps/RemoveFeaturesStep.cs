@@ -1,5 +1,4 @@
 // Stands in for Mono.Linker.Steps.RemoveFeaturesStep: takes COM interop and EventSource (ETW) support out of linked assemblies.
-using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
@@ -8,12 +7,6 @@ namespace Mono.Linker.Steps
 {
     public class RemoveFeaturesStep : BaseStep
     {
-        static readonly HashSet<string> ComAttributes = new HashSet<string>
-        {
-            "ComVisibleAttribute", "GuidAttribute", "InterfaceTypeAttribute", "ClassInterfaceAttribute", "ComDefaultInterfaceAttribute",
-            "ComSourceInterfacesAttribute", "ComImportAttribute", "ComEventInterfaceAttribute", "CoClassAttribute", "DispIdAttribute"
-        };
-
         public bool FeatureCOM { get; set; }
 
         public bool FeatureETW { get; set; }
@@ -40,9 +33,15 @@ namespace Mono.Linker.Steps
             {
                 if (!provider.HasCustomAttributes)
                     continue;
-                foreach (var attribute in provider.CustomAttributes.Where(a => a.AttributeType.Namespace == "System.Runtime.InteropServices" && ComAttributes.Contains(a.AttributeType.Name)).ToList())
+                foreach (var attribute in provider.CustomAttributes.Where(a => IsCom(a.AttributeType)).ToList())
                     provider.CustomAttributes.Remove(attribute);
             }
+        }
+
+        static bool IsCom(TypeReference type)
+        {
+            return type.Namespace == "System.Runtime.InteropServices" && (type.Name.StartsWith("Com") || type.Name == "GuidAttribute" || type.Name == "InterfaceTypeAttribute"
+                || type.Name == "ClassInterfaceAttribute" || type.Name == "CoClassAttribute" || type.Name == "DispIdAttribute");
         }
 
         static bool IsEventSource(TypeDefinition type)

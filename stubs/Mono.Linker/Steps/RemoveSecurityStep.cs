@@ -1,5 +1,4 @@
 // Stands in for Mono.Linker.Steps.RemoveSecurityStep: strips declarative security and the security attributes.
-using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
 
@@ -7,12 +6,6 @@ namespace Mono.Linker.Steps
 {
     public class RemoveSecurityStep : BaseStep
     {
-        static readonly HashSet<string> Attributes = new HashSet<string>
-        {
-            "SecurityCriticalAttribute", "SecuritySafeCriticalAttribute", "SecurityTransparentAttribute", "SecurityTreatAsSafeAttribute",
-            "SuppressUnmanagedCodeSecurityAttribute", "AllowPartiallyTrustedCallersAttribute", "SecurityRulesAttribute", "UnverifiableCodeAttribute"
-        };
-
         protected override void Process()
         {
             foreach (var assembly in Context.GetAssemblies())
@@ -44,8 +37,16 @@ namespace Mono.Linker.Steps
                 secured.SecurityDeclarations.Clear();
             if (!provider.HasCustomAttributes)
                 return;
-            foreach (var attribute in provider.CustomAttributes.Where(a => a.AttributeType.Namespace == "System.Security" && Attributes.Contains(a.AttributeType.Name)).ToList())
+            foreach (var attribute in provider.CustomAttributes.Where(a => IsSecurity(a.AttributeType)).ToList())
                 provider.CustomAttributes.Remove(attribute);
+        }
+
+        // SecurityCritical, SecuritySafeCritical, SecurityTransparent, SecurityRules, SuppressUnmanagedCodeSecurity, AllowPartiallyTrustedCallers...
+        static bool IsSecurity(TypeReference type)
+        {
+            var name = type.Name;
+            return type.Namespace == "System.Security" && (name.StartsWith("Security") || name == "SuppressUnmanagedCodeSecurityAttribute"
+                || name == "AllowPartiallyTrustedCallersAttribute" || name == "UnverifiableCodeAttribute");
         }
     }
 }

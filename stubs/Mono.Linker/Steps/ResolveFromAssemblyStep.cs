@@ -57,15 +57,12 @@ namespace Mono.Linker.Steps
                 Roots.Type(Annotations, type, TypePreserve.All);
                 return;
             }
-            for (var t = type; t != null; t = t.DeclaringType)
-            {
-                if (!IsVisible(t.IsPublic || t.IsNestedPublic, t.IsNestedFamily || t.IsNestedFamilyOrAssembly, t.IsNestedAssembly || t.IsNestedFamilyAndAssembly))
-                    return;
-            }
+            if (!IsVisible(type))
+                return;
             Roots.Type(Annotations, type, TypePreserve.Nothing);
-            foreach (var field in type.Fields.Where(f => IsVisible(f.IsPublic, f.IsFamily || f.IsFamilyOrAssembly, f.IsAssembly || f.IsFamilyAndAssembly)))
+            foreach (var field in type.Fields.Where(f => IsVisible((int)(f.Attributes & FieldAttributes.FieldAccessMask))))
                 Annotations.Mark(field);
-            foreach (var method in type.Methods.Where(m => IsVisible(m.IsPublic, m.IsFamily || m.IsFamilyOrAssembly, m.IsAssembly || m.IsFamilyAndAssembly)))
+            foreach (var method in type.Methods.Where(m => IsVisible((int)(m.Attributes & MethodAttributes.MemberAccessMask))))
                 Roots.Method(Annotations, method);
             foreach (var property in type.Properties.Where(p => Annotations.IsMarked(p.GetMethod ?? p.SetMethod)))
                 Annotations.Mark(property);
@@ -73,9 +70,18 @@ namespace Mono.Linker.Steps
                 Annotations.Mark(@event);
         }
 
-        bool IsVisible(bool isPublic, bool isFamily, bool isAssembly)
+        bool IsVisible(TypeDefinition type)
         {
-            return isPublic || isFamily || isAssembly && _visibility == RootVisibility.PublicAndFamilyAndAssembly;
+            var v = type.Attributes & TypeAttributes.VisibilityMask;
+            var visible = v == TypeAttributes.Public || v == TypeAttributes.NestedPublic || v == TypeAttributes.NestedFamily || v == TypeAttributes.NestedFamORAssem
+                || _visibility == RootVisibility.PublicAndFamilyAndAssembly && (v == TypeAttributes.NotPublic || v == TypeAttributes.NestedAssembly || v == TypeAttributes.NestedFamANDAssem);
+            return visible && (type.DeclaringType == null || IsVisible(type.DeclaringType));
+        }
+
+        // Member access: 2 family-and-assembly, 3 assembly, 4 family, 5 family-or-assembly, 6 public.
+        bool IsVisible(int access)
+        {
+            return access >= 4 || _visibility == RootVisibility.PublicAndFamilyAndAssembly && access >= 2;
         }
     }
 

@@ -95,15 +95,8 @@ namespace Mono.Linker.Steps
 
         protected virtual void ProcessType(TypeDefinition type, XPathNavigator nav)
         {
-            TypePreserve preserve;
-            switch (GetAttribute(nav, "preserve"))
-            {
-                case "all": preserve = TypePreserve.All; break;
-                case "fields": preserve = TypePreserve.Fields; break;
-                case "methods": preserve = TypePreserve.Methods; break;
-                case "nothing": preserve = TypePreserve.Nothing; break;
-                default: preserve = HasElements(nav) ? TypePreserve.Nothing : TypePreserve.All; break;
-            }
+            if (!Enum.TryParse(GetAttribute(nav, "preserve"), true, out TypePreserve preserve))
+                preserve = HasElements(nav) ? TypePreserve.Nothing : TypePreserve.All;
 
             // required="false" keeps the type only if something else marks it; the mark step applies the preserve then.
             if (GetAttribute(nav, "required") == "false")

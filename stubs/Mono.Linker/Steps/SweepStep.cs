@@ -97,7 +97,7 @@ namespace Mono.Linker.Steps
             foreach (var iface in type.Interfaces.Where(i => ShouldRemoveInterface(type, i)))
             {
                 InterfaceRemoved(type, iface);
-                
+                _removals.Add(() => type.Interfaces.Remove(iface));
             }
             SweepCustomAttributes(type.GenericParameters);
             SweepTypes(type.NestedTypes);
@@ -126,7 +126,7 @@ namespace Mono.Linker.Steps
                 if (Annotations.IsMarked(member) || accessors != null && accessors(member).Any(m => m != null && Annotations.IsMarked(m)))
                     SweepCustomAttributes(member);
                 else
-                    {}
+                    Remove(members, member, member);
             }
         }
 
@@ -151,7 +151,7 @@ namespace Mono.Linker.Steps
             foreach (var attribute in attributes.Where(a => !IsKept(a)))
             {
                 CustomAttributeUsageRemoved(provider, attribute);
-                
+                _removals.Add(() => attributes.Remove(attribute));
             }
         }
 
