@@ -143,7 +143,7 @@ namespace AlreTro
 
         public override ICollection<AssemblyDefinition> ResolveReferences(AssemblyDefinition assembly)
         {
-            return AssemblyDependencies.GetReferencedAssembliesFor(assembly).Select(reference => Resolve(reference.Name)).ToList();
+            return AssemblyDependencies.GetReferencedAssembliesFor(assembly).Select(reference => Resolve(reference.Name)).Where(a => a != null).ToList();
         }
 
         public void SetupSnapshotOutput(string userDefinedOutput)

@@ -219,10 +219,10 @@ namespace AlreTro
             else
                 context.SetupSnapshotOutput(AlreTroOptions.SnapshotOut);
 
-            if (!AlreTroOptions.BuildTestBundle)
+            if (!AlreTroOptions.BuildTestBundle || !AlreTroOptions.EnableSnapshot)
                 p.RemoveStep(typeof(BuildTestBundle));
 
-            if (!AlreTroOptions.EnableIldump)
+            if (!AlreTroOptions.EnableIldump || !AlreTroOptions.EnableSnapshot)
                 p.RemoveStep(typeof(ProcessSnapshots));
 
             if (AlreTroOptions.EditorSettingsFlag.HasFlag(EditorSettingsFlags.AllowDebugging))

@@ -68,7 +68,7 @@ namespace AlreTro.Steps.Diagnostic
             if (LinkerOptions.IncludeAssembly != null)
             {
                 foreach (var assemblyName in LinkerOptions.IncludeAssembly)
-                    arguments.Add(OptionsFormatter.FormatWithValue<LinkerOptions>(nameof(LinkerOptions.IncludeUnityRootAssembly), assemblyName));
+                    arguments.Add(OptionsFormatter.FormatWithValue<LinkerOptions>(nameof(LinkerOptions.IncludeAssembly), assemblyName));
             }
 
             return arguments.ToArray();

@@ -1,0 +1,60 @@
+using System;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using AlreTro.Modification;
+
+namespace AlreTro.Steps.Modification
+{
+    public class ArchitectureFixingStep : BaseOneTimeMethodModificationStep
+    {
+        public override Feature AssociatedFeature => Feature.ArchitectureFixing;
+
+        protected override PassResult ProcessOnce(MethodDefinition method)
+        {
+            if (Context.Architecture == null)
+                throw new InvalidOperationException(
+                    "This step should not be added to the pipeline when the architecture is not known");
+
+            if (!method.IsStatic || !IsArchitectureMethodThatShouldBeFixed(method, out int value))
+                return PassResult.NoneAvailable;
+
+            using (var editor = Edit())
+            {
+                editor.ReplaceBody(new[] {new ReplacementInstruction(OpCodes.Ldc_I4, value), new ReplacementInstruction(OpCodes.Ret)});
+                return editor.Apply();
+            }
+        }
+
+        // Only what the target architecture decides: a 32-bit process says nothing about the operating system
+        private bool IsArchitectureMethodThatShouldBeFixed(MethodDefinition method, out int value)
+        {
+            var is64Bit = Context.Architecture.PointerSize == 8;
+            var isArm = Context.Architecture.Name.StartsWith("ARM");
+
+            // System.Runtime.InteropServices.Architecture: X86, X64, Arm, Arm64
+            var processArchitecture = (isArm ? 2 : 0) + (is64Bit ? 1 : 0);
+            value = 0;
+            switch (method.DeclaringType.FullName + "::" + method.Name)
+            {
+                case "System.IntPtr::get_Size":
+                case "System.UIntPtr::get_Size":
+                    value = is64Bit ? 8 : 4;
+                    return true;
+                case "System.Environment::get_Is64BitProcess":
+                    value = is64Bit ? 1 : 0;
+                    return true;
+                case "System.Environment::get_Is64BitOperatingSystem":
+                    value = 1;
+                    return is64Bit;
+                case "System.Runtime.InteropServices.RuntimeInformation::get_ProcessArchitecture":
+                    value = processArchitecture;
+                    return true;
+                case "System.Runtime.InteropServices.RuntimeInformation::get_OSArchitecture":
+                    value = processArchitecture;
+                    return is64Bit;
+            }
+
+            return false;
+        }
+    }
+}
