@@ -2,18 +2,44 @@ using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
-using Unity.IL2CPP.Common;
 
 namespace AlreTro
 {
     // Adds members that the inputs call but that their declaring types lack: bodies throw System.Exception(string).
     public static class MissingMethodStubber
     {
-        public static bool IsInterfaceImplementation(MethodReference interfaceMethod, MethodDefinition candidate)
+        // `implemented` (the interface as the candidate's type implements it) stands for the declaring type of `interfaceMethod` when given.
+        public static bool IsInterfaceImplementation(MethodReference interfaceMethod, MethodDefinition candidate, TypeReference implemented = null)
         {
-            if (candidate.Overrides.Any(o => o.FullName == interfaceMethod.FullName))
+            implemented = implemented ?? interfaceMethod.DeclaringType;
+            if (candidate.Overrides.Any(o => Key(o.DeclaringType, null) == Key(implemented, null) && SameSignature(o, interfaceMethod, null)))
                 return true;
-            return candidate.IsVirtual && candidate.Name == interfaceMethod.Name && MethodReferenceComparer.AreSignaturesEqual(candidate, interfaceMethod);
+            return candidate.IsVirtual && SameSignature(candidate, interfaceMethod, (implemented as GenericInstanceType)?.GenericArguments);
+        }
+
+        // Same name, arity and parameter and return types, with the type arguments of `method`'s declaring type put in.
+        static bool SameSignature(MethodReference candidate, MethodReference method, IList<TypeReference> typeArguments)
+        {
+            return candidate.Name == method.Name && candidate.Parameters.Count == method.Parameters.Count
+                && candidate.GenericParameters.Count == method.GenericParameters.Count
+                && Key(candidate.ReturnType, null) == Key(method.ReturnType, typeArguments)
+                && candidate.Parameters.Select((p, i) => Key(p.ParameterType, null) == Key(method.Parameters[i].ParameterType, typeArguments)).All(same => same);
+        }
+
+        static string Key(TypeReference type, IList<TypeReference> typeArguments)
+        {
+            switch (type)
+            {
+                case GenericParameter parameter:
+                    if (parameter.Type == GenericParameterType.Method)
+                        return "!!" + parameter.Position;
+                    return typeArguments == null ? "!" + parameter.Position : Key(typeArguments[parameter.Position], null);
+                case GenericInstanceType instance:
+                    return Key(instance.ElementType, null) + "<" + string.Join(",", instance.GenericArguments.Select(a => Key(a, typeArguments))) + ">";
+                case TypeSpecification specification:
+                    return Key(specification.ElementType, typeArguments) + type.FullName.Substring(specification.ElementType.FullName.Length);
+            }
+            return type.FullName;
         }
 
         // A stub of `missing` in its declaring type: abstract in an interface; elsewhere virtual (so overrides in derived types take it) and throwing.
@@ -57,7 +83,7 @@ namespace AlreTro
             var stub = new MethodDefinition(name, attributes, type.Module.TypeSystem.Void);
             type.Methods.Add(stub);
             foreach (var genericParameter in signature.GenericParameters)
-                stub.GenericParameters.Add(new GenericParameter(genericParameter.Name, stub));
+                stub.GenericParameters.Add(new GenericParameter("T" + stub.GenericParameters.Count, stub));
             stub.ReturnType = Import(signature.ReturnType, stub, typeArguments);
             foreach (var parameter in signature.Parameters)
                 stub.Parameters.Add(new ParameterDefinition(parameter.Name, parameter.Attributes, Import(parameter.ParameterType, stub, typeArguments)));

@@ -139,6 +139,7 @@ namespace AlreTro
         public static IEnumerable<FieldDefinition> AllFieldsOfPossibleNestedType(UnityLinkContext context, TypeReference fieldType,
             HashSet<TypeDefinition> processed = null)
         {
+            processed = processed ?? new HashSet<TypeDefinition>();
             var allFieldsOf = AllFieldsOf(context, fieldType.Resolve(), processed);
             foreach (var field in allFieldsOf)
             {

@@ -11,7 +11,6 @@ namespace Mono.Linker
         readonly HashSet<IMetadataTokenProvider> _processed = new HashSet<IMetadataTokenProvider>();
         readonly HashSet<TypeDefinition> _instantiated = new HashSet<TypeDefinition>();
         readonly Dictionary<MethodDefinition, List<MethodDefinition>> _baseMethods = new Dictionary<MethodDefinition, List<MethodDefinition>>();
-        readonly Dictionary<MethodDefinition, List<MethodDefinition>> _preservedMethods = new Dictionary<MethodDefinition, List<MethodDefinition>>();
         readonly Dictionary<AssemblyDefinition, List<string>> _resourcesToRemove = new Dictionary<AssemblyDefinition, List<string>>();
 
         protected readonly HashSet<IMetadataTokenProvider> marked = new HashSet<IMetadataTokenProvider>();
@@ -117,22 +116,15 @@ namespace Mono.Linker
 
         public void AddBaseMethod(MethodDefinition method, MethodDefinition @base)
         {
-            Add(_baseMethods, method, @base);
+            if (!_baseMethods.TryGetValue(method, out var bases))
+                _baseMethods[method] = bases = new List<MethodDefinition>();
+            if (!bases.Contains(@base))
+                bases.Add(@base);
         }
 
         public List<MethodDefinition> GetBaseMethods(MethodDefinition method)
         {
             return _baseMethods.TryGetValue(method, out var bases) ? bases : null;
-        }
-
-        public void AddPreservedMethod(MethodDefinition key, MethodDefinition method)
-        {
-            Add(_preservedMethods, key, method);
-        }
-
-        public IEnumerable<MethodDefinition> GetPreservedMethods(MethodDefinition method)
-        {
-            return _preservedMethods.TryGetValue(method, out var methods) ? methods : null;
         }
 
         public void AddResourceToRemove(AssemblyDefinition assembly, string name)
@@ -146,14 +138,6 @@ namespace Mono.Linker
         public IEnumerable<string> GetResourcesToRemove(AssemblyDefinition assembly)
         {
             return _resourcesToRemove.TryGetValue(assembly, out var names) ? names : null;
-        }
-
-        static void Add(Dictionary<MethodDefinition, List<MethodDefinition>> map, MethodDefinition key, MethodDefinition value)
-        {
-            if (!map.TryGetValue(key, out var list))
-                map[key] = list = new List<MethodDefinition>();
-            if (!list.Contains(value))
-                list.Add(value);
         }
     }
 }

@@ -132,7 +132,7 @@ namespace Mono.Linker
             SetAction(assembly, action);
         }
 
-        public static bool IsCoreAssembly(AssemblyDefinition assembly)
+        static bool IsCoreAssembly(AssemblyDefinition assembly)
         {
             var name = assembly.Name.Name;
             return name == "mscorlib" || name == "netstandard" || name == "System" || name.StartsWith("System.", StringComparison.Ordinal)

@@ -43,7 +43,7 @@ namespace AlreTro.Steps
 
                 var implementations = Context.GetAssemblies().Where(a => Annotations.GetAction(a) != AssemblyAction.Delete).SelectMany(a => a.AllDefinedTypes())
                     .SelectMany(t => t.Interfaces.Where(i => i.InterfaceType.Resolve() == type).Select(i => new { Type = t, Interface = i.InterfaceType }))
-                    .Where(i => !HasImplementation(i.Type, method)).ToList();
+                    .Where(i => !HasImplementation(i.Type, i.Interface, method)).ToList();
                 if (implementations.Any(i => !CanStub(i.Type)))
                 {
                     Report($"Unresolved method {method.FullName}: a type that implements its interface cannot be stubbed");
@@ -62,11 +62,11 @@ namespace AlreTro.Steps
             return AssemblyUtils.AllowBodyModificationForAssemblyAction(Context, type.Module.Assembly);
         }
 
-        static bool HasImplementation(TypeDefinition type, MethodReference interfaceMethod)
+        static bool HasImplementation(TypeDefinition type, TypeReference implemented, MethodReference interfaceMethod)
         {
             for (var t = type; t != null; t = t.BaseType?.Resolve())
             {
-                if (t.Methods.Any(m => MissingMethodStubber.IsInterfaceImplementation(interfaceMethod, m)))
+                if (t.Methods.Any(m => MissingMethodStubber.IsInterfaceImplementation(interfaceMethod, m, implemented)))
                     return true;
             }
             return false;

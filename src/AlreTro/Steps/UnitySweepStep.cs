@@ -27,6 +27,7 @@ namespace AlreTro.Steps
         // For a predictable set of output files an unused assembly stays, swept empty.
         protected override void RemoveAssembly(AssemblyDefinition assembly)
         {
+            if (Annotations.IsMarked(assembly.MainModule)) return; // kept on purpose ([AlwaysLinkAssembly], unresolved types), linked
             if (Context.DoNotDeleteAssemblies || Context.EnablePredictableOutput)
                 Context.PredictableOutputAssemblies.Add(assembly);
             else

@@ -25,7 +25,7 @@ namespace AlreTro.Steps.Marking
 				foreach (var type in allTypes)
 				{
 					// check if the type actually implements this interface, if not no need for the stub
-					if (!type.Interfaces.Any(itf => TypeReferenceEqualityComparer.AreEqual(itf.InterfaceType, interfaceDefinition)))
+					if (!type.Interfaces.Any(itf => TypeReferenceEqualityComparer.AreEqual(itf.InterfaceType.GetElementType(), interfaceDefinition)))
 						continue;
 
 					var missingMethodImplementation = type.Methods.FirstOrDefault(m => MissingMethodStubber.IsInterfaceImplementation(missingInterfaceMethod, m));
@@ -44,7 +44,7 @@ namespace AlreTro.Steps.Marking
 					if (!type.DerivesFrom(abstractClass, false))
 						continue;
 
-					var missingMethodImplementation = type.Methods.FirstOrDefault(m => MethodReferenceComparer.AreSignaturesEqual(m, missingAbstractClassMethod));
+					var missingMethodImplementation = type.Methods.FirstOrDefault(m => m.Name == missingAbstractClassMethod.Name && MethodReferenceComparer.AreSignaturesEqual(m, missingAbstractClassMethod));
 					if (missingMethodImplementation != null && !Annotations.IsProcessed(missingMethodImplementation) && !Annotations.IsMarked(missingMethodImplementation))
 					{
 						MarkMethod(missingMethodImplementation);
