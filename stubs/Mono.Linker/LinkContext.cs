@@ -97,6 +97,9 @@ namespace Mono.Linker
             {
                 SafeReadSymbols(assembly);
                 SetDefaultAction(assembly);
+                // What it references is registered now too: an assembly reached later through Cecil's own resolution
+                // (possibly from the parallel modification step) would otherwise have no action
+                ResolveReferences(assembly);
             }
             return assembly;
         }

@@ -25,7 +25,7 @@ namespace AlreTro.EngineStripping
             {
                 return read();
             }
-            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException)
+            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is InvalidCastException || e is FormatException)
             {
                 throw new EngineModuleStrippingException($"Could not read {path} : {e.Message}", e);
             }

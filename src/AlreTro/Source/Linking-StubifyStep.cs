@@ -32,6 +32,8 @@ namespace AlreTro.Steps
 				if (entry.Value != StubAction.None)
 				{
 					var method = (MethodDefinition)entry.Key;
+					if (method.DeclaringType == null) // swept: nothing left to stub
+						continue;
 
 					// never remove anything we were asked to preserve
 					var preserve = GetFirstPreservation(method.DeclaringType);

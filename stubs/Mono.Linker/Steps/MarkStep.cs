@@ -84,7 +84,7 @@ namespace Mono.Linker.Steps
 
         void InitializeType(TypeDefinition type)
         {
-            if (Annotations.IsMarked(type) || Annotations.IsPreserved(type))
+            if (Annotations.IsMarked(type))
                 MarkType(type);
             foreach (var field in type.Fields.Where(Annotations.IsMarked))
                 MarkField(field);

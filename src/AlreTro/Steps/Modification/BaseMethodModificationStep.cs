@@ -41,12 +41,11 @@ namespace AlreTro.Steps.Modification
             return _methodContext.Edit();
         }
 
-        // Asks to come back once the called methods that can still change have been processed (an assembly loaded only
-        // now, while resolving a call, has no action and is not processed)
+        // Asks to come back once the called methods that can still change have been processed
         protected bool EnqueueUnprocessedCalls(MethodDefinition method, KnowableCallInstruction[] calls)
         {
             var pending = calls.Select(c => c.Known).Distinct()
-                .Where(k => k != method && k.HasBody && Context.Annotations.HasAction(k.Module.Assembly) && _pass.IsLinkableMethod(k) && _pass.CouldBeProcessedFurther(k))
+                .Where(k => k != method && k.HasBody && _pass.IsLinkableMethod(k) && _pass.CouldBeProcessedFurther(k))
                 .ToArray();
             if (pending.Length == 0)
                 return false;

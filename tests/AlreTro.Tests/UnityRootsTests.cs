@@ -1,0 +1,142 @@
+using System.IO;
+using System.Linq;
+using Mono.Cecil;
+using Xunit;
+
+namespace AlreTro.Tests
+{
+    public class UnityRootsTests
+    {
+        // None when the assembly is not in the output.
+        static string[] Members(Workspace w, string file) => File.Exists(w.In("out", file)) ? LinkXmlTests.Members(w.Output(file)) : new string[0];
+
+        // Game.dll is the root assembly; Other.dll, a user assembly it references, has a MonoBehaviour of its own.
+        [Theory]
+        [InlineData("UltraConservative", true, true, true, true)]
+        [InlineData("LessConservative", false, false, true, true)]
+        [InlineData("RootMonoBehaviours", false, false, true, false)]
+        [InlineData("TypesInScenes", false, false, false, false)]
+        public void RootStrategies(string strategy, bool helper, bool emptyMethod, bool behaviour, bool otherBehaviour)
+        {
+            using (var w = new Workspace())
+            {
+                FakeUnityEngine.Compile(w);
+                w.Compile("Other.dll", "public class Util { public static void X() {} } public class OtherBehaviour : UnityEngine.MonoBehaviour {}", "UnityEngine.dll");
+                w.Compile("Game.dll", @"using UnityEngine;
+public class Player : MonoBehaviour { public int Health; [SerializeField] int _speed; int _hidden; void Update() { _hidden = _speed; } void Empty() {} }
+public class Config : ScriptableObject { float _value; }
+public class Helper { public static void H() { Util.X(); } }", "UnityEngine.dll", "Other.dll");
+
+                var result = w.Link("-d=.", "--include-unity-root-assembly=Game.dll", "--unity-root-strategy=" + strategy);
+
+                Assert.True(result.ExitCode == 0, result.Output);
+                var game = Members(w, "Game.dll");
+                Assert.Equal(helper, game.Contains("Helper"));
+                Assert.Equal(emptyMethod, game.Contains("Player::Empty()"));
+                Assert.Equal(otherBehaviour, Members(w, "Other.dll").Contains("OtherBehaviour"));
+                Assert.Equal(behaviour, game.Contains("Player"));
+                if (behaviour)
+                {
+                    foreach (var kept in new[] { "Player::Health", "Player::_speed", "Player::_hidden", "Player::Update()", "Config::_value", "Config::.ctor()" })
+                        Assert.Contains(kept, game);
+                }
+            }
+        }
+
+        static readonly string[] LinkTimeAttributes = { "UnityEngine.Scripting.PreserveAttribute", "UnityEngine.RuntimeInitializeOnLoadMethodAttribute",
+            "UnityEngine.SerializeField", "UnityEngine.SerializeReference",
+            "UnityEngine.Scripting.RequiredByNativeCodeAttribute", "UnityEngine.Scripting.UsedByNativeCodeAttribute" };
+
+        // The attributes used anywhere in an output assembly.
+        static string[] Attributes(AssemblyDefinition assembly) => new ICustomAttributeProvider[] { assembly }
+            .Concat(assembly.MainModule.GetTypes().SelectMany(t => new ICustomAttributeProvider[] { t }.Concat(t.Methods).Concat(t.Fields)))
+            .SelectMany(p => p.CustomAttributes).Select(a => a.AttributeType.FullName).ToArray();
+
+        // Lib.dll (linked, referenced by Game.exe) roots by engine attributes; the engine-side attributes go unless kept. Under
+        // --used-attrs-only an attribute whose type is used nowhere else goes, unless its type has [RequireAttributeUsages].
+        [Theory]
+        [InlineData("--keep-link-time-attributes")]
+        [InlineData("--used-attrs-only")]
+        public void EngineAttributesRootAndGo(string option)
+        {
+            using (var w = new Workspace())
+            {
+                FakeUnityEngine.Compile(w);
+                w.Compile("UnityEngine.NativeModule.dll", @"using UnityEngine.Scripting;
+[assembly: UnityEngine.UnityEngineModuleAssembly]
+namespace UnityEngine { public class Hooks { [UsedByNativeCode] public static void Touch() {} [RequiredByNativeCode] static void N() {} [RequiredByNativeCode] int F;
+[RequiredByNativeCode(true)] static void Opt() {} [RequiredByNativeCode(Optional = true)] static void Opt2() {} } }", "UnityEngine.dll");
+                w.Compile("Lib.dll", @"using System; using UnityEngine; using UnityEngine.Scripting;
+[assembly: AlwaysLinkAssembly]
+[Preserve] public class Kept {}
+public class Partly { [Preserve] public void Pm() {} public void Gone() {} [Preserve] public int Pf; }
+public class Init { [RuntimeInitializeOnLoadMethod] static void OnLoad() {} }
+public interface IWanted {} public interface IOther {}
+[RequiredInterface(typeof(IWanted))] public class Impl : IWanted, IOther { public static void S() {} }
+public class Members { [RequiredMember] public void Rm() {} public void NotRm() {} public static void S() {} }
+[RequireAttributeUsages] public class TagAttribute : Attribute {} public class PlainAttribute : Attribute {}
+public class Tagged { [Tag] public static void A() {} [Plain] public static void B() {} }
+public class Sub : ISubsystem { public static void S() {} }
+public class Behaviour : MonoBehaviour { [SerializeField] int _a; [SerializeReference] object _b; }
+public class Unused {}
+public static class Use { public static void Go() { Impl.S(); Members.S(); Tagged.A(); Tagged.B(); Sub.S(); Hooks.Touch(); } }", "UnityEngine.dll", "UnityEngine.NativeModule.dll");
+                w.Compile("Game.exe", "class Program { static void Main() { Use.Go(); } }", "Lib.dll");
+                w.Compile("Always.dll", "[assembly: UnityEngine.Scripting.AlwaysLinkAssembly] public class A {}", "UnityEngine.dll");
+                w.Compile("Never.dll", "public class N {}");
+
+                var result = w.Link("-d=.", "--include-unity-root-assembly=Game.exe,Always.dll,Never.dll", "--unity-root-strategy=LessConservative", option);
+
+                Assert.True(result.ExitCode == 0, result.Output);
+                var lib = Members(w, "Lib.dll");
+                foreach (var kept in new[] { "Kept::.ctor()", "Partly::Pm()", "Partly::Pf", "Init::OnLoad()", "Members::Rm()", "Sub::.ctor()", "Behaviour::_b" })
+                    Assert.Contains(kept, lib);
+                foreach (var gone in new[] { "Partly::Gone()", "Members::NotRm()", "Unused" })
+                    Assert.DoesNotContain(gone, lib);
+                Assert.Equal(new[] { "IWanted" }, w.Output("Lib.dll").MainModule.GetType("Impl").Interfaces.Select(i => i.InterfaceType.FullName));
+                var hooks = Members(w, "UnityEngine.NativeModule.dll");
+                Assert.Contains("UnityEngine.Hooks::N()", hooks);
+                Assert.Contains("UnityEngine.Hooks::F", hooks);
+                Assert.DoesNotContain("UnityEngine.Hooks::Opt()", hooks);
+                Assert.DoesNotContain("UnityEngine.Hooks::Opt2()", hooks);
+                Assert.Contains("UnityEngine.Object::m_CachedPtr", Members(w, "UnityEngine.dll"));
+                Assert.Contains("<Module>", Members(w, "Always.dll"));
+                Assert.Empty(Members(w, "Never.dll"));
+
+                var attributes = new[] { "Lib.dll", "Always.dll", "UnityEngine.NativeModule.dll" }.SelectMany(f => Attributes(w.Output(f))).ToArray();
+                var keep = option == "--keep-link-time-attributes";
+                Assert.Equal(keep ? LinkTimeAttributes : new string[0], LinkTimeAttributes.Intersect(attributes));
+                Assert.Contains("TagAttribute", attributes);
+                Assert.Equal(keep, attributes.Contains("PlainAttribute"));
+                foreach (var control in new[] { "RequiredInterface", "RequiredMember", "RequireAttributeUsages" })
+                    Assert.DoesNotContain($"UnityEngine.Scripting.{control}Attribute", attributes);
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SkipUnresolvedStubsWhatIsMissing(bool skip)
+        {
+            using (var w = new Workspace())
+            {
+                w.Compile("Dep.dll", "public class Dep { public static void Ok() {} public static void Old() {} } public class Gone {}");
+                w.Compile("prog.exe", @"class P { static void Main() { Dep.Ok(); try { Dep.Old(); } catch (System.Exception e) { System.Console.WriteLine(e.Message); }
+try { G(); } catch (System.Exception e) { System.Console.WriteLine(e.GetType().Name); } } static object G() { return new Gone(); } }", "Dep.dll");
+                w.Compile("Dep.dll", "public class Dep { public static void Ok() {} }");
+
+                var result = w.Link(skip ? new[] { "--include-assembly=prog.exe", "--skip-unresolved" } : new[] { "--include-assembly=prog.exe" });
+
+                if (!skip)
+                {
+                    Assert.NotEqual(0, result.ExitCode);
+                    Assert.Contains("Dep::Old()", result.Output);
+                    return;
+                }
+                Assert.True(result.ExitCode == 0, result.Output);
+                Assert.Contains("Unresolved type Gone", result.Output);
+                Assert.Equal(new[] { "Error: called method that could not be resolved at link time: System.Void Dep::Old()", "TypeLoadException" },
+                    w.RunOutput("prog.exe").Output.Trim().Split('\n'));
+            }
+        }
+    }
+}
