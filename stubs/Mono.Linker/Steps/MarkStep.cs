@@ -608,7 +608,8 @@ namespace Mono.Linker.Steps
         void MarkOrDeferCustomAttribute(CustomAttribute attribute, ICustomAttributeProvider provider)
         {
             var type = attribute.AttributeType;
-            if (Context.KeepUsedAttributeTypesOnly && !(type.Namespace == "System" && (type.Name == "ThreadStaticAttribute" || type.Name == "ContextStaticAttribute")))
+            if (Context.KeepUsedAttributeTypesOnly && !(type.Namespace == "System" && (type.Name == "ThreadStaticAttribute" || type.Name == "ContextStaticAttribute"))
+                && !InAssemblyKeptWhole(provider))
             {
                 var definition = ResolveTypeDefinition(type);
                 if (definition == null || !Annotations.IsProcessed(definition))
@@ -622,6 +623,14 @@ namespace Mono.Linker.Steps
             if (Context.KeepMembersForDebugger && provider is TypeDefinition owner)
                 MarkDebuggerMembers(attribute, owner);
             Tracer.Pop();
+        }
+
+        // An assembly written as it is keeps all its attributes, so their types must stay.
+        bool InAssemblyKeptWhole(ICustomAttributeProvider provider)
+        {
+            var module = provider is AssemblyDefinition assembly ? assembly.MainModule : provider as ModuleDefinition ?? (provider as MemberReference)?.Module
+                ?? ((provider as ParameterDefinition)?.Method as MemberReference)?.Module ?? ((provider as MethodReturnType)?.Method as MemberReference)?.Module;
+            return module != null && _entire.Contains(module.Assembly);
         }
 
         void MarkLateAttributes()
