@@ -1,5 +1,4 @@
 // Stands in for Mono.Linker's AnnotationStore: what the linker has marked, decided and learnt about each assembly and member.
-using System;
 using System.Collections.Generic;
 using Mono.Cecil;
 
@@ -36,9 +35,7 @@ namespace Mono.Linker
 
         public AssemblyAction GetAction(AssemblyDefinition assembly)
         {
-            if (assembly_actions.TryGetValue(assembly, out var action))
-                return action;
-            throw new InvalidOperationException($"No action is set for the assembly {assembly.Name}");
+            return assembly_actions[assembly];
         }
 
         public bool HasAction(AssemblyDefinition assembly)
@@ -106,7 +103,7 @@ namespace Mono.Linker
         {
             if (!override_methods.TryGetValue(@base, out var overrides))
                 override_methods[@base] = overrides = new List<OverrideInformation>();
-            overrides.Add(new OverrideInformation(@base, @override));
+            overrides.Add(new OverrideInformation(@override));
         }
 
         public IEnumerable<OverrideInformation> GetOverrides(MethodDefinition method)

@@ -1,12 +1,11 @@
-// Stands in for Mono.Linker's AssemblyResolver: finds assemblies by name in search directories and caches them.
+// Stands in for Mono.Linker's AssemblyResolver: the search directories and the assembly cache that a resolver finds assemblies with.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Mono.Cecil;
 
 namespace Mono.Linker
 {
-    public class AssemblyResolver : IAssemblyResolver
+    public abstract class AssemblyResolver : IAssemblyResolver
     {
         readonly List<string> _directories = new List<string> { ".", "bin" };
 
@@ -30,34 +29,11 @@ namespace Mono.Linker
             return _directories.ToArray();
         }
 
-        public virtual AssemblyDefinition Resolve(AssemblyNameReference name)
-        {
-            return Resolve(name, new ReaderParameters { AssemblyResolver = this });
-        }
+        public abstract AssemblyDefinition Resolve(AssemblyNameReference name);
 
-        public virtual AssemblyDefinition Resolve(AssemblyNameReference name, ReaderParameters parameters)
-        {
-            if (AssemblyCache.TryGetValue(name.Name, out var cached))
-                return cached;
-            foreach (var directory in _directories)
-            {
-                foreach (var extension in new[] { ".dll", ".exe", ".winmd" })
-                {
-                    var file = Path.Combine(directory, name.Name + extension);
-                    if (File.Exists(file))
-                        return CacheAssembly(AssemblyDefinition.ReadAssembly(file, parameters));
-                }
-            }
-            throw new AssemblyResolutionException(name);
-        }
+        public abstract AssemblyDefinition Resolve(AssemblyNameReference name, ReaderParameters parameters);
 
-        public virtual AssemblyDefinition CacheAssembly(AssemblyDefinition assembly)
-        {
-            if (AssemblyCache.TryGetValue(assembly.Name.Name, out var cached))
-                return cached;
-            AssemblyCache[assembly.Name.Name] = assembly;
-            return assembly;
-        }
+        public abstract AssemblyDefinition CacheAssembly(AssemblyDefinition assembly);
 
         public void Dispose()
         {

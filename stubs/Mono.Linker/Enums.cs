@@ -61,13 +61,11 @@ namespace Mono.Linker
 
     public class OverrideInformation
     {
-        public OverrideInformation(MethodDefinition @base, MethodDefinition @override)
+        public OverrideInformation(MethodDefinition @override)
         {
-            Base = @base;
             Override = @override;
         }
 
-        public MethodDefinition Base { get; }
         public MethodDefinition Override { get; }
     }
 
@@ -76,17 +74,11 @@ namespace Mono.Linker
         public MethodReference NotSupportedExceptionCtorString { get; set; }
     }
 
-    public class UnintializedContextFactory
+    public abstract class UnintializedContextFactory
     {
-        public virtual AnnotationStore CreateAnnotationStore(LinkContext context)
-        {
-            return new AnnotationStore(context);
-        }
+        public abstract AnnotationStore CreateAnnotationStore(LinkContext context);
 
-        public virtual Tracer CreateTracer(LinkContext context)
-        {
-            return new Tracer(context);
-        }
+        public abstract Tracer CreateTracer(LinkContext context);
     }
 
     public static class MethodDefinitionExtensions

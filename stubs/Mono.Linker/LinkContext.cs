@@ -2,13 +2,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Mono.Cecil;
-using Mono.Linker.Steps;
 
 namespace Mono.Linker
 {
-    public class LinkContext : IDisposable
+    public abstract class LinkContext : IDisposable
     {
         public LinkContext(Pipeline pipeline, AssemblyResolver resolver, ReaderParameters readerParameters, UnintializedContextFactory factory)
         {
@@ -50,15 +48,9 @@ namespace Mono.Linker
             return (DisabledOptimizations & optimization) == 0;
         }
 
-        public virtual AssemblyDefinition[] GetAssemblies()
-        {
-            return Annotations.GetAssemblies().ToArray();
-        }
+        public abstract AssemblyDefinition[] GetAssemblies();
 
-        public virtual ICollection<AssemblyDefinition> ResolveReferences(AssemblyDefinition assembly)
-        {
-            return assembly.Modules.SelectMany(m => m.AssemblyReferences).Select(r => Resolve(r)).Where(a => a != null).ToList();
-        }
+        public abstract ICollection<AssemblyDefinition> ResolveReferences(AssemblyDefinition assembly);
 
         // A path to an existing file is loaded; anything else is taken as an assembly name.
         public AssemblyDefinition Resolve(string fileOrName)

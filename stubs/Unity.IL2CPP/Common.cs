@@ -62,7 +62,6 @@ namespace Unity.IL2CPP.Common
         }
 
         public int Count => _set.Count;
-        public bool Contains(T item) => _set.Contains(item);
         public IEnumerator<T> GetEnumerator() => _set.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -81,7 +80,6 @@ namespace Unity.IL2CPP.Common
     public interface IAssemblyLoader
     {
         AssemblyDefinition Resolve(IMetadataScope scope);
-        AssemblyDefinition Load(string path);
     }
 
     // Indexes, by full name, the types that loaded assemblies export (forward) to other assemblies

@@ -7,9 +7,7 @@ namespace Unity.IL2CPP.Common
 {
     public enum TypeComparisonMode
     {
-        Exact,
-        SignatureOnly,
-        SignatureOnlyLoose
+        Exact
     }
 
     // Types are equal when their shape, names and generic arguments are; the defining assembly is not compared,
@@ -84,14 +82,14 @@ namespace Unity.IL2CPP.Common
         public int GetHashCode(MethodReference method) => method.Name.GetHashCode() * 31 + new TypeReferenceEqualityComparer().GetHashCode(method.DeclaringType);
 
         // Return type, parameter types, generic arity and instance-ness; not the name
-        public static bool AreSignaturesEqual(MethodReference x, MethodReference y, TypeComparisonMode mode = TypeComparisonMode.Exact) =>
-            x.HasThis == y.HasThis && SignaturesMatch(x, y, mode);
+        public static bool AreSignaturesEqual(MethodReference x, MethodReference y) =>
+            x.HasThis == y.HasThis && SignaturesMatch(x, y);
 
-        internal static bool SignaturesMatch(MethodReference x, MethodReference y, TypeComparisonMode mode) =>
+        internal static bool SignaturesMatch(MethodReference x, MethodReference y) =>
             x.Parameters.Count == y.Parameters.Count
             && x.GenericParameters.Count == y.GenericParameters.Count
-            && TypeReferenceEqualityComparer.AreEqual(x.ReturnType, y.ReturnType, mode)
-            && x.Parameters.Zip(y.Parameters, (a, b) => TypeReferenceEqualityComparer.AreEqual(a.ParameterType, b.ParameterType, mode)).All(e => e);
+            && TypeReferenceEqualityComparer.AreEqual(x.ReturnType, y.ReturnType)
+            && x.Parameters.Zip(y.Parameters, (a, b) => TypeReferenceEqualityComparer.AreEqual(a.ParameterType, b.ParameterType)).All(e => e);
     }
 
     public class AssemblyNameReferenceComparer : IEqualityComparer<AssemblyNameReference>
@@ -107,6 +105,6 @@ namespace Unity.IL2CPP.Metadata
     public static class VirtualMethodResolution
     {
         public static bool MethodSignaturesMatchIgnoreStaticness(MethodDefinition a, MethodDefinition b) =>
-            Common.MethodReferenceComparer.SignaturesMatch(a, b, Common.TypeComparisonMode.Exact);
+            Common.MethodReferenceComparer.SignaturesMatch(a, b);
     }
 }

@@ -112,31 +112,27 @@ namespace Unity.IL2CPP.Common
         {
             public string Executable { get; set; }
             public string Arguments { get; set; }
-            public string WorkingDirectory { get; set; }
         }
 
-        // Runs the process to its end and captures its output; onOutputLine, when given, also sees each stdout line as it comes
+        // Runs the process to its end and captures its output
         public static ExecuteResult Execute(ExecuteArgs args, Action<string> onOutputLine)
         {
             var stdout = new StringBuilder();
             var stderr = new StringBuilder();
-            var startInfo = new ProcessStartInfo(args.Executable, args.Arguments ?? "")
+            var startInfo = new ProcessStartInfo(args.Executable, args.Arguments)
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = args.WorkingDirectory ?? ""
+                RedirectStandardError = true
             };
             using (var process = new Process { StartInfo = startInfo })
             {
                 process.OutputDataReceived += (s, e) =>
                 {
-                    if (e.Data == null)
-                        return;
-                    lock (stdout)
-                        stdout.AppendLine(e.Data);
-                    onOutputLine?.Invoke(e.Data);
+                    if (e.Data != null)
+                        lock (stdout)
+                            stdout.AppendLine(e.Data);
                 };
                 process.ErrorDataReceived += (s, e) =>
                 {

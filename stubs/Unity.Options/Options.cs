@@ -68,7 +68,7 @@ namespace Unity.Options
         public static void DisplayHelp(Assembly assembly, bool includeReferencedAssemblies)
         {
             Console.WriteLine("Options:");
-            foreach (var field in Fields(assembly, includeReferencedAssemblies).Where(f => !f.IsDefined(typeof(HideFromHelpAttribute))))
+            foreach (var field in Fields(assembly).Where(f => !f.IsDefined(typeof(HideFromHelpAttribute))))
             {
                 var names = new[] { "--" + OptionsFormatter.Kebab(field.Name) }
                     .Concat(Aliases(field).Select(a => (a.Length == 1 ? "-" : "--") + a));
@@ -84,7 +84,7 @@ namespace Unity.Options
         public static IEnumerable<string> Prepare(string[] args, Assembly assembly, bool includeReferencedAssemblies, Func<Type, string, object> customParser)
         {
             var byName = new Dictionary<string, FieldInfo>();
-            foreach (var field in Fields(assembly, includeReferencedAssemblies))
+            foreach (var field in Fields(assembly))
             {
                 byName[OptionsFormatter.Kebab(field.Name)] = field;
                 foreach (var alias in Aliases(field))
@@ -146,12 +146,9 @@ namespace Unity.Options
             return args.ToArray();
         }
 
-        static IEnumerable<FieldInfo> Fields(Assembly assembly, bool includeReferencedAssemblies)
+        static IEnumerable<FieldInfo> Fields(Assembly assembly)
         {
-            var assemblies = new[] { assembly };
-            if (includeReferencedAssemblies)
-                assemblies = assemblies.Concat(assembly.GetReferencedAssemblies().Select(Assembly.Load)).ToArray();
-            return assemblies.SelectMany(a => a.GetTypes())
+            return assembly.GetTypes()
                 .Where(t => t.IsDefined(typeof(ProgramOptionsAttribute)))
                 .SelectMany(t => t.GetFields(BindingFlags.Public | BindingFlags.Static));
         }
@@ -191,7 +188,7 @@ namespace Unity.Options
 
         static object Parse(Type type, string value, Func<Type, string, object> customParser)
         {
-            var custom = customParser?.Invoke(type, value);
+            var custom = customParser(type, value);
             if (custom != null)
                 return custom;
             if (type.IsEnum)

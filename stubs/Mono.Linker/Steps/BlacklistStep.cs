@@ -6,7 +6,7 @@ using Mono.Cecil;
 
 namespace Mono.Linker.Steps
 {
-    public class BlacklistStep : BaseStep
+    public abstract class BlacklistStep : BaseStep
     {
         // Any embedded *.xml resource whose root element is <linker> is a descriptor.
         protected override void Process()
@@ -30,9 +30,6 @@ namespace Mono.Linker.Steps
             }
         }
 
-        protected virtual IStep GetExternalResolveStep(XPathDocument document, string location)
-        {
-            return new ResolveFromXmlStep(document, location);
-        }
+        protected abstract IStep GetExternalResolveStep(XPathDocument document, string location);
     }
 }

@@ -2,11 +2,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
-using Mono.Cecil.Cil;
 
 namespace Mono.Linker.Steps
 {
-    public class CodeRewriterStep : BaseStep
+    public abstract class CodeRewriterStep : BaseStep
     {
         protected override void Process()
         {
@@ -34,16 +33,6 @@ namespace Mono.Linker.Steps
             }
         }
 
-        protected virtual void RewriteBodyToLinkedAway(MethodDefinition method)
-        {
-            var body = new MethodBody(method);
-            var il = body.GetILProcessor();
-            il.Emit(OpCodes.Ldstr, "linked away");
-            il.Emit(OpCodes.Newobj, method.Module.ImportReference(Context.MarkedKnownMembers.NotSupportedExceptionCtorString));
-            il.Emit(OpCodes.Throw);
-            method.Body = body;
-            method.DebugInformation.SequencePoints.Clear();
-            method.DebugInformation.Scope = null;
-        }
+        protected abstract void RewriteBodyToLinkedAway(MethodDefinition method);
     }
 }

@@ -1,6 +1,5 @@
 // Stands in for Mono.Linker.Steps.RegenerateGuidStep: gives each module that is written again a new MVID.
 using System;
-using System.Linq;
 
 namespace Mono.Linker.Steps
 {

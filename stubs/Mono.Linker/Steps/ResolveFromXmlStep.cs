@@ -13,7 +13,7 @@ namespace Mono.Linker.Steps
         readonly XPathDocument _document;
         readonly string _location;
 
-        public ResolveFromXmlStep(XPathDocument document, string xmlDocumentLocation = "<unspecified>")
+        public ResolveFromXmlStep(XPathDocument document, string xmlDocumentLocation)
         {
             _document = document;
             _location = xmlDocumentLocation;

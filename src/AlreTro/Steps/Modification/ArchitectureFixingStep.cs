@@ -1,4 +1,3 @@
-using System;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using AlreTro.Modification;
@@ -11,10 +10,6 @@ namespace AlreTro.Steps.Modification
 
         protected override PassResult ProcessOnce(MethodDefinition method)
         {
-            if (Context.Architecture == null)
-                throw new InvalidOperationException(
-                    "This step should not be added to the pipeline when the architecture is not known");
-
             if (!method.IsStatic || !IsArchitectureMethodThatShouldBeFixed(method, out int value))
                 return PassResult.NoneAvailable;
 
