@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
+using Unity.IL2CPP.Common;
 
 namespace AlreTro.Diagnostic
 {
@@ -136,16 +137,12 @@ namespace AlreTro.Diagnostic
             {
                 try
                 {
-                    for (var baseType = type.BaseType; baseType != null; baseType = baseType.Resolve()?.BaseType)
-                    {
-                        if (baseType.FullName == "System.Attribute")
-                            return true;
-                    }
+                    return type.IsAttribute();
                 }
                 catch (AssemblyResolutionException)
                 {
+                    return false;
                 }
-                return false;
             }
         }
 

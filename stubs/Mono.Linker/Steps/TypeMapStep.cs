@@ -23,7 +23,7 @@ namespace Mono.Linker.Steps
             {
                 foreach (var overridden in method.Overrides)
                 {
-                    var target = Resolve(overridden);
+                    var target = overridden.TryResolve();
                     if (target == null)
                         continue;
                     explicitTargets.Add(target);
@@ -36,7 +36,7 @@ namespace Mono.Linker.Steps
             foreach (var implementation in type.Interfaces)
             {
                 var context = implementation.InterfaceType as GenericInstanceType;
-                var @interface = Resolve(implementation.InterfaceType);
+                var @interface = implementation.InterfaceType.TryResolve();
                 if (@interface == null)
                     continue;
                 foreach (var interfaceMethod in @interface.Methods.Where(m => m.IsVirtual && !m.IsStatic && !explicitTargets.Contains(m)))
@@ -54,7 +54,7 @@ namespace Mono.Linker.Steps
 
         void MapBaseClassMethod(TypeDefinition type, MethodDefinition method)
         {
-            var @base = FindInHierarchy(Resolve(type.BaseType), method.Name, Signature(method, null), m => true, type.BaseType as GenericInstanceType);
+            var @base = FindInHierarchy(type.BaseType.TryResolve(), method.Name, Signature(method, null), m => true, type.BaseType as GenericInstanceType);
             if (@base != null)
                 Add(@base, method);
         }
@@ -73,7 +73,7 @@ namespace Mono.Linker.Steps
                 if (baseType == null)
                     return null;
                 context = Inflate(baseType, context) as GenericInstanceType;
-                type = Resolve(baseType);
+                type = baseType.TryResolve();
             }
             return null;
         }
@@ -137,28 +137,5 @@ namespace Mono.Linker.Steps
             }
         }
 
-        static TypeDefinition Resolve(TypeReference type)
-        {
-            try
-            {
-                return type?.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
-
-        static MethodDefinition Resolve(MethodReference method)
-        {
-            try
-            {
-                return method.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
     }
 }

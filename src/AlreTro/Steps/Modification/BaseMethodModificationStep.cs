@@ -2,6 +2,7 @@ using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using AlreTro.Modification;
+using AlreTro.Modification.Extensions;
 using AlreTro.Modification.Stack;
 
 namespace AlreTro.Steps.Modification
@@ -85,19 +86,7 @@ namespace AlreTro.Steps.Modification
         // The local or parameter that a ldloc/stloc/ldarg/starg (or address) form names
         protected static object SlotOf(Instruction ins, MethodBody body)
         {
-            var code = ins.OpCode.Code;
-            if (code >= Code.Ldloc_0 && code <= Code.Ldloc_3)
-                return body.Variables[code - Code.Ldloc_0];
-            if (code >= Code.Stloc_0 && code <= Code.Stloc_3)
-                return body.Variables[code - Code.Stloc_0];
-            if (code >= Code.Ldarg_0 && code <= Code.Ldarg_3)
-            {
-                var index = code - Code.Ldarg_0;
-                var method = body.Method;
-                return !method.HasThis ? method.Parameters[index] : index == 0 ? body.ThisParameter : method.Parameters[index - 1];
-            }
-
-            return ins.Operand is VariableDefinition || ins.Operand is ParameterDefinition ? ins.Operand : null;
+            return (object)ins.GetVariable(body) ?? ins.GetParameter(body);
         }
     }
 }
