@@ -9,6 +9,7 @@ namespace Mono.Linker
         readonly LinkContext _context;
         readonly HashSet<IMetadataTokenProvider> _processed = new HashSet<IMetadataTokenProvider>();
         readonly HashSet<TypeDefinition> _instantiated = new HashSet<TypeDefinition>();
+        readonly HashSet<CustomAttribute> _markedAttributes = new HashSet<CustomAttribute>();
         readonly Dictionary<MethodDefinition, List<MethodDefinition>> _baseMethods = new Dictionary<MethodDefinition, List<MethodDefinition>>();
         readonly Dictionary<AssemblyDefinition, List<string>> _resourcesToRemove = new Dictionary<AssemblyDefinition, List<string>>();
 
@@ -62,6 +63,17 @@ namespace Mono.Linker
         public bool IsMarked(IMetadataTokenProvider provider)
         {
             return marked.Contains(provider);
+        }
+
+        // Each use of an attribute is kept on its own: the sweep removes the uses the mark step did not keep.
+        public void Mark(CustomAttribute attribute)
+        {
+            _markedAttributes.Add(attribute);
+        }
+
+        public bool IsMarked(CustomAttribute attribute)
+        {
+            return _markedAttributes.Contains(attribute);
         }
 
         public void SetProcessed(IMetadataTokenProvider provider)

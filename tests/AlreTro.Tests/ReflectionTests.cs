@@ -45,5 +45,19 @@ class Program
                 Assert.Equal("M1 M2", Members("E"));
             }
         }
+
+        // Type.GetType with a constant name keeps that type, also nested and with an assembly name, without improved reflection.
+        [Fact]
+        public void TypeGetTypeKeepsTheNamedType()
+        {
+            using (var w = new Workspace())
+            {
+                w.Compile("prog.exe", @"namespace Ns { class Name {} } class Outer { class Inner {} }
+class Program { static void Main() { System.Console.WriteLine(System.Type.GetType(""Ns.Name"") != null && System.Type.GetType(""Outer+Inner, prog"", true) != null); } }");
+                var run = w.Link("--include-assembly=prog.exe");
+                Assert.True(run.ExitCode == 0, run.Output);
+                Assert.Equal("True", w.RunOutput("prog.exe").Output.Trim());
+            }
+        }
     }
 }

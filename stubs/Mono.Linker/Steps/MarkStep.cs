@@ -171,7 +171,7 @@ namespace Mono.Linker.Steps
                     if (all)
                         MarkCustomAttribute(attribute);
                     else if (ShouldMarkTopLevelCustomAttribute(attribute, provider, ResolveMethodDefinition(attribute.Constructor)))
-                        MarkOrDeferCustomAttribute(attribute, provider);
+                        MarkCustomAttribute(attribute, provider);
                 }
             }
         }
@@ -600,24 +600,12 @@ namespace Mono.Linker.Steps
                 if (!Context.KeepDependencyAttributes && attribute.AttributeType.Name == "PreserveDependencyAttribute")
                     continue;
                 if (ShouldMarkCustomAttribute(attribute, provider))
-                    MarkOrDeferCustomAttribute(attribute, provider);
+                    MarkCustomAttribute(attribute, provider);
             }
         }
 
-        // With KeepUsedAttributeTypesOnly an attribute is kept once its type is used by something else.
-        void MarkOrDeferCustomAttribute(CustomAttribute attribute, ICustomAttributeProvider provider)
+        void MarkCustomAttribute(CustomAttribute attribute, ICustomAttributeProvider provider)
         {
-            var type = attribute.AttributeType;
-            if (Context.KeepUsedAttributeTypesOnly && !(type.Namespace == "System" && (type.Name == "ThreadStaticAttribute" || type.Name == "ContextStaticAttribute"))
-                && !InAssemblyKeptWhole(provider))
-            {
-                var definition = ResolveTypeDefinition(type);
-                if (definition == null || !Annotations.IsProcessed(definition))
-                {
-                    _lateAttributes.Add(new KeyValuePair<CustomAttribute, ICustomAttributeProvider>(attribute, provider));
-                    return;
-                }
-            }
             Tracer.Push(provider, false);
             MarkCustomAttribute(attribute);
             if (Context.KeepMembersForDebugger && provider is TypeDefinition owner)
@@ -633,16 +621,34 @@ namespace Mono.Linker.Steps
             return module != null && _entire.Contains(module.Assembly);
         }
 
+        // With KeepUsedAttributeTypesOnly an attribute is kept once its type is used by something else.
+        bool IsAttributeTypeUnused(CustomAttribute attribute, ICustomAttributeProvider provider)
+        {
+            var type = attribute.AttributeType;
+            if (!Context.KeepUsedAttributeTypesOnly || (type.Namespace == "System" && (type.Name == "ThreadStaticAttribute" || type.Name == "ContextStaticAttribute"))
+                || InAssemblyKeptWhole(provider))
+                return false;
+            var definition = ResolveTypeDefinition(type);
+            return definition == null || !Annotations.IsProcessed(definition);
+        }
+
+        // The attributes deferred for their unused type are marked once something else uses it.
         void MarkLateAttributes()
         {
             var pending = _lateAttributes.ToArray();
             _lateAttributes.Clear();
             foreach (var entry in pending)
-                MarkOrDeferCustomAttribute(entry.Key, entry.Value);
+            {
+                if (IsAttributeTypeUnused(entry.Key, entry.Value))
+                    _lateAttributes.Add(entry);
+                else
+                    MarkCustomAttribute(entry.Key, entry.Value);
+            }
         }
 
         protected virtual void MarkCustomAttribute(CustomAttribute attribute)
         {
+            Annotations.Mark(attribute);
             Tracer.Push(attribute);
             MarkMethod(attribute.Constructor);
             var type = MarkType(attribute.AttributeType);
@@ -770,19 +776,42 @@ namespace Mono.Linker.Steps
         {
         }
 
+        // Type.GetType("Ns.Name") with a constant name keeps that type: an assembly name may follow a comma; '+' names a nested
+        // type. Without an assembly name the type is looked for in the calling assembly, then in the core library.
         protected virtual bool ProcessReflectionDependency(MethodBody body, Instruction instruction)
         {
-            return false;
+            var method = (MethodReference)instruction.Operand;
+            if (method.Name != "GetType" || method.DeclaringType.FullName != "System.Type" || !method.HasParameters || method.Parameters[0].ParameterType.MetadataType != MetadataType.String)
+                return false;
+            var load = instruction;
+            for (var i = 0; i < method.Parameters.Count; i++)
+                load = load?.Previous;
+            if (load?.OpCode != OpCodes.Ldstr)
+                return false;
+            var parts = ((string)load.Operand).Split(new[] { ',' }, 2);
+            var name = parts[0].Trim().Replace('+', '/');
+            var module = body.Method.Module;
+            var type = parts.Length > 1
+                ? Resolve(() => Context.Resolve(AssemblyNameReference.Parse(parts[1].Trim())))?.MainModule.GetType(name)
+                : module.GetType(name) ?? Resolve(() => Context.Resolve(module.TypeSystem.CoreLibrary))?.MainModule.GetType(name);
+            if (type == null)
+                return false;
+            MarkType(type);
+            return true;
         }
 
+        // An attribute whose type nothing else uses waits (KeepUsedAttributeTypesOnly).
         protected virtual bool ShouldMarkCustomAttribute(CustomAttribute attribute, ICustomAttributeProvider provider)
         {
-            return true;
+            if (!IsAttributeTypeUnused(attribute, provider))
+                return true;
+            _lateAttributes.Add(new KeyValuePair<CustomAttribute, ICustomAttributeProvider>(attribute, provider));
+            return false;
         }
 
         protected virtual bool ShouldMarkTopLevelCustomAttribute(CustomAttribute attribute, ICustomAttributeProvider provider, MethodDefinition resolvedConstructor)
         {
-            return true;
+            return ShouldMarkCustomAttribute(attribute, provider);
         }
 
         protected virtual bool ShouldParseMethodBody(MethodDefinition method)

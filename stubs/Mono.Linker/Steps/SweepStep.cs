@@ -148,19 +148,13 @@ namespace Mono.Linker.Steps
             if (!provider.HasCustomAttributes)
                 return;
             var attributes = provider.CustomAttributes;
-            foreach (var attribute in attributes.Where(a => !IsKept(a)))
+            foreach (var attribute in attributes.Where(a => !Annotations.IsMarked(a)))
             {
                 CustomAttributeUsageRemoved(provider, attribute);
                 _removals.Add(() => attributes.Remove(attribute));
             }
         }
 
-        // An attribute stays when the mark step kept its constructor (or it cannot be resolved).
-        bool IsKept(CustomAttribute attribute)
-        {
-            var ctor = attribute.Constructor.TryResolve();
-            return ctor == null || Annotations.IsMarked(ctor);
-        }
 
         // References to deleted assemblies go; types reached through them (facades) are pointed at their real assembly.
         void SweepReferences(AssemblyDefinition assembly)
