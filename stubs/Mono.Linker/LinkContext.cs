@@ -90,8 +90,13 @@ namespace Mono.Linker
                 SafeReadSymbols(assembly);
                 SetDefaultAction(assembly);
                 // What it references is registered now too: an assembly reached later through Cecil's own resolution
-                // (possibly from the parallel modification step) would otherwise have no action
-                ResolveReferences(assembly);
+                // (possibly from the parallel modification step) would otherwise have no action. Each by its reference,
+                // which tells a Windows Runtime one (.winmd) from the others.
+                foreach (var module in assembly.Modules)
+                {
+                    foreach (var reference in module.AssemblyReferences)
+                        Resolve(reference);
+                }
             }
             return assembly;
         }

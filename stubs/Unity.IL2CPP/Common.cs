@@ -127,16 +127,79 @@ namespace Unity.IL2CPP.Common
         }
     }
 
-    // Without Windows metadata (.winmd) nothing is projected: each type projects to itself
+    // The Windows Runtime types that stand for .NET types, and back (Microsoft's table of .NET mappings of Windows Runtime types).
+    // The WinRT side is looked up in the Windows metadata (Windows.winmd), the .NET side in mscorlib, then System, through the
+    // resolver; a type with no counterpart, or whose counterpart is not found, projects to itself.
     public class WindowsRuntimeProjections
     {
+        static readonly Dictionary<string, string> ClrNames = new Dictionary<string, string>
+        {
+            { "Windows.Foundation.Collections.IIterable`1", "System.Collections.Generic.IEnumerable`1" },
+            { "Windows.Foundation.Collections.IIterator`1", "System.Collections.Generic.IEnumerator`1" },
+            { "Windows.Foundation.Collections.IKeyValuePair`2", "System.Collections.Generic.KeyValuePair`2" },
+            { "Windows.Foundation.Collections.IMap`2", "System.Collections.Generic.IDictionary`2" },
+            { "Windows.Foundation.Collections.IMapView`2", "System.Collections.Generic.IReadOnlyDictionary`2" },
+            { "Windows.Foundation.Collections.IVector`1", "System.Collections.Generic.IList`1" },
+            { "Windows.Foundation.Collections.IVectorView`1", "System.Collections.Generic.IReadOnlyList`1" },
+            { "Windows.UI.Xaml.Interop.IBindableIterable", "System.Collections.IEnumerable" },
+            { "Windows.UI.Xaml.Interop.IBindableVector", "System.Collections.IList" },
+            { "Windows.UI.Xaml.Interop.INotifyCollectionChanged", "System.Collections.Specialized.INotifyCollectionChanged" },
+            { "Windows.UI.Xaml.Interop.NotifyCollectionChangedAction", "System.Collections.Specialized.NotifyCollectionChangedAction" },
+            { "Windows.UI.Xaml.Interop.NotifyCollectionChangedEventArgs", "System.Collections.Specialized.NotifyCollectionChangedEventArgs" },
+            { "Windows.UI.Xaml.Interop.NotifyCollectionChangedEventHandler", "System.Collections.Specialized.NotifyCollectionChangedEventHandler" },
+            { "Windows.UI.Xaml.Interop.TypeName", "System.Type" },
+            { "Windows.UI.Xaml.Data.INotifyPropertyChanged", "System.ComponentModel.INotifyPropertyChanged" },
+            { "Windows.UI.Xaml.Data.PropertyChangedEventArgs", "System.ComponentModel.PropertyChangedEventArgs" },
+            { "Windows.UI.Xaml.Data.PropertyChangedEventHandler", "System.ComponentModel.PropertyChangedEventHandler" },
+            { "Windows.UI.Xaml.Input.ICommand", "System.Windows.Input.ICommand" },
+            { "Windows.Foundation.IClosable", "System.IDisposable" },
+            { "Windows.Foundation.IReference`1", "System.Nullable`1" },
+            { "Windows.Foundation.DateTime", "System.DateTimeOffset" },
+            { "Windows.Foundation.TimeSpan", "System.TimeSpan" },
+            { "Windows.Foundation.Uri", "System.Uri" },
+            { "Windows.Foundation.EventHandler`1", "System.EventHandler`1" },
+            { "Windows.Foundation.EventRegistrationToken", "System.Runtime.InteropServices.WindowsRuntime.EventRegistrationToken" },
+            { "Windows.Foundation.HResult", "System.Exception" },
+            { "Windows.Foundation.Metadata.AttributeUsageAttribute", "System.AttributeUsageAttribute" },
+            { "Windows.Foundation.Metadata.AttributeTargets", "System.AttributeTargets" },
+        };
+
+        static readonly Dictionary<string, string> WindowsRuntimeNames = ClrNames.ToDictionary(p => p.Value, p => p.Key);
+
+        readonly Mono.Cecil.IAssemblyResolver _assemblyResolver;
+
         public WindowsRuntimeProjections(Mono.Cecil.IAssemblyResolver assemblyResolver)
         {
+            _assemblyResolver = assemblyResolver;
         }
 
-        public TypeDefinition ProjectToWindowsRuntime(TypeDefinition type) => type;
+        public TypeDefinition ProjectToWindowsRuntime(TypeDefinition type) =>
+            Project(type, WindowsRuntimeNames, new AssemblyNameReference("Windows", new Version()) { IsWindowsRuntime = true });
 
-        public TypeDefinition ProjectToClr(TypeDefinition type) => type;
+        public TypeDefinition ProjectToClr(TypeDefinition type) =>
+            Project(type, ClrNames, new AssemblyNameReference("mscorlib", new Version()), new AssemblyNameReference("System", new Version()));
+
+        TypeDefinition Project(TypeDefinition type, Dictionary<string, string> names, params AssemblyNameReference[] assemblies)
+        {
+            if (!names.TryGetValue(type.FullName, out var name))
+                return type;
+            foreach (var reference in assemblies)
+            {
+                AssemblyDefinition assembly;
+                try
+                {
+                    assembly = _assemblyResolver.Resolve(reference);
+                }
+                catch (AssemblyResolutionException)
+                {
+                    continue;
+                }
+                var projected = assembly?.MainModule.GetType(name);
+                if (projected != null)
+                    return projected;
+            }
+            return type;
+        }
     }
 }
 

@@ -112,6 +112,84 @@ public static class Use { public static void Go() { Impl.S(); Members.S(); Tagge
             }
         }
 
+        // With the engine linked too, each use of a link-time attribute or stripping control goes unless the extensions keep it.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LinkTimeAttributesGoPerUse(bool keep)
+        {
+            using (var w = new Workspace())
+            {
+                FakeUnityEngine.Compile(w);
+                w.Compile("Game.exe", @"using UnityEngine; using UnityEngine.Scripting;
+[assembly: AlwaysLinkAssembly]
+public interface IWanted {}
+[RequiredInterface(typeof(IWanted))] public class Impl : IWanted { [RequiredMember] public void Rm() {} }
+public class Player : MonoBehaviour { [SerializeField] int _speed; [Preserve] public void P() {} }
+class Program { static void Main() { new Impl(); } }", "UnityEngine.dll");
+
+                var args = new[] { "-d=.", "--include-unity-root-assembly=Game.exe", "--unity-root-strategy=LessConservative", "--include-unity-engine" };
+                var result = w.Link(keep ? args.Concat(new[] { "--keep-link-time-attributes" }).ToArray() : args);
+
+                Assert.True(result.ExitCode == 0, result.Output);
+                var expected = keep ? new[] { "UnityEngine.Scripting.AlwaysLinkAssemblyAttribute", "UnityEngine.Scripting.PreserveAttribute", "UnityEngine.SerializeField" } : new string[0];
+                Assert.Equal(expected, Attributes(w.Output("Game.exe")).Where(a => a.StartsWith("UnityEngine")));
+            }
+        }
+
+        // An extension's "keep" holds under --used-attrs-only, although nothing else uses the attribute's type.
+        [Fact]
+        public void UsedAttrsOnlyKeepsWhatAnExtensionKeeps()
+        {
+            using (var w = new Workspace())
+            {
+                w.Compile("prog.exe", @"class MonoPInvokeCallbackAttribute : System.Attribute { public MonoPInvokeCallbackAttribute(System.Type t) {} }
+class Program { delegate void Cb(); [MonoPInvokeCallback(typeof(Cb))] static void Callback() {} static void Main() { Callback(); } }");
+
+                var result = w.Link("--include-assembly=prog.exe", "--used-attrs-only");
+
+                Assert.True(result.ExitCode == 0, result.Output);
+                Assert.Contains("MonoPInvokeCallbackAttribute", Attributes(w.Output("prog.exe")));
+            }
+        }
+
+        // A reference flagged as Windows Runtime finds its .winmd; the .NET type that a kept WinRT type stands for stays, and back.
+        [Fact]
+        public void WindowsRuntimeReferencesAndProjections()
+        {
+            using (var w = new Workspace())
+            {
+                Directory.CreateDirectory(w.In("lib"));
+                w.Compile("Windows.dll", "namespace Windows.UI.Xaml.Input { public interface ICommand {} } namespace Windows.UI.Xaml.Data { public interface INotifyPropertyChanged {} }");
+                w.Compile("G.exe", @"class Cmd : Windows.UI.Xaml.Input.ICommand {}
+class Model : System.ComponentModel.INotifyPropertyChanged { public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged; }
+class Program { static void Main() { object a = new Cmd(); object b = new Model(); } }", "Windows.dll");
+                using (var winmd = AssemblyDefinition.ReadAssembly(w.In("Windows.dll")))
+                {
+                    winmd.MainModule.MetadataKind = MetadataKind.ManagedWindowsMetadata;
+                    winmd.MainModule.RuntimeVersion = "WindowsRuntime 1.4;CLR v4.0.30319";
+                    foreach (var type in winmd.MainModule.Types.Where(t => t.Namespace != ""))
+                        type.IsWindowsRuntime = true;
+                    winmd.Write(w.In("lib", "Windows.winmd"));
+                }
+                using (var game = AssemblyDefinition.ReadAssembly(w.In("G.exe")))
+                {
+                    game.MainModule.AssemblyReferences.Single(r => r.Name == "Windows").IsWindowsRuntime = true;
+                    game.Write(w.In("Game.exe"));
+                }
+                File.Delete(w.In("Windows.dll"));
+                // The Windows metadata is read with the references of its projections, two of which Mono does not have.
+                foreach (var name in new[] { "System.Runtime.WindowsRuntime", "System.Runtime.WindowsRuntime.UI.Xaml" })
+                    AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition(name, new System.Version()), name, ModuleKind.Dll).Write(w.In("lib", name + ".dll"));
+
+                var result = w.Link("-d=lib", "-d=" + Path.Combine(Workspace.ClassLibDir, "Facades"), "--include-assembly=Game.exe", "-c=link");
+
+                Assert.True(result.ExitCode == 0, result.Output);
+                Assert.NotNull(w.Output("System.dll").MainModule.GetType("System.Windows.Input.ICommand"));
+                Assert.NotNull(w.Output("Windows.winmd").MainModule.GetType("Windows.UI.Xaml.Data.INotifyPropertyChanged"));
+            }
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
