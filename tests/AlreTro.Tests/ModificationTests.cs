@@ -88,6 +88,28 @@ static class Program
             }
         }
 
+        // A try whose leave jumps elsewhere (break, continue) is not empty; an empty try/catch still goes, and Empty() with it.
+        [Fact]
+        public void EmptyScopeRemoval_KeepsATryThatLeavesElsewhere()
+        {
+            using (var w = new Workspace())
+            {
+                w.Compile("prog.exe", @"using System;
+static class P
+{
+    static void Nothing() {}
+    static int Break(int k) { while (true) { try { Nothing(); break; } catch (Exception) { Console.WriteLine(""q""); } } return k; }
+    static int Continue(int n) { int s = 0; for (int i = 0; i < n; i++) { try { Nothing(); } catch (Exception) { continue; } finally { Nothing(); } s += i; } return s; }
+    static void Empty() { try { Nothing(); } catch (Exception) { Console.WriteLine(""c""); } }
+    static void Main() { Empty(); Console.WriteLine(Break(3) + Continue(4)); }
+}");
+                var run = w.Link("--include-assembly=prog.exe", "--enable-feature-for-user=EmptyNonReturningMethodRemoval,EmptyScopeRemoval");
+                Assert.True(run.ExitCode == 0, run.Output);
+                Assert.Equal("9", w.RunOutput("prog.exe").Output.Trim());
+                Assert.DoesNotContain(w.Output("prog.exe").MainModule.GetType("P").Methods, m => m.Name == "Empty");
+            }
+        }
+
         // lib1 is loaded only by the [PreserveDependency] after the references were loaded; lib2 is known only as its reference.
         // Both must be registered to be modified: Seven() inlined into Value(), then Value() into Api.Run().
         [Fact]

@@ -31,7 +31,7 @@ namespace AlreTro.Modification.ExceptionHandlers
 
         public bool HasCatches => Catches.Any();
 
-        public bool HasEmptyTry => TryRange.Sequence.All(i => i.IsNoOp() || i.IsLeave());
+        public bool HasEmptyTry => TryRange.Sequence.All(i => i.IsNoOp() || i.IsLeave() && i.Operand == EntireRange.End.Next);
 
         public bool HasEmptyFinally => Finally != null && Finally.Range.Sequence.All(i => i.IsNoOp() || i.OpCode.Code == Code.Endfinally);
 
