@@ -108,7 +108,7 @@ static void Run(System.Func<string> f) { try { System.Console.WriteLine(f()); } 
         {
             using (var w = new Workspace())
             {
-                w.Compile("api.dll", @"namespace A { public class Pub { public int F, G; public Pub(int x) {} public void M(int a) {} public void Hidden() {}
+                w.Compile("api.dll", @"namespace A { public class Pub { public int F, G; public Pub(int x) {} public Pub() {} public void M(int a) {} public void M(string a) {} public void Hidden() {}
 public string S { get; set; } public class Inner { public void I() {} public void J() {} } } public class NotListed {} }");
                 // The shape mono-api-info writes.
                 w.Write("api.xml", @"<assemblies><assembly name='api' version='0.0.0.0'><namespaces><namespace name='A'><classes>
@@ -124,7 +124,7 @@ public string S { get; set; } public class Inner { public void I() {} public voi
                 var members = Members(w.Output("api.dll"));
                 foreach (var kept in new[] { "A.Pub::F", "A.Pub::.ctor(Int32)", "A.Pub::M(Int32)", "A.Pub::get_S()", "A.Pub::set_S(String)", "A.Pub/Inner::I()" })
                     Assert.Contains(kept, members);
-                foreach (var gone in new[] { "A.Pub::G", "A.Pub::Hidden()", "A.Pub/Inner::J()", "A.NotListed" })
+                foreach (var gone in new[] { "A.Pub::G", "A.Pub::.ctor()", "A.Pub::M(String)", "A.Pub::Hidden()", "A.Pub/Inner::J()", "A.NotListed" })
                     Assert.DoesNotContain(gone, members);
             }
         }

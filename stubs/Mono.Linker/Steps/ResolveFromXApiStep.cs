@@ -41,14 +41,17 @@ namespace Mono.Linker.Steps
             Roots.Type(Annotations, type, TypePreserve.Nothing);
             foreach (XPathNavigator member in nav.Select("methods/method|constructors/constructor|fields/field|properties/property|events/event"))
             {
-                // Methods are listed as "Name(Parameters)": every overload of the name is kept.
-                var memberName = member.GetAttribute("name", "");
+                // Methods are listed as "Name(Parameter types)", nested types with '+' and generic arguments in []:
+                // only the overload with those parameter types is kept.
+                var listed = member.GetAttribute("name", "");
+                var memberName = listed;
                 if (memberName.Contains("("))
                     memberName = memberName.Substring(0, memberName.IndexOf('(')).Split(' ').Last();
                 var kind = member.LocalName;
                 foreach (var field in type.Fields.Where(f => kind == "field" && f.Name == memberName))
                     Annotations.Mark(field);
-                foreach (var method in type.Methods.Where(m => (kind == "method" || kind == "constructor") && m.Name == memberName))
+                foreach (var method in type.Methods.Where(m => (kind == "method" || kind == "constructor") && m.Name == memberName
+                    && listed.EndsWith($"({string.Join(", ", m.Parameters.Select(p => p.ParameterType.FullName.Replace('/', '+').Replace('<', '[').Replace('>', ']')))})")))
                     Roots.Method(Annotations, method);
                 foreach (var property in type.Properties.Where(p => kind == "property" && p.Name == memberName))
                 {
