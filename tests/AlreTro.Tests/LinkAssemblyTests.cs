@@ -131,6 +131,19 @@ class P { static void Main() { var e = new XElement(""a""); e.Changed += (s, a) 
             }
         }
 
+        // mscorlib embeds a link xml: copied, it is still written as it came in.
+        [Fact]
+        public void CopiedCoreIsWrittenAsItCameIn()
+        {
+            using (var w = new Workspace())
+            {
+                w.Compile("prog.exe", "class P { static void Main() {} }");
+                var result = w.Link("-a=prog.exe", "-c=copy");
+                Assert.True(result.ExitCode == 0, result.Output);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Workspace.ClassLibDir, "mscorlib.dll")), File.ReadAllBytes(Path.Combine(w.Out, "mscorlib.dll")));
+            }
+        }
+
         [Fact]
         public void MvidOptionsAndSymbols()
         {

@@ -36,10 +36,8 @@ namespace Mono.Linker.Steps
                 RemoveAssembly(assembly);
                 return;
             }
-            // A copied assembly whose resources must go is written again instead.
-            if ((action == AssemblyAction.Copy || action == AssemblyAction.CopyUsed) && Annotations.GetResourcesToRemove(assembly) != null)
-                Context.SetAction(assembly, AssemblyAction.Save);
-            else if (action == AssemblyAction.CopyUsed)
+            // A copied assembly is written as it came in, its embedded descriptors with it.
+            if (action == AssemblyAction.CopyUsed)
                 Context.SetAction(assembly, AssemblyAction.Copy);
         }
 
