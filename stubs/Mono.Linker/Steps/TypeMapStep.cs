@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
+using Unity.IL2CPP.ILPreProcessor;
 
 namespace Mono.Linker.Steps
 {
@@ -72,7 +73,7 @@ namespace Mono.Linker.Steps
                 var baseType = type.BaseType;
                 if (baseType == null)
                     return null;
-                context = Inflate(baseType, context) as GenericInstanceType;
+                context = TypeResolver.For(context).Resolve(baseType) as GenericInstanceType;
                 type = baseType.TryResolve();
             }
             return null;
@@ -112,28 +113,6 @@ namespace Mono.Linker.Steps
                     return Name(specification.ElementType, context);
                 default:
                     return type.FullName;
-            }
-        }
-
-        static TypeReference Inflate(TypeReference type, GenericInstanceType context)
-        {
-            switch (type)
-            {
-                case GenericParameter parameter when parameter.Type == GenericParameterType.Type && context != null && parameter.Position < context.GenericArguments.Count:
-                    return context.GenericArguments[parameter.Position];
-                case GenericInstanceType instance:
-                    var inflated = new GenericInstanceType(instance.ElementType);
-                    foreach (var argument in instance.GenericArguments)
-                        inflated.GenericArguments.Add(Inflate(argument, context));
-                    return inflated;
-                case ArrayType array:
-                    return new ArrayType(Inflate(array.ElementType, context), array.Rank);
-                case ByReferenceType byReference:
-                    return new ByReferenceType(Inflate(byReference.ElementType, context));
-                case PointerType pointer:
-                    return new PointerType(Inflate(pointer.ElementType, context));
-                default:
-                    return type;
             }
         }
 
