@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Unity.IL2CPP.Common;
+using Unity.IL2CPP.ILPreProcessor;
 
 namespace AlreTro
 {
@@ -12,34 +14,22 @@ namespace AlreTro
         public static bool IsInterfaceImplementation(MethodReference interfaceMethod, MethodDefinition candidate, TypeReference implemented = null)
         {
             implemented = implemented ?? interfaceMethod.DeclaringType;
-            if (candidate.Overrides.Any(o => Key(o.DeclaringType, null) == Key(implemented, null) && SameSignature(o, interfaceMethod, null)))
+            if (candidate.Overrides.Any(o => TypeReferenceEqualityComparer.AreEqual(o.DeclaringType, implemented) && o.Name == interfaceMethod.Name
+                && MethodReferenceComparer.AreSignaturesEqual(o, interfaceMethod)))
                 return true;
-            return candidate.IsVirtual && SameSignature(candidate, interfaceMethod, (implemented as GenericInstanceType)?.GenericArguments);
+            return candidate.IsVirtual && candidate.Name == interfaceMethod.Name && MethodReferenceComparer.AreSignaturesEqual(candidate, Inflate(interfaceMethod, implemented));
         }
 
-        // Same name, arity and parameter and return types, with the type arguments of `method`'s declaring type put in.
-        static bool SameSignature(MethodReference candidate, MethodReference method, IList<TypeReference> typeArguments)
+        // `method` with the type arguments of `type` put into its signature.
+        static MethodReference Inflate(MethodReference method, TypeReference type)
         {
-            return candidate.Name == method.Name && candidate.Parameters.Count == method.Parameters.Count
-                && candidate.GenericParameters.Count == method.GenericParameters.Count
-                && Key(candidate.ReturnType, null) == Key(method.ReturnType, typeArguments)
-                && candidate.Parameters.Select((p, i) => Key(p.ParameterType, null) == Key(method.Parameters[i].ParameterType, typeArguments)).All(same => same);
-        }
-
-        static string Key(TypeReference type, IList<TypeReference> typeArguments)
-        {
-            switch (type)
-            {
-                case GenericParameter parameter:
-                    if (parameter.Type == GenericParameterType.Method)
-                        return "!!" + parameter.Position;
-                    return typeArguments == null ? "!" + parameter.Position : Key(typeArguments[parameter.Position], null);
-                case GenericInstanceType instance:
-                    return Key(instance.ElementType, null) + "<" + string.Join(",", instance.GenericArguments.Select(a => Key(a, typeArguments))) + ">";
-                case TypeSpecification specification:
-                    return Key(specification.ElementType, typeArguments) + type.FullName.Substring(specification.ElementType.FullName.Length);
-            }
-            return type.FullName;
+            var resolver = TypeResolver.For(type);
+            var inflated = new MethodReference(method.Name, resolver.Resolve(method.ReturnType)) { HasThis = method.HasThis };
+            foreach (var parameter in method.Parameters)
+                inflated.Parameters.Add(new ParameterDefinition(resolver.Resolve(parameter.ParameterType)));
+            foreach (var _ in method.GenericParameters)
+                inflated.GenericParameters.Add(new GenericParameter(inflated));
+            return inflated;
         }
 
         // A stub of `missing` in its declaring type: abstract in an interface; elsewhere virtual (so overrides in derived types take it) and throwing.
