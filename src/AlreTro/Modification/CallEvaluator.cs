@@ -3,6 +3,7 @@ using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using AlreTro.Modification.Extensions;
+using Unity.IL2CPP.Common;
 
 namespace AlreTro.Modification
 {
@@ -82,18 +83,12 @@ namespace AlreTro.Modification
             for (; type != null; type = type.BaseType?.Resolve())
             {
                 var found = type.Methods.FirstOrDefault(m => m == method || m.HasOverrides && m.Overrides.Any(o => o.Resolve() == method))
-                            ?? type.Methods.FirstOrDefault(m => m.IsVirtual && SameSignature(m, method));
+                            ?? type.Methods.FirstOrDefault(m => m.IsVirtual && m.Name == method.Name && MethodReferenceComparer.AreSignaturesEqual(m, method));
                 if (found != null)
                     return found;
             }
 
             return null;
-        }
-
-        private static bool SameSignature(MethodDefinition a, MethodDefinition b)
-        {
-            return a.Name == b.Name && a.ReturnType.FullName == b.ReturnType.FullName && a.Parameters.Count == b.Parameters.Count &&
-                   a.Parameters.Select(p => p.ParameterType.FullName).SequenceEqual(b.Parameters.Select(p => p.ParameterType.FullName));
         }
 
         void IContainModificationCaches.InitializeInvariantCaches()
