@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Linker;
@@ -9,21 +8,12 @@ namespace AlreTro
     {
         public static bool IsCore(AssemblyDefinition assembly)
         {
-            return IsCoreName(assembly.Name.Name);
+            return LinkContext.IsCoreAssembly(assembly.Name.Name);
         }
 
         public static bool IsCore(this AssemblyNameReference reference)
         {
-            return IsCoreName(reference.Name);
-        }
-
-        // The class libraries: the same rule that gives an assembly the core action.
-        static bool IsCoreName(string name)
-        {
-            return name == "mscorlib" || name == "netstandard" || name == "System"
-                || name.StartsWith("System.", StringComparison.Ordinal)
-                || name.StartsWith("Mono.", StringComparison.Ordinal)
-                || name.StartsWith("Microsoft.", StringComparison.Ordinal);
+            return LinkContext.IsCoreAssembly(reference.Name);
         }
 
         public static bool IsUnityEngineModuleAttributeType(TypeReference type)

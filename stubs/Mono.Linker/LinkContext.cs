@@ -123,13 +123,12 @@ namespace Mono.Linker
         protected void SetDefaultAction(AssemblyDefinition assembly)
         {
             if (!Actions.TryGetValue(assembly.Name.Name, out var action))
-                action = IsCoreAssembly(assembly) ? CoreAction : UserAction;
+                action = IsCoreAssembly(assembly.Name.Name) ? CoreAction : UserAction;
             SetAction(assembly, action);
         }
 
-        static bool IsCoreAssembly(AssemblyDefinition assembly)
+        public static bool IsCoreAssembly(string name)
         {
-            var name = assembly.Name.Name;
             return name == "mscorlib" || name == "netstandard" || name == "System" || name.StartsWith("System.", StringComparison.Ordinal)
                 || name.StartsWith("Mono.", StringComparison.Ordinal) || name.StartsWith("Microsoft.", StringComparison.Ordinal);
         }
