@@ -14,9 +14,7 @@ namespace Unity.IL2CPP.Common
     {
         public static IEnumerable<TypeDefinition> AllDefinedTypes(this AssemblyDefinition assembly) => assembly.Modules.SelectMany(AllDefinedTypes);
 
-        public static IEnumerable<TypeDefinition> AllDefinedTypes(this ModuleDefinition module) => module.Types.SelectMany(WithNested);
-
-        static IEnumerable<TypeDefinition> WithNested(TypeDefinition type) => new[] { type }.Concat(type.NestedTypes.SelectMany(WithNested));
+        public static IEnumerable<TypeDefinition> AllDefinedTypes(this ModuleDefinition module) => module.GetTypes();
 
         public static ReadOnlyHashSet<T> AsReadOnly<T>(this HashSet<T> set) => new ReadOnlyHashSet<T>(set);
 

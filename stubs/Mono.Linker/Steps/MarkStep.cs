@@ -118,7 +118,7 @@ namespace Mono.Linker.Steps
                     if (target != null)
                         MarkType(target);
                 }
-                foreach (var type in AllTypes(module.Types))
+                foreach (var type in module.GetTypes())
                 {
                     MarkType(type);
                     foreach (var field in type.Fields)
@@ -140,11 +140,6 @@ namespace Mono.Linker.Steps
             var assembly = Context.GetAssemblies().FirstOrDefault(a => a.Name.Name == reference.Name);
             var action = assembly == null ? AssemblyAction.Skip : Annotations.GetAction(assembly);
             return action == AssemblyAction.Skip || action == AssemblyAction.Copy || action == AssemblyAction.Save;
-        }
-
-        static IEnumerable<TypeDefinition> AllTypes(IEnumerable<TypeDefinition> types)
-        {
-            return types.SelectMany(t => new[] { t }.Concat(AllTypes(t.NestedTypes)));
         }
 
         void MarkScope(TypeDefinition type)
