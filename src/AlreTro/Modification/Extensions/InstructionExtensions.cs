@@ -8,7 +8,7 @@ namespace AlreTro.Modification.Extensions
     public static class InstructionExtensions
     {
         // pops per StackBehaviour, read from the enum names (Popref_popi_popi = 3); Varpop is computed
-        private static readonly int[] s_pops = BuildPops();
+        private static readonly int[] Pops = BuildPops();
 
         private static int[] BuildPops()
         {
@@ -108,7 +108,7 @@ namespace AlreTro.Modification.Extensions
         {
             var opCode = ins.OpCode;
             if (opCode.StackBehaviourPop != StackBehaviour.Varpop)
-                return s_pops[(int)opCode.StackBehaviourPop];
+                return Pops[(int)opCode.StackBehaviourPop];
             if (opCode.Code == Code.Ret)
                 return method != null && method.ReturnType.MetadataType != MetadataType.Void ? 1 : 0;
 
