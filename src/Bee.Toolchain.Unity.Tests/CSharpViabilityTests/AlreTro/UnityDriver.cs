@@ -215,14 +215,16 @@ namespace AlreTro
             {
                 p.RemoveStep(typeof(CaptureInputSnapshot));
                 p.RemoveStep(typeof(CaptureOutputSnapshot));
+                p.RemoveStep(typeof(BuildTestBundle));
+                p.RemoveStep(typeof(ProcessSnapshots));
             }
             else
                 context.SetupSnapshotOutput(AlreTroOptions.SnapshotOut);
 
-            if (!AlreTroOptions.BuildTestBundle || !AlreTroOptions.EnableSnapshot)
+            if (!AlreTroOptions.BuildTestBundle)
                 p.RemoveStep(typeof(BuildTestBundle));
 
-            if (!AlreTroOptions.EnableIldump || !AlreTroOptions.EnableSnapshot)
+            if (!AlreTroOptions.EnableIldump)
                 p.RemoveStep(typeof(ProcessSnapshots));
 
             if (AlreTroOptions.EditorSettingsFlag.HasFlag(EditorSettingsFlags.AllowDebugging))
