@@ -215,8 +215,6 @@ namespace AlreTro
             {
                 p.RemoveStep(typeof(CaptureInputSnapshot));
                 p.RemoveStep(typeof(CaptureOutputSnapshot));
-                p.RemoveStep(typeof(BuildTestBundle));
-                p.RemoveStep(typeof(ProcessSnapshots));
             }
             else
                 context.SetupSnapshotOutput(AlreTroOptions.SnapshotOut);
