@@ -153,7 +153,6 @@ namespace Mono.Linker.Steps
             }
         }
 
-
         // References to deleted assemblies go; types reached through them (facades) are pointed at their real assembly.
         void SweepReferences(AssemblyDefinition assembly)
         {
