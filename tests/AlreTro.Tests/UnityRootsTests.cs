@@ -216,5 +216,26 @@ try { G(); } catch (System.Exception e) { System.Console.WriteLine(e.GetType().N
                     w.RunOutput("prog.exe").Output.Trim().Split('\n'));
             }
         }
+
+        [Fact]
+        public void SkipUnresolvedStubsAGenericTypesMethodOnce()
+        {
+            using (var w = new Workspace())
+            {
+                w.Compile("Dep.dll", "public interface IBox<T> { T Get(); T Old(T x); } public class Cell<T> { public T Peek() { return default(T); } }");
+                w.Compile("prog.exe", @"using System; class Gen<T> : IBox<T> { public T Get() { return default(T); } public T Old(T x) { return x; } }
+class P { static void Main() { IBox<int> a = new Gen<int>(); IBox<string> b = new Gen<string>(); Console.WriteLine(""start"");
+try { a.Old(1); } catch (Exception e) { Console.WriteLine(e.Message); } try { b.Old(""x""); } catch (Exception e) { Console.WriteLine(e.Message); }
+try { new Cell<int>().Peek(); } catch (Exception e) { Console.WriteLine(e.Message); } try { new Cell<string>().Peek(); } catch (Exception e) { Console.WriteLine(e.Message); } } }", "Dep.dll");
+                w.Compile("Dep.dll", "public interface IBox<T> { T Get(); } public class Cell<T> {}");
+
+                var result = w.Link("--include-assembly=prog.exe", "--skip-unresolved");
+
+                Assert.True(result.ExitCode == 0, result.Output);
+                var message = "Error: called method that could not be resolved at link time: ";
+                Assert.Equal(new[] { "start", message + "!0 IBox`1::Old(!0)", message + "!0 IBox`1::Old(!0)", message + "!0 Cell`1::Peek()", message + "!0 Cell`1::Peek()" },
+                    w.RunOutput("prog.exe").Output.Trim().Split('\n'));
+            }
+        }
     }
 }

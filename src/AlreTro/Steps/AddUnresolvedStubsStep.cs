@@ -23,7 +23,8 @@ namespace AlreTro.Steps
             foreach (var type in Context.UnresolvedTypes)
                 Report($"Unresolved type {type.FullName} in {type.Scope.Name}");
 
-            foreach (var method in Context.UnresolvedMethods.Select(m => m.GetElementMethod()))
+            // One stub a missing method, however many instantiations of its generic type call it.
+            foreach (var method in Context.UnresolvedMethods.Select(m => AsDeclared(m.GetElementMethod())).GroupBy(m => m.FullName).Select(g => g.First()))
             {
                 var type = method.DeclaringType.Resolve();
                 if (type == null)
@@ -55,6 +56,19 @@ namespace AlreTro.Steps
                 foreach (var i in implementations)
                     Annotations.Mark(MissingMethodStubber.AddExplicitImplementationStub(i.Type, i.Interface, stub, message));
             }
+        }
+
+        // `method` as its generic type declares it: its signature (which names the type's parameters as !0, !1, ...) on the type itself.
+        static MethodReference AsDeclared(MethodReference method)
+        {
+            if (!method.DeclaringType.IsGenericInstance)
+                return method;
+            var declared = new MethodReference(method.Name, method.ReturnType, method.DeclaringType.GetElementType()) { HasThis = method.HasThis };
+            foreach (var parameter in method.Parameters)
+                declared.Parameters.Add(new ParameterDefinition(parameter.ParameterType));
+            foreach (var _ in method.GenericParameters)
+                declared.GenericParameters.Add(new GenericParameter(declared));
+            return declared;
         }
 
         bool CanStub(TypeDefinition type)
