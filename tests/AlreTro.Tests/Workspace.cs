@@ -36,7 +36,7 @@ namespace AlreTro.Tests
         {
             var target = name.EndsWith(".exe") ? "exe" : "library";
             var refs = string.Concat(references.Select(r => $" -r:{In(r)}"));
-            var result = Execute("mcs", $"-target:{target} -unsafe -out:{In(name)}{refs} {Write(name + ".cs", source)}");
+            var result = Execute("mcs", $"-target:{target} -unsafe -langversion:experimental -out:{In(name)}{refs} {Write(name + ".cs", source)}");
             if (result.ExitCode != 0)
                 throw new InvalidOperationException(result.Output);
             return In(name);

@@ -72,7 +72,7 @@ namespace AlreTro.Steps.Modification
                                         pendingEdits.RemoveInstructionCollection(callStackItem.Details.This.AllInstructions);
 
                                     if (isInstanceGetter)
-                                        pendingEdits.RemoveInstructionCollection(Ext.AllInstructions(callStackItem.Details.Parameters));
+                                        pendingEdits.RemoveInstructionCollection(Ext.AllInstructions(callStackItem.Details.Parameters.Skip(info.Method.IsStatic && !info.ResolvedFieldDefinition.IsStatic ? 1 : 0)));
 
                                     if (callStackItem.HasMetaInstructions)
                                         pendingEdits.RemoveInstructionCollection(callStackItem.MetaInstructions);

@@ -25,7 +25,7 @@ namespace AlreTro.Modification.Extensions
 
 		public static bool IsInternal(this FieldDefinition field)
 		{
-			return field.Attributes.HasFlag(FieldAttributes.FamANDAssem);
+			return field.IsAssembly || field.IsFamilyOrAssembly;
 		}
 	}
 }
