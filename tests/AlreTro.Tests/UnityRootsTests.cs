@@ -153,40 +153,65 @@ class Program { delegate void Cb(); [MonoPInvokeCallback(typeof(Cb))] static voi
             }
         }
 
+        // Windows.dll becomes lib/Windows.winmd, its namespaced types Windows Runtime ones, and G.exe becomes Game.exe, referring to it as such.
+        static void MakeWindowsRuntime(Workspace w, bool managed)
+        {
+            Directory.CreateDirectory(w.In("lib"));
+            using (var winmd = AssemblyDefinition.ReadAssembly(w.In("Windows.dll")))
+            {
+                winmd.MainModule.MetadataKind = managed ? MetadataKind.ManagedWindowsMetadata : MetadataKind.WindowsMetadata;
+                winmd.MainModule.RuntimeVersion = managed ? "WindowsRuntime 1.4;CLR v4.0.30319" : "WindowsRuntime 1.4";
+                foreach (var type in winmd.MainModule.Types.Where(t => t.Namespace != ""))
+                    type.IsWindowsRuntime = true;
+                winmd.Write(w.In("lib", "Windows.winmd"));
+            }
+            using (var game = AssemblyDefinition.ReadAssembly(w.In("G.exe")))
+            {
+                game.MainModule.AssemblyReferences.Single(r => r.Name == "Windows").IsWindowsRuntime = true;
+                game.Write(w.In("Game.exe"));
+            }
+            File.Delete(w.In("Windows.dll"));
+            // The Windows metadata is read with the references of its projections, two of which Mono does not have.
+            foreach (var name in new[] { "System.Runtime.WindowsRuntime", "System.Runtime.WindowsRuntime.UI.Xaml" })
+                AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition(name, new System.Version()), name, ModuleKind.Dll).Write(w.In("lib", name + ".dll"));
+        }
+
         // A reference flagged as Windows Runtime finds its .winmd; the .NET type that a kept WinRT type stands for stays, and back.
         [Fact]
         public void WindowsRuntimeReferencesAndProjections()
         {
             using (var w = new Workspace())
             {
-                Directory.CreateDirectory(w.In("lib"));
                 w.Compile("Windows.dll", "namespace Windows.UI.Xaml.Input { public interface ICommand {} } namespace Windows.UI.Xaml.Data { public interface INotifyPropertyChanged {} }");
                 w.Compile("G.exe", @"class Cmd : Windows.UI.Xaml.Input.ICommand {}
 class Model : System.ComponentModel.INotifyPropertyChanged { public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged; }
 class Program { static void Main() { object a = new Cmd(); object b = new Model(); } }", "Windows.dll");
-                using (var winmd = AssemblyDefinition.ReadAssembly(w.In("Windows.dll")))
-                {
-                    winmd.MainModule.MetadataKind = MetadataKind.ManagedWindowsMetadata;
-                    winmd.MainModule.RuntimeVersion = "WindowsRuntime 1.4;CLR v4.0.30319";
-                    foreach (var type in winmd.MainModule.Types.Where(t => t.Namespace != ""))
-                        type.IsWindowsRuntime = true;
-                    winmd.Write(w.In("lib", "Windows.winmd"));
-                }
-                using (var game = AssemblyDefinition.ReadAssembly(w.In("G.exe")))
-                {
-                    game.MainModule.AssemblyReferences.Single(r => r.Name == "Windows").IsWindowsRuntime = true;
-                    game.Write(w.In("Game.exe"));
-                }
-                File.Delete(w.In("Windows.dll"));
-                // The Windows metadata is read with the references of its projections, two of which Mono does not have.
-                foreach (var name in new[] { "System.Runtime.WindowsRuntime", "System.Runtime.WindowsRuntime.UI.Xaml" })
-                    AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition(name, new System.Version()), name, ModuleKind.Dll).Write(w.In("lib", name + ".dll"));
+                MakeWindowsRuntime(w, true);
 
                 var result = w.Link("-d=lib", "-d=" + Path.Combine(Workspace.ClassLibDir, "Facades"), "--include-assembly=Game.exe", "-c=link");
 
                 Assert.True(result.ExitCode == 0, result.Output);
                 Assert.NotNull(w.Output("System.dll").MainModule.GetType("System.Windows.Input.ICommand"));
                 Assert.NotNull(w.Output("Windows.winmd").MainModule.GetType("Windows.UI.Xaml.Data.INotifyPropertyChanged"));
+            }
+        }
+
+        // An activatable class keeps its factory method, whose parameter may be the underlying type of the constructor's enum.
+        [Fact]
+        public void WindowsRuntimeFactoryOfAConstructorTakingAnEnum()
+        {
+            using (var w = new Workspace())
+            {
+                w.Compile("Windows.dll", @"namespace Windows.Foundation.Metadata { public class ActivatableAttribute : System.Attribute { public ActivatableAttribute(System.Type factory, uint version) {} } }
+namespace Windows.Demo { public enum Kind { A } public interface IWidgetFactory { Widget CreateInstance(int kind); }
+[Windows.Foundation.Metadata.Activatable(typeof(IWidgetFactory), 1)] public class Widget { public Widget(Kind kind) {} } }");
+                w.Compile("G.exe", "class Program { static void Main() { object w = new Windows.Demo.Widget(Windows.Demo.Kind.A); } }", "Windows.dll");
+                MakeWindowsRuntime(w, false);
+
+                var result = w.Link("-d=lib", "-d=" + Path.Combine(Workspace.ClassLibDir, "Facades"), "--include-assembly=Game.exe");
+
+                Assert.True(result.ExitCode == 0, result.Output);
+                Assert.Contains(w.Output("Windows.winmd").MainModule.GetType("Windows.Demo.IWidgetFactory").Methods, m => m.Name == "CreateInstance");
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
+using Mono.Cecil.Rocks;
 using Unity.IL2CPP.Common;
 using Unity.IL2CPP.Metadata;
 
@@ -349,7 +350,7 @@ namespace AlreTro.Steps.Marking
                     var typesMatch = true;
                     for (var i = 0; i < method.Parameters.Count; i++)
                     {
-                        if (TypeReferenceEqualityComparer.AreEqual(factoryMethod.Parameters[i].ParameterType, method.Parameters[i].ParameterType, TypeComparisonMode.Exact))
+                        if (TypeReferenceEqualityComparer.AreEqual(AsUnderlyingType(factoryMethod.Parameters[i].ParameterType), AsUnderlyingType(method.Parameters[i].ParameterType), TypeComparisonMode.Exact))
                             continue;
 
                         typesMatch = false;
@@ -376,6 +377,13 @@ namespace AlreTro.Steps.Marking
                     MarkMethod(factoryMethod);
                 }
             }
+        }
+
+        // An enum and its underlying type convert to each other at the IL level
+        static TypeReference AsUnderlyingType(TypeReference type)
+        {
+            var definition = type.Resolve();
+            return definition != null && definition.IsEnum ? definition.GetEnumUnderlyingType() : type;
         }
     }
 }
