@@ -80,8 +80,6 @@ namespace AlreTro.Modification.Branching
             if (a == null || b == null || !a.IsLdcIntAny() || !b.IsLdcIntAny())
                 return null;
 
-            // LdcComparison reads short and macro forms as signed: unsigned orders only for values that agree
-            var signed = NonNegative(a) && NonNegative(b);
             bool? taken;
             switch (code)
             {
@@ -91,16 +89,14 @@ namespace AlreTro.Modification.Branching
                 case Code.Blt: case Code.Blt_S: taken = LdcComparison.EvaluateLessThan(a, b); break;
                 case Code.Bge: case Code.Bge_S: taken = !LdcComparison.EvaluateLessThan(a, b); break;
                 case Code.Ble: case Code.Ble_S: taken = !LdcComparison.EvaluateGreaterThan(a, b); break;
-                case Code.Bgt_Un: case Code.Bgt_Un_S: taken = signed ? LdcComparison.EvaluateGreaterThanUnsigned(a, b) : (bool?)null; break;
-                case Code.Blt_Un: case Code.Blt_Un_S: taken = signed ? LdcComparison.EvaluateLessThanUnsigned(a, b) : (bool?)null; break;
-                case Code.Bge_Un: case Code.Bge_Un_S: taken = signed ? !LdcComparison.EvaluateLessThanUnsigned(a, b) : (bool?)null; break;
-                case Code.Ble_Un: case Code.Ble_Un_S: taken = signed ? !LdcComparison.EvaluateGreaterThanUnsigned(a, b) : (bool?)null; break;
+                case Code.Bgt_Un: case Code.Bgt_Un_S: taken = LdcComparison.EvaluateGreaterThanUnsigned(a, b); break;
+                case Code.Blt_Un: case Code.Blt_Un_S: taken = LdcComparison.EvaluateLessThanUnsigned(a, b); break;
+                case Code.Bge_Un: case Code.Bge_Un_S: taken = !LdcComparison.EvaluateLessThanUnsigned(a, b); break;
+                case Code.Ble_Un: case Code.Ble_Un_S: taken = !LdcComparison.EvaluateGreaterThanUnsigned(a, b); break;
                 default: taken = null; break;
             }
 
             return taken == null ? null : taken.Value ? paths[0] : fallThrough;
         }
-
-        private static bool NonNegative(Instruction ins) => ins.TryGetOperandAsInt(out var i) ? i >= 0 : ins.TryGetOperandAsLong(out var l) && l >= 0;
     }
 }

@@ -64,17 +64,8 @@ namespace AlreTro.Steps.Modification
                     return true;
             }
 
-            // LdcComparison orders the short forms by opcode, which only holds for the unsigned view of non-negative values
-            result = false;
-            if (!IsNonNegative(ld1) || !IsNonNegative(ld2))
-                return false;
             result = code == Code.Cgt_Un ? LdcComparison.EvaluateGreaterThanUnsigned(ld1, ld2) : LdcComparison.EvaluateLessThanUnsigned(ld1, ld2);
             return true;
-        }
-
-        private static bool IsNonNegative(Instruction ldc)
-        {
-            return ldc.TryGetOperandAsInt(out var i) ? i >= 0 : ldc.TryGetOperandAsLong(out var l) && l >= 0;
         }
     }
 }

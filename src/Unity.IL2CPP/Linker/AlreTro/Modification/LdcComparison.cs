@@ -30,9 +30,9 @@ namespace AlreTro.Modification
 		public static bool EvaluateGreaterThanUnsigned(Instruction ins1, Instruction ins2)
 		{
 			if (ins1.Operand == null && ins2.Operand == null)
-				return ins1.OpCode.Code > ins2.OpCode.Code;
+				return unchecked((uint)(ins1.OpCode.Code - Code.Ldc_I4_0) > (uint)(ins2.OpCode.Code - Code.Ldc_I4_0));
 			if (ins1.Operand is sbyte op1 && ins2.Operand is sbyte op2)
-				return op1 > op2;
+				return (byte)op1 > (byte)op2;
 			if (ins1.TryGetOperandAsUInt(out var int1) && ins2.TryGetOperandAsUInt(out var int2))
 				return int1 > int2;
 			if (ins1.TryGetOperandAsULong(out var long1) && ins2.TryGetOperandAsULong(out var long2))
