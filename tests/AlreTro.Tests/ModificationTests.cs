@@ -88,6 +88,53 @@ static class Program
             }
         }
 
+        // A getter is inlined only where its field can be read; a static getter keeps its object argument and drops the others.
+        [Fact]
+        public void InlineGetters_FollowTheFieldsAccess_AndKeepTheObjectOfAStaticGetter()
+        {
+            using (var w = new Workspace())
+            {
+                w.Compile("prog.exe", @"using System;
+class A { protected internal int pi = 1; private protected int pp = 2; public int v = 3; public int PI { get { return pi; } } public int PP { get { return pp; } } }
+static class Program
+{
+    static int Field(A a, int unused) { return a.v; }
+    static void Main() { var a = new A(); Console.WriteLine(a.PI + "","" + a.PP + "","" + Field(a, 7)); }
+}");
+                var run = w.Link("--include-assembly=prog.exe", "--enable-feature-for-user=InlineGetters");
+                Assert.True(run.ExitCode == 0, run.Output);
+                Assert.Equal("1,2,3", w.RunOutput("prog.exe").Output.Trim());
+                var main = Il(w.Output("prog.exe").MainModule.GetType("Program"), "Main");
+                Assert.Contains("ldfld System.Int32 A::pi", main);
+                Assert.Contains("callvirt System.Int32 A::get_PP()", main);
+                Assert.Contains("ldloc.0\nldfld System.Int32 A::v", main);
+            }
+        }
+
+        // Unsigned compares of constants fold by their unsigned values: -1 and a negative short form are the largest.
+        [Fact]
+        public void ConstantCompareReduction_FoldsUnsignedComparesByTheUnsignedValue()
+        {
+            using (var w = new Workspace())
+            {
+                w.Compile("prog.exe", @"using System;
+static class P
+{
+    static uint Max() { return 0xFFFFFFFF; }
+    static uint One() { return 1; }
+    static uint High() { return 0xFFFFFF80; }
+    static uint Low() { return 100; }
+    static bool Greater() { return Max() > One(); }
+    static int Less() { if (High() < Low()) return 0; return 1; }
+    static void Main() { Console.WriteLine(Greater() + "","" + Less()); }
+}");
+                var run = w.Link("--include-assembly=prog.exe", "--enable-feature-for-user=Inlining,ConstantCompareReduction,UnreachableBranchRemoval");
+                Assert.True(run.ExitCode == 0, run.Output);
+                Assert.Equal("True,1", w.RunOutput("prog.exe").Output.Trim());
+                Assert.DoesNotContain(w.Output("prog.exe").MainModule.GetType("P").Methods, m => m.Name == "Greater" || m.Name == "Less");
+            }
+        }
+
         // A try whose leave jumps elsewhere (break, continue) is not empty; an empty try/catch still goes, and Empty() with it.
         [Fact]
         public void EmptyScopeRemoval_KeepsATryThatLeavesElsewhere()
