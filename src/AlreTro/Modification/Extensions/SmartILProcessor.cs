@@ -97,7 +97,7 @@ namespace AlreTro.Modification.Extensions
                 _instructions.Add(Create(replacement));
 
             // Nothing refers to the old locals or the old sequence points anymore
-            if (!replacementSequence.Any(r => r.Operand is VariableDefinition))
+            if (!_instructions.Any(i => i.Operand is VariableDefinition))
                 _body.Variables.Clear();
             var debug = _body.Method.DebugInformation;
             debug.SequencePoints.Clear();
