@@ -125,7 +125,7 @@ namespace AlreTro.Modification.Stats
                 {
                     if (!linkedMethodsOnly || _context.Annotations.IsMarked(method1.First().Method))
                     {
-                        result += method1.Sum(item => item.Net);
+                        result -= method1.Sum(item => item.Net);
                     }
                 }
             }
