@@ -908,7 +908,7 @@ namespace AlreTro.Steps.Marking
 		{
 			bindingFlags = BindingFlags.Default;
 
-			if (!DetermineValue(bindingFlagsLoad, (StackItem best) => best.Item.Operand is sbyte, out sbyte rawValue))
+			if (!bindingFlagsLoad.HasInstruction || !bindingFlagsLoad.Inspections.BestKnownStackItem.Item.TryGetOperandAsInt(out var rawValue))
 				return false;
 			
 			bindingFlags = (BindingFlags) rawValue;
