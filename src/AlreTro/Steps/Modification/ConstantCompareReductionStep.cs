@@ -26,8 +26,9 @@ namespace AlreTro.Steps.Modification
 
                 var ld1 = ConstantOf(item.Loads[0]);
                 var ld2 = ConstantOf(item.Loads[1]);
-                if (ld1 == null || ld2 == null || !TryEvaluate(code, ld1, ld2, out var result))
+                if (ld1 == null || ld2 == null)
                     continue;
+                var result = Evaluate(code, ld1, ld2);
 
                 using (var editor = Edit())
                 {
@@ -49,23 +50,21 @@ namespace AlreTro.Steps.Modification
             return item != null && item.HasInstruction && item.Item.IsLdcIntAny() ? item.Item : null;
         }
 
-        private static bool TryEvaluate(Code code, Instruction ld1, Instruction ld2, out bool result)
+        private static bool Evaluate(Code code, Instruction ld1, Instruction ld2)
         {
             switch (code)
             {
                 case Code.Ceq:
-                    result = LdcComparison.EvaluateEquals(ld1, ld2);
-                    return true;
+                    return LdcComparison.EvaluateEquals(ld1, ld2);
                 case Code.Cgt:
-                    result = LdcComparison.EvaluateGreaterThan(ld1, ld2);
-                    return true;
+                    return LdcComparison.EvaluateGreaterThan(ld1, ld2);
                 case Code.Clt:
-                    result = LdcComparison.EvaluateLessThan(ld1, ld2);
-                    return true;
+                    return LdcComparison.EvaluateLessThan(ld1, ld2);
+                case Code.Cgt_Un:
+                    return LdcComparison.EvaluateGreaterThanUnsigned(ld1, ld2);
+                default:
+                    return LdcComparison.EvaluateLessThanUnsigned(ld1, ld2);
             }
-
-            result = code == Code.Cgt_Un ? LdcComparison.EvaluateGreaterThanUnsigned(ld1, ld2) : LdcComparison.EvaluateLessThanUnsigned(ld1, ld2);
-            return true;
         }
     }
 }
