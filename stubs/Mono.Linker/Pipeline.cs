@@ -16,22 +16,22 @@ namespace Mono.Linker
 
         public void AddStepBefore(IStep target, IStep step)
         {
-            _steps.Insert(IndexOf(_steps.IndexOf(target), target), step);
+            _steps.Insert(EnsureFound(_steps.IndexOf(target), target), step);
         }
 
         public void AddStepBefore(Type target, IStep step)
         {
-            _steps.Insert(IndexOf(_steps.FindIndex(target.IsInstanceOfType), target), step);
+            _steps.Insert(EnsureFound(_steps.FindIndex(target.IsInstanceOfType), target), step);
         }
 
         public void AddStepAfter(IStep target, IStep step)
         {
-            _steps.Insert(IndexOf(_steps.IndexOf(target), target) + 1, step);
+            _steps.Insert(EnsureFound(_steps.IndexOf(target), target) + 1, step);
         }
 
         public void AddStepAfter(Type target, IStep step)
         {
-            _steps.Insert(IndexOf(_steps.FindIndex(target.IsInstanceOfType), target) + 1, step);
+            _steps.Insert(EnsureFound(_steps.FindIndex(target.IsInstanceOfType), target) + 1, step);
         }
 
         public void RemoveStep(Type type)
@@ -60,7 +60,7 @@ namespace Mono.Linker
             step.Process(context);
         }
 
-        static int IndexOf(int index, object target)
+        static int EnsureFound(int index, object target)
         {
             if (index < 0)
                 throw new InvalidOperationException($"The step {target} is not in the pipeline");

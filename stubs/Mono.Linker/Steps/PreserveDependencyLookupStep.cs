@@ -17,10 +17,9 @@ namespace Mono.Linker.Steps
                 {
                     foreach (var member in type.Methods.Cast<IMemberDefinition>().Concat(type.Fields))
                     {
-                        var provider = (ICustomAttributeProvider)member;
-                        if (!provider.HasCustomAttributes)
+                        if (!member.HasCustomAttributes)
                             continue;
-                        foreach (var attribute in provider.CustomAttributes.Where(a => a.AttributeType.Name == "PreserveDependencyAttribute"))
+                        foreach (var attribute in member.CustomAttributes.Where(a => a.AttributeType.Name == "PreserveDependencyAttribute"))
                             Preserve(member, attribute.ConstructorArguments.Select(a => a.Value as string).ToArray());
                     }
                 }
