@@ -21,10 +21,10 @@ namespace AlreTro.Steps.Diagnostic
 
             foreach (var assembly in Context.GetAssemblies())
             {
-                var assemblyName = assembly.MainModule.FileName.ToNPath().FileName;
+                var assemblyFileName = assembly.MainModule.FileName.ToNPath().FileName;
 
-                ProcessAssemblyInDirectory(assemblyName, prelinkedDirectory, peVerifyAvailable, ilDumpAvailable);
-                ProcessAssemblyInDirectory(assemblyName, postlinkedDirectory, peVerifyAvailable, ilDumpAvailable);
+                ProcessAssemblyInDirectory(assemblyFileName, prelinkedDirectory, peVerifyAvailable, ilDumpAvailable);
+                ProcessAssemblyInDirectory(assemblyFileName, postlinkedDirectory, peVerifyAvailable, ilDumpAvailable);
             }
 
             base.Process();

@@ -29,17 +29,16 @@ namespace AlreTro.Steps.Diagnostic.Reports
 
         void WritePreservationFiles()
         {
-            var directoryName = string.Format("LinkXmlsForTroubleshooting");
-            var combine = Context.DiagnosticsOutputDirectory.Combine(directoryName).EnsureDirectoryExists();
+            var troubleshootingDirectory = Context.DiagnosticsOutputDirectory.Combine("LinkXmlsForTroubleshooting").EnsureDirectoryExists();
 
             var sortedAssemblies = Context.GetAssemblies().OrderBy(asm => asm.Name.Name).ToArray();
 
             var perAssemblyDirectoryName = "PerAssembly";
 
-            PreserveGenerator.WritePreservations(combine.Combine("OriginalMembers.xml"), sortedAssemblies);
-            PreserveGenerator.WritePreservations(combine.Combine("OriginalTypesOnly.xml"), sortedAssemblies, true);
+            PreserveGenerator.WritePreservations(troubleshootingDirectory.Combine("OriginalMembers.xml"), sortedAssemblies);
+            PreserveGenerator.WritePreservations(troubleshootingDirectory.Combine("OriginalTypesOnly.xml"), sortedAssemblies, true);
 
-            var perAssemblyDirectory = combine.Combine(perAssemblyDirectoryName, LinkXmlTroubleshootingName).EnsureDirectoryExists();
+            var perAssemblyDirectory = troubleshootingDirectory.Combine(perAssemblyDirectoryName, LinkXmlTroubleshootingName).EnsureDirectoryExists();
             foreach (var assembly in sortedAssemblies)
             {
                 PreserveGenerator.WritePreservations(perAssemblyDirectory.Combine(assembly.Name.Name + "-Members.xml"), assembly);
@@ -93,7 +92,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
                 if (!IsAssemblyLinked(item))
                     continue;
 
-                list.Add(GetFormatedName(item));
+                list.Add(GetFormattedName(item));
             }
 
             list.Sort();
@@ -102,39 +101,39 @@ namespace AlreTro.Steps.Diagnostic.Reports
 
         bool IsAssemblyLinked(IMetadataTokenProvider provider)
         {
-            AssemblyDefinition systemType;
+            AssemblyDefinition assembly;
             switch (provider)
             {
                 case AssemblyDefinition asm:
-                    systemType = asm;
+                    assembly = asm;
                     break;
                 case ModuleDefinition module:
-                    systemType = module.Assembly;
+                    assembly = module.Assembly;
                     break;
                 case TypeReference type:
-                    systemType = type.Module.Assembly;
+                    assembly = type.Module.Assembly;
                     break;
                 case MethodReference method:
-                    systemType = method.DeclaringType.Module.Assembly;
+                    assembly = method.DeclaringType.Module.Assembly;
                     break;
                 case FieldReference field:
-                    systemType = field.DeclaringType.Module.Assembly;
+                    assembly = field.DeclaringType.Module.Assembly;
                     break;
                 case PropertyReference property:
-                    systemType = property.DeclaringType.Module.Assembly;
+                    assembly = property.DeclaringType.Module.Assembly;
                     break;
                 case EventReference evt:
-                    systemType = evt.DeclaringType.Module.Assembly;
+                    assembly = evt.DeclaringType.Module.Assembly;
                     break;
                 default:
-                    systemType = null;
+                    assembly = null;
                     break;
             }
 
-            return systemType == null || !Context.Annotations.HasAction(systemType) || Context.Annotations.GetAction(systemType) == AssemblyAction.Link;
+            return assembly == null || !Context.Annotations.HasAction(assembly) || Context.Annotations.GetAction(assembly) == AssemblyAction.Link;
         }
 
-        string GetFormatedName(IMetadataTokenProvider provider)
+        string GetFormattedName(IMetadataTokenProvider provider)
         {
             switch (provider)
             {

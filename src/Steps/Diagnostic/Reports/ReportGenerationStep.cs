@@ -59,11 +59,11 @@ namespace AlreTro.Steps.Diagnostic.Reports
 			PreserveGenerator.WritePreservations(troubleshooting.Combine("SweptMembers.xml"), modifiedAssemblies, false);
 			PreserveGenerator.WritePreservations(troubleshooting.Combine("SweptTypesOnly.xml"), modifiedAssemblies, true);
 
-			var windowsFriendlyDirName = troubleshooting.Combine("PerAssembly", LinkXmlTroubleshootingName).EnsureDirectoryExists();
+			var perAssemblyDirectory = troubleshooting.Combine("PerAssembly", LinkXmlTroubleshootingName).EnsureDirectoryExists();
 			foreach (SweepStats.ModifiedAssembly asm in modifiedAssemblies)
 			{
-				PreserveGenerator.WritePreservations(windowsFriendlyDirName.Combine($"{asm.Name}-Members.xml"), asm, false);
-				PreserveGenerator.WritePreservations(windowsFriendlyDirName.Combine($"{asm.Name}-TypesOnly.xml"), asm, true);
+				PreserveGenerator.WritePreservations(perAssemblyDirectory.Combine($"{asm.Name}-Members.xml"), asm, false);
+				PreserveGenerator.WritePreservations(perAssemblyDirectory.Combine($"{asm.Name}-TypesOnly.xml"), asm, true);
 			}
 		}
 
@@ -76,37 +76,37 @@ namespace AlreTro.Steps.Diagnostic.Reports
 
 				foreach (var assemblyDefinition in Context.GetAssemblies().ToSortedCollection())
 				{
-					List<ReflectionUsage> logs;
+					List<ReflectionUsage> assemblyUsages;
 
-					if (!usages.TryGetValue(assemblyDefinition, out logs))
-						logs = new List<ReflectionUsage>();
+					if (!usages.TryGetValue(assemblyDefinition, out assemblyUsages))
+						assemblyUsages = new List<ReflectionUsage>();
 
 					writer.WriteLine("---------------------------------------------------");
-					writer.WriteLine(string.Format("Assembly: {0} - Detected - {1} - Handled - {2} - Unhandled - {3}", assemblyDefinition.Name.Name, logs.Count(),  logs.Count(u => u.WasHandled) ,  logs.Count(u => !u.WasHandled)));
+					writer.WriteLine(string.Format("Assembly: {0} - Detected - {1} - Handled - {2} - Unhandled - {3}", assemblyDefinition.Name.Name, assemblyUsages.Count(),  assemblyUsages.Count(u => u.WasHandled) ,  assemblyUsages.Count(u => !u.WasHandled)));
 					writer.WriteLine("---------------------------------------------------");
 
-					foreach (var log in logs.ToSortedCollection(new ReflectionUsageComparer()))
+					foreach (var usage in assemblyUsages.ToSortedCollection(new ReflectionUsageComparer()))
 					{
-						writer.WriteLine(String.Format("  Caller : {0}", log.Caller));
-						writer.WriteLine(String.Format("    Handled : {0}", log.WasHandled));
-						writer.WriteLine(String.Format("    Instruction : {0}", log.CallInstruction));
-						if (log.WasHandled)
+						writer.WriteLine(String.Format("  Caller : {0}", usage.Caller));
+						writer.WriteLine(String.Format("    Handled : {0}", usage.WasHandled));
+						writer.WriteLine(String.Format("    Instruction : {0}", usage.CallInstruction));
+						if (usage.WasHandled)
 						{
-							writer.WriteLine(String.Format("    Marked : {0}", log.DetectedMember));
+							writer.WriteLine(String.Format("    Marked : {0}", usage.DetectedMember));
 						}
 						else
 						{
 							writer.WriteLine("    Marked : Nothing");
 						}
 
-						if (log.StackEvaluationInstructions == null)
+						if (usage.StackEvaluationInstructions == null)
 						{
 							writer.WriteLine("    Stack Eval : Failed");
 						}
 						else
 						{
 							writer.WriteLine("    Stack Eval :");
-							foreach (var statsInstruction in log.StackEvaluationInstructions)
+							foreach (var statsInstruction in usage.StackEvaluationInstructions)
 							{
 								writer.WriteLine(string.Format("      {0}", statsInstruction));
 							}
@@ -187,7 +187,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
 				modifications.WriteLine("All Assemblies");
 				modifications.WriteLine("---------------------------------------------------");
 				modifications.WriteLine("Summary:");
-				modifications.WriteLine(string.Format( $"  Net Instructions Removed = {tracker.CalculateNetInstructionsRemoved(true)}"));
+				modifications.WriteLine($"  Net Instructions Removed = {tracker.CalculateNetInstructionsRemoved(true)}");
 				modifications.WriteLine("---------------------------------------------------");
 
 				foreach (var asm in Context.GetAssemblies().ToSortedCollection())
@@ -217,12 +217,12 @@ namespace AlreTro.Steps.Diagnostic.Reports
 				modifications.WriteLine("---------------------------------------------------");
 				modifications.WriteLine("Processed Methods");
 				modifications.WriteLine("---------------------------------------------------");
-				foreach (var final in tracker.GetProcessingResults().OrderBy(p => p.Value.Count).Reverse())
+				foreach (var methodResults in tracker.GetProcessingResults().OrderBy(p => p.Value.Count).Reverse())
 				{
-					var waitedOn = final.Value.Count(item => { return item == PassResult.WaitingOnDependencies; });
-					var modified = final.Value.Count(item => { return item == PassResult.Modified; });
-					var exited = final.Value.Count(item => { return item == PassResult.NoneAvailable; });
-					modifications.WriteLine($"{final.Value.Count} (W:{waitedOn} M:{modified} N:{exited}) {final.Key.FullName}");
+					var waitedOn = methodResults.Value.Count(item => { return item == PassResult.WaitingOnDependencies; });
+					var modified = methodResults.Value.Count(item => { return item == PassResult.Modified; });
+					var noneAvailable = methodResults.Value.Count(item => { return item == PassResult.NoneAvailable; });
+					modifications.WriteLine($"{methodResults.Value.Count} (W:{waitedOn} M:{modified} N:{noneAvailable}) {methodResults.Key.FullName}");
 				}
 			}
 		}
@@ -258,23 +258,23 @@ namespace AlreTro.Steps.Diagnostic.Reports
 		void WriteHtmlReport()
 		{
 			var dependenciesFile = Tracer.DependenciesFileName.ToNPath();
-			var outputHtmlPath = dependenciesFile;
+			var reportXmlPath = dependenciesFile;
 			if (dependenciesFile.ExtensionWithDot == ".gz")
 			{
-				outputHtmlPath = dependenciesFile.Parent.Combine(dependenciesFile.FileNameWithoutExtension);
+				reportXmlPath = dependenciesFile.Parent.Combine(dependenciesFile.FileNameWithoutExtension);
 
 				if (!File.Exists(dependenciesFile))
 					throw new FileNotFoundException($"Expected the compressed report file to exist at {dependenciesFile}");
 				using (var compressedFileStream = System.IO.File.OpenRead(dependenciesFile.ToString()))
 				using (var decompressionStream = new GZipStream(compressedFileStream, CompressionMode.Decompress))
 				using (var uncompressedFileReader = new StreamReader(decompressionStream))
-				using (var decompressedOutput = new StreamWriter(outputHtmlPath.ToString()))
+				using (var decompressedOutput = new StreamWriter(reportXmlPath.ToString()))
 				{
 					decompressedOutput.Write(uncompressedFileReader.ReadToEnd());
 				}
 			}
 			
-			WriteHtmlTo(Context.DiagnosticsOutputDirectory.Combine(HtmlReportFileName), outputHtmlPath.FileName);
+			WriteHtmlTo(Context.DiagnosticsOutputDirectory.Combine(HtmlReportFileName), reportXmlPath.FileName);
 		}
 
 		static void WriteHtmlTo(string outputPath, string reportFileName)
