@@ -20,12 +20,12 @@ namespace AlreTro.StrippingControls
             return attribute.AttributeType.Name == "RequiredMemberAttribute";
         }
 
-        public static bool IsPreserveAttribute(TypeReference arg)
+        public static bool IsPreserveAttribute(TypeReference attributeType)
         {
-            if (arg.Name == "PreserveAttribute")
+            if (attributeType.Name == "PreserveAttribute")
                 return true;
 
-            var def = arg.Resolve();
+            var def = attributeType.Resolve();
 
             if (def == null)
                 return false;
@@ -34,10 +34,10 @@ namespace AlreTro.StrippingControls
             return baseType != null && IsPreserveAttribute(baseType);
         }
 
-        public static bool IsRuntimeInitializeOnLoadMethodAttribute(TypeReference arg)
+        public static bool IsRuntimeInitializeOnLoadMethodAttribute(TypeReference attributeType)
         {
-            return arg.Namespace == "UnityEngine"
-                && arg.Name == "RuntimeInitializeOnLoadMethodAttribute";
+            return attributeType.Namespace == "UnityEngine"
+                && attributeType.Name == "RuntimeInitializeOnLoadMethodAttribute";
         }
     }
 }

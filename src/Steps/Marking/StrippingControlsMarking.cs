@@ -103,11 +103,11 @@ namespace AlreTro.Steps.Marking
 
 		bool TypeHasAttributeWithRequireAttributeUsages(TypeReference attributeType)
 		{
-			var resolve = attributeType.Resolve();
-			if (resolve == null)
+			var attributeTypeDefinition = attributeType.Resolve();
+			if (attributeTypeDefinition == null)
 				return false;
 
-			return resolve.CustomAttributes.Any(AttributeHelpers.IsRequireAttributeUsages);
+			return attributeTypeDefinition.CustomAttributes.Any(AttributeHelpers.IsRequireAttributeUsages);
 		}
 
 		void ProcessRequiredInterfaceAttribute(TypeDefinition type, CustomAttribute attr)

@@ -67,7 +67,7 @@ namespace AlreTro.Steps.Marking
 			//  Mark all of the instance only fields that have the SerializeField / SerializeReference attribute or are public
 			foreach (var field in type.Fields)
 			{
-				if (!IsFieldSerialized2(field))
+				if (!IsFieldSerialized(field))
 				{
 					continue;
 				}
@@ -76,7 +76,7 @@ namespace AlreTro.Steps.Marking
 			}
 		}
 
-		static bool IsFieldSerialized2(FieldDefinition field)
+		static bool IsFieldSerialized(FieldDefinition field)
 		{
 			if (field.IsStatic)
 			{

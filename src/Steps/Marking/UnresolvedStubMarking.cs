@@ -108,14 +108,14 @@ namespace AlreTro.Steps.Marking
 					if (type.Namespace != "System" || type.Name != "Exception")
 						continue;
 
-					foreach (MethodDefinition callbackMethod in type.Methods)
+					foreach (MethodDefinition constructor in type.Methods)
 					{
-						if (callbackMethod.Name != ".ctor")
+						if (constructor.Name != ".ctor")
 							continue;
-						if (callbackMethod.Parameters.Count != 1)
+						if (constructor.Parameters.Count != 1)
 							continue;
 
-						MarkMethod(callbackMethod);
+						MarkMethod(constructor);
 						return;
 					}
 				}

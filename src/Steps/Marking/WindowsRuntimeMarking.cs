@@ -209,9 +209,9 @@ namespace AlreTro.Steps.Marking
                 for (int i = 0, count = interfaces.Count; i < count; i++)
                 {
                     var attrs = interfaces[i].CustomAttributes;
-                    for (int j = attrs.Count, count2 = 0; count2 < j; count2++)
+                    for (int attrCount = attrs.Count, j = 0; j < attrCount; j++)
                     {
-                        var attrType = attrs[count2].AttributeType;
+                        var attrType = attrs[j].AttributeType;
                         if (attrType.Namespace == "Windows.Foundation.Metadata" && attrType.Name == "OverridableAttribute")
                         {
                             var resolved = ResolveTypeDefinition(interfaces[i].InterfaceType);
@@ -226,10 +226,10 @@ namespace AlreTro.Steps.Marking
             }
             else
             {
-                var winRTtype = WindowsRuntimeProjections.ProjectToWindowsRuntime(type);
-                if (winRTtype != type)
+                var winRTType = WindowsRuntimeProjections.ProjectToWindowsRuntime(type);
+                if (winRTType != type)
                 {
-                    MarkType(winRTtype);
+                    MarkType(winRTType);
                 }
             }
 
@@ -292,10 +292,10 @@ namespace AlreTro.Steps.Marking
                         if (!declaringType.IsImport && !declaringType.IsWindowsRuntime)
                             continue;
 
-                        var declcas = declaringType.CustomAttributes;
-                        for (var j2 = 0; j2 < declcas.Count; j2++)
+                        var declaringTypeAttributes = declaringType.CustomAttributes;
+                        for (var k = 0; k < declaringTypeAttributes.Count; k++)
                         {
-                            var attrType = declcas[j2].AttributeType;
+                            var attrType = declaringTypeAttributes[k].AttributeType;
                             if (attrType.Namespace == "Windows.Foundation.Metadata" && attrType.Name == "ComposableAttribute")
                             {
                                 MarkMethod(method);

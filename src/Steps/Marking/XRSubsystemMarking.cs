@@ -40,12 +40,12 @@ namespace AlreTro.Steps.Marking
 
             foreach (var i in type.Interfaces)
             {
-                var tr = i.InterfaceType;
+                var interfaceType = i.InterfaceType;
 
-                if (tr.Namespace != "UnityEngine" && tr.Namespace != "UnityEngine.Experimental")
+                if (interfaceType.Namespace != "UnityEngine" && interfaceType.Namespace != "UnityEngine.Experimental")
                     continue;
 
-                switch (i.InterfaceType.Name)
+                switch (interfaceType.Name)
                 {
                     case "ISubsystem":
                     case "ISubsystemDescriptor":
