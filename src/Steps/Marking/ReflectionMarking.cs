@@ -68,12 +68,12 @@ namespace AlreTro.Steps.Marking
 			    calls.Count == 0)
 				return;
 
-			var context = new MethodModificationContext(Context, body.Method, new ModificationAnnotations(Context));
+			var modificationContext = new MethodModificationContext(Context, body.Method, new ModificationAnnotations(Context));
 			foreach (var call in calls)
 			{
-				using (var reflectionContext = new ReflectionUsageContext(Context, context.Inspector, call, _recordedInstructions))
+				using (var reflectionContext = new ReflectionUsageContext(Context, modificationContext.Inspector, call, _recordedInstructions))
 				{
-					var stackItem = context.Inspector.StackEvaluator.Evaluate(call.Instruction);
+					var stackItem = modificationContext.Inspector.StackEvaluator.Evaluate(call.Instruction);
 					reflectionContext.SetStackEvaluationResult(stackItem);
 					if (stackItem == null)
 						continue;
@@ -759,8 +759,7 @@ namespace AlreTro.Steps.Marking
 				return null;
 			
 			var systemAssembly = Context.GetAssemblies().FirstOrDefault(asm => asm.Name.Name == "System");
-			var typeConverterType = systemAssembly?.MainModule.GetType("System.ComponentModel." + typeConverterName);
-			return typeConverterType;
+			return systemAssembly?.MainModule.GetType("System.ComponentModel." + typeConverterName);
 		}
 
 		private void ProcessIsAssignableFrom(ReflectionUsageContext reflectionContext, DetailedStackItem stackItem)
@@ -847,8 +846,7 @@ namespace AlreTro.Steps.Marking
 				if (!bestKnown.HasInstruction)
 					return null;
 
-				var call = (CallStackItem) bestKnown;
-				return call.Inspections.ThisType;
+				return ((CallStackItem) bestKnown).Inspections.ThisType;
 			}
 			else if (considerLoadType)
 			{
@@ -921,12 +919,12 @@ namespace AlreTro.Steps.Marking
 			if (!startStackItem.HasLoads || !startStackItem.Loads[0].Item.TryGetOperandAsInt(out var size))
 				return false;
 
-			for (var i = startStackItem.Item; i != null && i != endStackItem.Item; i = i.Next)
+			for (var instruction = startStackItem.Item; instruction != null && instruction != endStackItem.Item; instruction = instruction.Next)
 			{
-				if (i.OpCode.Code != Code.Stelem_Ref)
+				if (instruction.OpCode.Code != Code.Stelem_Ref)
 					continue;
 
-				var stelemResult = reflectionContext.Inspector.StackEvaluator.Evaluate(i);
+				var stelemResult = reflectionContext.Inspector.StackEvaluator.Evaluate(instruction);
 				if (stelemResult == null)
 					return false;
 				
