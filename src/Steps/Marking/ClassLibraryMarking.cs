@@ -42,12 +42,12 @@ namespace AlreTro.Steps.Marking
             if (mscorlib == null)
                 return;
 
-            var urt = mscorlib.MainModule.GetType("System.Runtime.Versioning.BinaryCompatibility");
+            var binaryCompatibilityType = mscorlib.MainModule.GetType("System.Runtime.Versioning.BinaryCompatibility");
 
-            if (urt == null)
+            if (binaryCompatibilityType == null)
                 return;
 
-            var property = urt.Properties.SingleOrDefault(p => p.Name == "TargetsAtLeast_Desktop_V4_5_2");
+            var property = binaryCompatibilityType.Properties.SingleOrDefault(p => p.Name == "TargetsAtLeast_Desktop_V4_5_2");
 
             if (property == null)
                 return;
@@ -152,12 +152,12 @@ namespace AlreTro.Steps.Marking
 
         TypeDefinition FindCryptoTypeInAssembly(string typeName, string assemblyName)
         {
-            var system = Context.GetAssemblies().SingleOrDefault(a => a.Name.Name == assemblyName);
-            if (system == null)
+            var assembly = Context.GetAssemblies().SingleOrDefault(a => a.Name.Name == assemblyName);
+            if (assembly == null)
                 return null;
 
             // Use legacy namespace
-            return system.MainModule.GetType(s_CryptoNamespace, typeName);
+            return assembly.MainModule.GetType(s_CryptoNamespace, typeName);
         }
 
         void MarkCryptoType(Type type)
@@ -195,11 +195,11 @@ namespace AlreTro.Steps.Marking
 
             // Mark every WebRequest type thats referenced by the BCL
             // without this, HttpRequestCreator would be the only webrequest present in the code
-            var references = WebRequestDependencies.Select(t => Context.GetType(t)).Where(typeDefinition => typeDefinition != null);
-            foreach (var reference in references)
+            var webRequestCreatorTypes = WebRequestDependencies.Select(t => Context.GetType(t)).Where(typeDefinition => typeDefinition != null);
+            foreach (var creatorType in webRequestCreatorTypes)
             {
-                MarkType(reference);
-                MarkMethods(reference);
+                MarkType(creatorType);
+                MarkMethods(creatorType);
             }
         }
     }

@@ -66,9 +66,7 @@ namespace AlreTro.Steps.Marking
                 }
                 else if (code == Code.Ldtoken)
                 {
-
-                    TypeReference operand = instruction.Operand as TypeReference;
-                    var resolved = operand?.Resolve();
+                    var resolved = (instruction.Operand as TypeReference)?.Resolve();
                     if (resolved != null)
                         ProcessTypeUsage(resolved);
                 }
@@ -282,8 +280,8 @@ namespace AlreTro.Steps.Marking
         {
             using (Tracer.PushScoped($"RequiredByNative in {module}"))
             {
-                foreach (var @required in Annotations.EngineStripping.RequiredByNativeMembersFor(module))
-                    MarkRequiredByNativeMember(@required);
+                foreach (var required in Annotations.EngineStripping.RequiredByNativeMembersFor(module))
+                    MarkRequiredByNativeMember(required);
             }
         }
 
@@ -361,7 +359,7 @@ namespace AlreTro.Steps.Marking
                     var overloads = method.Overloads().ToArray();
                     if (overloads.Length > 0)
                     {
-                        using (Tracer.PushScoped($"RequiredByNative Overload : {@required}"))
+                        using (Tracer.PushScoped($"RequiredByNative Overload : {required}"))
                         {
                             foreach (var overload in overloads)
                                 MarkMethod(overload);
