@@ -13,10 +13,10 @@ namespace AlreTro
 			return (AssemblyNameReference)scope;
 		}
 
-		public static AssemblyDefinition ResolveCoreLibrary(this MemberReference type)
+		public static AssemblyDefinition ResolveCoreLibrary(this MemberReference member)
 		{
-			var resolver = type.Module.AssemblyResolver;
-			var scope = type.Module.TypeSystem.CoreLibrary;
+			var resolver = member.Module.AssemblyResolver;
+			var scope = member.Module.TypeSystem.CoreLibrary;
 			var resolved = resolver.Resolve(GetReference(scope));
 
 			if (resolved.MainModule.HasExportedTypes)

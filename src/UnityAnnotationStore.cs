@@ -8,7 +8,7 @@ namespace AlreTro
 {
 	public class UnityAnnotationStore : Mono.Linker.AnnotationStore
 	{
-		private readonly Dictionary<IMetadataTokenProvider, StubAction> markStubbed = new Dictionary<IMetadataTokenProvider, StubAction>();
+		private readonly Dictionary<IMetadataTokenProvider, StubAction> stubActions = new Dictionary<IMetadataTokenProvider, StubAction>();
 		private readonly HashSet<TypeDefinition> overridableWindowsRuntimeInterfaces = new HashSet<TypeDefinition>();
 		private readonly HashSet<TypeDefinition> serializedTypes = new HashSet<TypeDefinition>();
 
@@ -28,22 +28,22 @@ namespace AlreTro
 
 		public void SetStubbed(IMetadataTokenProvider provider, StubAction action)
 		{
-			if (markStubbed.TryGetValue(provider, out StubAction oldAction))
+			if (stubActions.TryGetValue(provider, out StubAction oldAction))
 			{
-				markStubbed[provider] = ChooseStubActionWhichChangesTheLeast(action, oldAction);
+				stubActions[provider] = ChooseStubActionWhichChangesTheLeast(action, oldAction);
 				return;
 			}
-			markStubbed.Add(provider, action);
+			stubActions.Add(provider, action);
 		}
 
 		public StubAction GetStubAction(IMetadataTokenProvider provider)
 		{
-			if (!markStubbed.TryGetValue(provider, out StubAction action))
+			if (!stubActions.TryGetValue(provider, out StubAction action))
 				return StubAction.None;
 			return action;
 		}
 
-		public IEnumerable<KeyValuePair<IMetadataTokenProvider, StubAction>> StubbedTokens { get { return markStubbed; } }
+		public IEnumerable<KeyValuePair<IMetadataTokenProvider, StubAction>> StubbedTokens { get { return stubActions; } }
 
 		public static StubAction ChooseStubActionWhichChangesTheLeast(StubAction leftAction, StubAction rightAction)
 		{

@@ -153,28 +153,28 @@ namespace AlreTro
 
             if (AlreTroOptions.IncludeLinkXml != null)
             {
-                foreach (NPath p1 in AlreTroOptions.IncludeLinkXml.Distinct())
-                    p.AddRootMarkingStepBeforeLoadReferences(new UnityResolveFromXmlStep((string)p1));
+                foreach (NPath linkXmlFile in AlreTroOptions.IncludeLinkXml.Distinct())
+                    p.AddRootMarkingStepBeforeLoadReferences(new UnityResolveFromXmlStep((string)linkXmlFile));
                 add_unity_resolver = true;
             }
             if (AlreTroOptions.IncludeAssembly != null)
             {
-                foreach (var p1 in AlreTroOptions.IncludeAssembly)
-                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep((string)p1));
+                foreach (var assemblyPath in AlreTroOptions.IncludeAssembly)
+                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep((string)assemblyPath));
                 add_unity_resolver = true;
             }
 
             if (AlreTroOptions.IncludePublicAssembly != null)
             {
-                foreach (var p1 in AlreTroOptions.IncludePublicAssembly)
-                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep((string)p1, ResolveFromAssemblyStep.RootVisibility.PublicAndFamily));
+                foreach (var assemblyPath in AlreTroOptions.IncludePublicAssembly)
+                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep((string)assemblyPath, ResolveFromAssemblyStep.RootVisibility.PublicAndFamily));
                 add_unity_resolver = true;
             }
 
             if (AlreTroOptions.IncludeXApi != null)
             {
-                foreach (var p1 in AlreTroOptions.IncludeXApi)
-                    p.AddResolutionStep(new ResolveFromXApiStep(new XPathDocument(p1)));
+                foreach (var xapiFile in AlreTroOptions.IncludeXApi)
+                    p.AddResolutionStep(new ResolveFromXApiStep(new XPathDocument(xapiFile)));
                 add_unity_resolver = true;
             }
 
@@ -183,8 +183,8 @@ namespace AlreTro
 
             if (AlreTroOptions.IncludeDirectory != null)
             {
-                foreach (var d in AlreTroOptions.IncludeDirectory.Distinct())
-                    p.AddResolutionStep(new ResolveAssemblyDirectoryStep(d));
+                foreach (var directory in AlreTroOptions.IncludeDirectory.Distinct())
+                    p.AddResolutionStep(new ResolveAssemblyDirectoryStep(directory));
             }
 
             p.AddResolutionStep(new SetupAndRegisterUnityRootsSteps(AlreTroOptions.IncludeUnityRootAssembly));

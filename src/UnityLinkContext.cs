@@ -155,9 +155,9 @@ namespace AlreTro
                 outputLocation = NPath.SystemTemp.Combine(DefaultSnapshotDirectoryUnderTemp);
 
             outputLocation.EnsureDirectoryExists();
-            var sixCharacters = Path.GetRandomFileName().Replace(".", "");
-            var zipName = $"{DateTime.Now:yyyy-MM-dd-HH-mm-ss}-{sixCharacters}";
-            SnapshotRunRootDirectory = outputLocation.Combine(zipName).DeleteContents();
+            var randomSuffix = Path.GetRandomFileName().Replace(".", "");
+            var runDirectoryName = $"{DateTime.Now:yyyy-MM-dd-HH-mm-ss}-{randomSuffix}";
+            SnapshotRunRootDirectory = outputLocation.Combine(runDirectoryName).DeleteContents();
         }
 
         public bool HasAssembly(string name)

@@ -36,24 +36,24 @@ namespace AlreTro
         // This method is used by steps that manage dependency discovery
         public void AddResolutionStep(IStep step)
         {
-            IStep fallbackStep;
+            IStep anchorStep;
             if (_currentStep != null && _currentStep.GetType() == typeof(WindowsRuntimeSupportStep))
             {
-                fallbackStep = FindStep<LoadReferencesStep>();
-                if (fallbackStep == null)
+                anchorStep = FindStep<LoadReferencesStep>();
+                if (anchorStep == null)
                 {
                     throw new InvalidOperationException($"Cannot add a resolution phase step after the resolution phase has completed.  Attempted to add step `{step.GetType()}`");
                 }
-                AddStepBefore(fallbackStep, step);
+                AddStepBefore(anchorStep, step);
             }
             else
             {
-                fallbackStep = FindStep<WindowsRuntimeSupportStep>();
-                if (fallbackStep == null)
+                anchorStep = FindStep<WindowsRuntimeSupportStep>();
+                if (anchorStep == null)
                 {
                     throw new InvalidOperationException($"Cannot add a resolution phase step after the resolution phase has completed.  Attempted to add step `{step.GetType()}`");
                 }
-                AddStepBefore(fallbackStep, step);
+                AddStepBefore(anchorStep, step);
             }
         }
 

@@ -73,8 +73,8 @@ namespace AlreTro
                 var ctorValue = attr.ConstructorArguments[0].Value;
                 switch (ctorValue)
                 {
-                    case bool ctorArgValueOpt:
-                        return !ctorArgValueOpt;
+                    case bool optional:
+                        return !optional;
                     case string s when attr.Properties.Count == 0:
                         return true;
                     default:
@@ -94,8 +94,8 @@ namespace AlreTro
             if (attr.ConstructorArguments.Count == 2)
             {
                 var ctorValue2 = attr.ConstructorArguments[1].Value;
-                if (ctorValue2 is bool ctorArgValueOpt)
-                    return !ctorArgValueOpt;
+                if (ctorValue2 is bool optional)
+                    return !optional;
                 throw new System.InvalidOperationException($"Unhandled RequireByNativeCodeAttribute two parameter constructor : {attr.Constructor}");
             }
 

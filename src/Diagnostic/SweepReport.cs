@@ -14,8 +14,8 @@ namespace AlreTro.Diagnostic
         private readonly Dictionary<string, SweepStats.ModifiedAssembly> _assemblySweepStats = new Dictionary<string, SweepStats.ModifiedAssembly>();
         private readonly Dictionary<Type, List<string>> _uncategorizedTable = new Dictionary<Type, List<String>>();
 
-        public const string EntireTypeRemovedLoggingPreFix = "- ";
-        public const string EntireMemberRemovedLoggingPreFix = "- ";
+        public const string EntireTypeRemovedLoggingPrefix = "- ";
+        public const string EntireMemberRemovedLoggingPrefix = "- ";
 
         public ICollection<SweepStats.ModifiedAssembly> Assemblies { get { return _assemblySweepStats.Values; } }
 
@@ -253,22 +253,22 @@ namespace AlreTro.Diagnostic
             return entry;
         }
 
-        private static string FormatTypeForLogging(SweepStats.ModifiedAssembly stats, string indent, SweepStats.ModifiedType typeName)
+        private static string FormatTypeForLogging(SweepStats.ModifiedAssembly stats, string indent, SweepStats.ModifiedType type)
         {
-            if (stats.TypeRemovals.Contains(typeName))
+            if (stats.TypeRemovals.Contains(type))
             {
-                return $"{indent.Substring(0, indent.Length - EntireTypeRemovedLoggingPreFix.Length)}{EntireTypeRemovedLoggingPreFix}{typeName}";
+                return $"{indent.Substring(0, indent.Length - EntireTypeRemovedLoggingPrefix.Length)}{EntireTypeRemovedLoggingPrefix}{type}";
             }
-            return $"{indent}{typeName}";
+            return $"{indent}{type}";
         }
 
-        private static string FormatMemberForLogging(SweepStats.ModifiedMember memberName, string indent, bool removedEntirely)
+        private static string FormatMemberForLogging(SweepStats.ModifiedMember member, string indent, bool removedEntirely)
         {
             if (removedEntirely)
             {
-                return $"{indent.Substring(0, indent.Length - EntireMemberRemovedLoggingPreFix.Length)}{EntireMemberRemovedLoggingPreFix}{memberName}";
+                return $"{indent.Substring(0, indent.Length - EntireMemberRemovedLoggingPrefix.Length)}{EntireMemberRemovedLoggingPrefix}{member}";
             }
-            return $"{indent}{memberName}";
+            return $"{indent}{member}";
         }
 
         private static ICollection<T> ToSortedList<T>(IEnumerable<T> collection)

@@ -37,9 +37,9 @@ namespace AlreTro.EngineStripping
 
         public void Initialize(UnityLinkContext context, AssemblyDefinition unityEngineFacade, ModulesAssetFile modulesAssetFile)
         {
-            var resolvablesModules = BuildModuleAssemblyTable(context, unityEngineFacade, modulesAssetFile);
+            var moduleAssemblies = BuildModuleAssemblyTable(context, unityEngineFacade, modulesAssetFile);
 
-            foreach (var moduleAssembly in resolvablesModules.Values)
+            foreach (var moduleAssembly in moduleAssemblies.Values)
             {
                 var references = new Dictionary<string, AssemblyNameReference>();
                 foreach (var reference in moduleAssembly.MainModule.AssemblyReferences)
@@ -52,15 +52,15 @@ namespace AlreTro.EngineStripping
                 var metadata = FindModuleAssetForManagedAssembly(modulesAssetFile, moduleAssembly.Name);
                 if (metadata != null)
                 {
-                    foreach (var additionalDependencies in metadata.Dependencies)
+                    foreach (var dependencyModuleName in metadata.Dependencies)
                     {
-                        var dependencyName = ResolveManagedNameFor(additionalDependencies);
+                        var dependencyName = ResolveManagedNameFor(dependencyModuleName);
                         if (!references.ContainsKey(dependencyName.Name))
                             references.Add(dependencyName.Name, dependencyName);
                     }
                 }
 
-                foreach (var additionalDependency in CustomHardcodedDependenciesFor(moduleAssembly, resolvablesModules))
+                foreach (var additionalDependency in CustomHardcodedDependenciesFor(moduleAssembly, moduleAssemblies))
                 {
                     if (!references.ContainsKey(additionalDependency.Name))
                         references.Add(additionalDependency.Name, additionalDependency);

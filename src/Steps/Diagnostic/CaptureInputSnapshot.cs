@@ -54,9 +54,9 @@ namespace AlreTro.Steps.Diagnostic
             if (LinkerOptions.EditorDataFile != null)
                 LinkerOptions.EditorDataFile.Copy(inputDestinationDirectory.Combine(LinkerOptions.EditorDataFile.FileName));
 
-            foreach (var embedded in Context.GetLinkXmlFilesFromDescriptorDirectory())
+            foreach (var descriptorLinkXmlFile in Context.GetLinkXmlFilesFromDescriptorDirectory())
             {
-                embedded.Copy(inputDestinationDirectory.Combine(embedded.RelativeTo(DescriptorDirectoryUtils.RootDirectory)));
+                descriptorLinkXmlFile.Copy(inputDestinationDirectory.Combine(descriptorLinkXmlFile.RelativeTo(DescriptorDirectoryUtils.RootDirectory)));
             }
         }
 
