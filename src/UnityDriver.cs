@@ -87,11 +87,10 @@ namespace AlreTro
             {
                 try
                 {
-                    var i18n = I18nAssemblies.All;
                     var custom_steps = new ArrayList();
-                    ParseArguments(p, context, custom_steps, out i18n);
+                    ParseArguments(p, context, custom_steps, out var i18n);
 
-                    using (MiniProfiler.Capture((string)context.ProfilerOutputPath, "AlreTro.exe"))
+                    using (MiniProfiler.Capture(context.ProfilerOutputPath, "AlreTro.exe"))
                     {
                         foreach (var step in custom_steps)
                             AddCustomStep(p, (string)step);
@@ -154,20 +153,20 @@ namespace AlreTro
             if (AlreTroOptions.IncludeLinkXml != null)
             {
                 foreach (NPath linkXmlFile in AlreTroOptions.IncludeLinkXml.Distinct())
-                    p.AddRootMarkingStepBeforeLoadReferences(new UnityResolveFromXmlStep((string)linkXmlFile));
+                    p.AddRootMarkingStepBeforeLoadReferences(new UnityResolveFromXmlStep(linkXmlFile));
                 add_unity_resolver = true;
             }
             if (AlreTroOptions.IncludeAssembly != null)
             {
                 foreach (var assemblyPath in AlreTroOptions.IncludeAssembly)
-                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep((string)assemblyPath));
+                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep(assemblyPath));
                 add_unity_resolver = true;
             }
 
             if (AlreTroOptions.IncludePublicAssembly != null)
             {
                 foreach (var assemblyPath in AlreTroOptions.IncludePublicAssembly)
-                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep((string)assemblyPath, ResolveFromAssemblyStep.RootVisibility.PublicAndFamily));
+                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep(assemblyPath, ResolveFromAssemblyStep.RootVisibility.PublicAndFamily));
                 add_unity_resolver = true;
             }
 
@@ -322,8 +321,7 @@ namespace AlreTro
 
             if (context.Features.AnyEnabled)
             {
-                var pipeline = CreateModificationPipeline(context);
-                p.AddStepBeforeMarking(new ModificationStep(pipeline));
+                p.AddStepBeforeMarking(new ModificationStep(CreateModificationPipeline(context)));
             }
 
             context.EnableDebugger = AlreTroOptions.EnableDebugger;

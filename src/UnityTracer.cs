@@ -13,7 +13,7 @@ namespace AlreTro
 
         public void Start(NPath outputPath)
         {
-            DependenciesFileName = ((object) outputPath).ToString();
+            DependenciesFileName = outputPath.ToString();
             Start();
         }
 

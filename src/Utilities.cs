@@ -93,8 +93,7 @@ namespace AlreTro
 
             if (attr.ConstructorArguments.Count == 2)
             {
-                var ctorValue2 = attr.ConstructorArguments[1].Value;
-                if (ctorValue2 is bool optional)
+                if (attr.ConstructorArguments[1].Value is bool optional)
                     return !optional;
                 throw new System.InvalidOperationException($"Unhandled RequireByNativeCodeAttribute two parameter constructor : {attr.Constructor}");
             }
@@ -140,8 +139,7 @@ namespace AlreTro
             HashSet<TypeDefinition> processed = null)
         {
             processed = processed ?? new HashSet<TypeDefinition>();
-            var allFieldsOf = AllFieldsOf(context, fieldType.Resolve(), processed);
-            foreach (var field in allFieldsOf)
+            foreach (var field in AllFieldsOf(context, fieldType.Resolve(), processed))
             {
                 yield return field;
 

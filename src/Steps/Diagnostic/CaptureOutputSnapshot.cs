@@ -13,7 +13,7 @@ namespace AlreTro.Steps.Diagnostic
             var destination = Context.SnapshotRunOutputDirectory.DeleteContents();
 
             var diagnosticsOutputFile = Context.DiagnosticsOutputDirectory.Combine(SnapshotInfoFileName);
-            diagnosticsOutputFile.WriteAllText((string)destination.Parent);
+            diagnosticsOutputFile.WriteAllText(destination.Parent);
 
             linkerImplOutputPath.Files().Copy(destination);
             linkerImplOutputPath.Directories().Copy(destination);
