@@ -26,7 +26,7 @@ namespace AlreTro
 		{
 			if (LinkerOptions.Out == null)
 				return;
-			var pauseFile = LinkerOptions.Out.MakeAbsolute().Combine("AlreTro_Diagnostics", PauseFileName);
+			var pauseFile = LinkerOptions.Out.MakeAbsolute().Combine(UnityLinkContext.DiagnosticsDirectoryName, PauseFileName);
 			pauseFile.DeleteIfExists();
 			pauseFile.WriteAllText("AlreTro is paused.  Delete this file to resume execution.");
 			System.Console.WriteLine($"AlreTro is paused.  To resume, delete {pauseFile}");

@@ -109,7 +109,7 @@ namespace AlreTro
                 finally
                 {
                     if (context.SnapshotRunOutputDirectory != null && context.ProfilerOutputPath != null)
-                        context.ProfilerOutputPath.Copy(context.SnapshotRunOutputDirectory.Combine("AlreTro_Diagnostics", context.ProfilerOutputPath.FileName));
+                        context.ProfilerOutputPath.Copy(context.SnapshotRunOutputDirectory.Combine(UnityLinkContext.DiagnosticsDirectoryName, context.ProfilerOutputPath.FileName));
                 }
             }
         }
@@ -259,7 +259,7 @@ namespace AlreTro
             }
 
             if (AlreTroOptions.EnableProfiling || AlreTroOptions.EnableReport)
-                context.ProfilerOutputPath = context.DiagnosticsOutputDirectory.Combine("profile.json");
+                context.ProfilerOutputPath = context.DiagnosticsOutputDirectory.Combine(UnityLinkContext.ProfileJsonFileName);
 
             context.DotnetRuntime = AlreTroOptions.Dotnetruntime;
             context.Architecture = AlreTroOptions.Architecture;

@@ -10,6 +10,7 @@ using AlreTro.Diagnostic;
 using AlreTro.EngineStripping;
 using AlreTro.Modification.Stats;
 using AlreTro.Reflection;
+using AlreTro.Steps.Diagnostic;
 using Unity.MiniProfiling;
 
 namespace AlreTro
@@ -86,9 +87,9 @@ namespace AlreTro
         public AssemblyDependenciesComponent AssemblyDependencies => _assemblyDependencies;
         public HashSet<AssemblyDefinition> PredictableOutputAssemblies { get; private set; }
         public NPath SnapshotRunRootDirectory { get; private set; }
-        public NPath SnapshotRunInputDirectory => SnapshotRunRootDirectory?.Combine("input");
-        public NPath SnapshotRunOutputDirectory => SnapshotRunRootDirectory?.Combine("output");
-        public NPath TestBundleRunDirectory => SnapshotRunRootDirectory?.Combine("testbundle");
+        public NPath SnapshotRunInputDirectory => SnapshotRunRootDirectory?.Combine(CaptureInputSnapshot.DirectoryName);
+        public NPath SnapshotRunOutputDirectory => SnapshotRunRootDirectory?.Combine(CaptureOutputSnapshot.DirectoryName);
+        public NPath TestBundleRunDirectory => SnapshotRunRootDirectory?.Combine(BuildTestBundle.DirectoryName);
         public NPath DiagnosticsOutputDirectory => base.OutputDirectory.ToNPath().Combine(DiagnosticsDirectoryName);
         public NPath ProfilerOutputPath { get; set; }
 

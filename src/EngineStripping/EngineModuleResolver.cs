@@ -122,20 +122,20 @@ namespace AlreTro.EngineStripping
             // Hard code dependencies for Analytics modules
             switch (module.Name.Name)
             {
-                case "UnityEngine.UnityAnalyticsModule":
+                case SpecialModules.AnalyticsAssemblyName:
                     AssemblyDefinition perfReporting;
                     // existing projects using the old (reflection) analytics api will be forced to also link Performance Reporting
                     if (LinkerOptions.EngineStrippingFlag != null &&
                         (LinkerOptions.EngineStrippingFlag.Contains(EngineStrippingFlags.EnableAnalytics) ||
                          LinkerOptions.EngineStrippingFlag.Contains(EngineStrippingFlags.EnablePerformanceReporting)) &&
-                        allKnownModules.TryGetValue("UnityEngine.PerformanceReportingModule", out perfReporting))
+                        allKnownModules.TryGetValue(SpecialModules.PerformanceReportingAssemblyName, out perfReporting))
                     {
                         yield return perfReporting.Name;
                     }
                     break;
-                case "UnityEngine.UnityConnectModule":
+                case SpecialModules.UnityConnectAssemblyName:
                     AssemblyDefinition analytics;
-                    if (allKnownModules.TryGetValue("UnityEngine.UnityAnalyticsModule", out analytics))
+                    if (allKnownModules.TryGetValue(SpecialModules.AnalyticsAssemblyName, out analytics))
                         yield return analytics.Name;
                     break;
             }
