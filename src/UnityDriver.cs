@@ -87,11 +87,10 @@ namespace AlreTro
             {
                 try
                 {
-                    var i18n = I18nAssemblies.All;
                     var custom_steps = new ArrayList();
-                    ParseArguments(p, context, custom_steps, out i18n);
+                    ParseArguments(p, context, custom_steps, out var i18n);
 
-                    using (MiniProfiler.Capture((string)context.ProfilerOutputPath, "AlreTro.exe"))
+                    using (MiniProfiler.Capture(context.ProfilerOutputPath, "AlreTro.exe"))
                     {
                         foreach (var step in custom_steps)
                             AddCustomStep(p, (string)step);
@@ -110,7 +109,7 @@ namespace AlreTro
                 finally
                 {
                     if (context.SnapshotRunOutputDirectory != null && context.ProfilerOutputPath != null)
-                        context.ProfilerOutputPath.Copy(context.SnapshotRunOutputDirectory.Combine("AlreTro_Diagnostics", context.ProfilerOutputPath.FileName));
+                        context.ProfilerOutputPath.Copy(context.SnapshotRunOutputDirectory.Combine(UnityLinkContext.DiagnosticsDirectoryName, context.ProfilerOutputPath.FileName));
                 }
             }
         }
@@ -153,28 +152,28 @@ namespace AlreTro
 
             if (AlreTroOptions.IncludeLinkXml != null)
             {
-                foreach (NPath p1 in AlreTroOptions.IncludeLinkXml.Distinct())
-                    p.AddRootMarkingStepBeforeLoadReferences(new UnityResolveFromXmlStep((string)p1));
+                foreach (NPath linkXmlFile in AlreTroOptions.IncludeLinkXml.Distinct())
+                    p.AddRootMarkingStepBeforeLoadReferences(new UnityResolveFromXmlStep(linkXmlFile));
                 add_unity_resolver = true;
             }
             if (AlreTroOptions.IncludeAssembly != null)
             {
-                foreach (var p1 in AlreTroOptions.IncludeAssembly)
-                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep((string)p1));
+                foreach (var assemblyPath in AlreTroOptions.IncludeAssembly)
+                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep(assemblyPath));
                 add_unity_resolver = true;
             }
 
             if (AlreTroOptions.IncludePublicAssembly != null)
             {
-                foreach (var p1 in AlreTroOptions.IncludePublicAssembly)
-                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep((string)p1, ResolveFromAssemblyStep.RootVisibility.PublicAndFamily));
+                foreach (var assemblyPath in AlreTroOptions.IncludePublicAssembly)
+                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep(assemblyPath, ResolveFromAssemblyStep.RootVisibility.PublicAndFamily));
                 add_unity_resolver = true;
             }
 
             if (AlreTroOptions.IncludeXApi != null)
             {
-                foreach (var p1 in AlreTroOptions.IncludeXApi)
-                    p.AddResolutionStep(new ResolveFromXApiStep(new XPathDocument(p1)));
+                foreach (var xapiFile in AlreTroOptions.IncludeXApi)
+                    p.AddResolutionStep(new ResolveFromXApiStep(new XPathDocument(xapiFile)));
                 add_unity_resolver = true;
             }
 
@@ -183,8 +182,8 @@ namespace AlreTro
 
             if (AlreTroOptions.IncludeDirectory != null)
             {
-                foreach (var d in AlreTroOptions.IncludeDirectory.Distinct())
-                    p.AddResolutionStep(new ResolveAssemblyDirectoryStep(d));
+                foreach (var directory in AlreTroOptions.IncludeDirectory.Distinct())
+                    p.AddResolutionStep(new ResolveAssemblyDirectoryStep(directory));
             }
 
             p.AddResolutionStep(new SetupAndRegisterUnityRootsSteps(AlreTroOptions.IncludeUnityRootAssembly));
@@ -260,7 +259,7 @@ namespace AlreTro
             }
 
             if (AlreTroOptions.EnableProfiling || AlreTroOptions.EnableReport)
-                context.ProfilerOutputPath = context.DiagnosticsOutputDirectory.Combine("profile.json");
+                context.ProfilerOutputPath = context.DiagnosticsOutputDirectory.Combine(UnityLinkContext.ProfileJsonFileName);
 
             context.DotnetRuntime = AlreTroOptions.Dotnetruntime;
             context.Architecture = AlreTroOptions.Architecture;
@@ -322,8 +321,7 @@ namespace AlreTro
 
             if (context.Features.AnyEnabled)
             {
-                var pipeline = CreateModificationPipeline(context);
-                p.AddStepBeforeMarking(new ModificationStep(pipeline));
+                p.AddStepBeforeMarking(new ModificationStep(CreateModificationPipeline(context)));
             }
 
             context.EnableDebugger = AlreTroOptions.EnableDebugger;

@@ -37,9 +37,9 @@ namespace AlreTro.EngineStripping
 
         public void Initialize(UnityLinkContext context, AssemblyDefinition unityEngineFacade, ModulesAssetFile modulesAssetFile)
         {
-            var resolvablesModules = BuildModuleAssemblyTable(context, unityEngineFacade, modulesAssetFile);
+            var moduleAssemblies = BuildModuleAssemblyTable(context, unityEngineFacade, modulesAssetFile);
 
-            foreach (var moduleAssembly in resolvablesModules.Values)
+            foreach (var moduleAssembly in moduleAssemblies.Values)
             {
                 var references = new Dictionary<string, AssemblyNameReference>();
                 foreach (var reference in moduleAssembly.MainModule.AssemblyReferences)
@@ -52,15 +52,15 @@ namespace AlreTro.EngineStripping
                 var metadata = FindModuleAssetForManagedAssembly(modulesAssetFile, moduleAssembly.Name);
                 if (metadata != null)
                 {
-                    foreach (var additionalDependencies in metadata.Dependencies)
+                    foreach (var dependencyModuleName in metadata.Dependencies)
                     {
-                        var dependencyName = ResolveManagedNameFor(additionalDependencies);
+                        var dependencyName = ResolveManagedNameFor(dependencyModuleName);
                         if (!references.ContainsKey(dependencyName.Name))
                             references.Add(dependencyName.Name, dependencyName);
                     }
                 }
 
-                foreach (var additionalDependency in CustomHardcodedDependenciesFor(moduleAssembly, resolvablesModules))
+                foreach (var additionalDependency in CustomHardcodedDependenciesFor(moduleAssembly, moduleAssemblies))
                 {
                     if (!references.ContainsKey(additionalDependency.Name))
                         references.Add(additionalDependency.Name, additionalDependency);
@@ -122,20 +122,20 @@ namespace AlreTro.EngineStripping
             // Hard code dependencies for Analytics modules
             switch (module.Name.Name)
             {
-                case "UnityEngine.UnityAnalyticsModule":
+                case SpecialModules.AnalyticsAssemblyName:
                     AssemblyDefinition perfReporting;
                     // existing projects using the old (reflection) analytics api will be forced to also link Performance Reporting
                     if (LinkerOptions.EngineStrippingFlag != null &&
                         (LinkerOptions.EngineStrippingFlag.Contains(EngineStrippingFlags.EnableAnalytics) ||
                          LinkerOptions.EngineStrippingFlag.Contains(EngineStrippingFlags.EnablePerformanceReporting)) &&
-                        allKnownModules.TryGetValue("UnityEngine.PerformanceReportingModule", out perfReporting))
+                        allKnownModules.TryGetValue(SpecialModules.PerformanceReportingAssemblyName, out perfReporting))
                     {
                         yield return perfReporting.Name;
                     }
                     break;
-                case "UnityEngine.UnityConnectModule":
+                case SpecialModules.UnityConnectAssemblyName:
                     AssemblyDefinition analytics;
-                    if (allKnownModules.TryGetValue("UnityEngine.UnityAnalyticsModule", out analytics))
+                    if (allKnownModules.TryGetValue(SpecialModules.AnalyticsAssemblyName, out analytics))
                         yield return analytics.Name;
                     break;
             }
