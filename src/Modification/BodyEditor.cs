@@ -137,7 +137,7 @@ namespace AlreTro.Modification
             }
 
             IModificationAction failedAction = null;
-            BaseAppliedAction failedCapturedBefore = null;
+            BaseAppliedAction capturedAction = null;
 
             var reportingEnabled = LinkerOptions.EnableReport;
             try
@@ -148,9 +148,9 @@ namespace AlreTro.Modification
                 {
                     failedAction = mod;
                     if (reportingEnabled)
-                        failedCapturedBefore = mod.CaptureAction();
+                        capturedAction = mod.CaptureAction();
                     mod.Apply(_body.Method);
-                    applied.Add(failedCapturedBefore);
+                    applied.Add(capturedAction);
                     methodWasModified = true;
                 }
 
@@ -165,7 +165,7 @@ namespace AlreTro.Modification
             catch (AbortedEditException e)
             {
                 if (reportingEnabled)
-                    _context.ModificationTracker.RecordAborted(new AbortedAction(_body, failedAction, _associatedFeature, failedCapturedBefore, e));
+                    _context.ModificationTracker.RecordAborted(new AbortedAction(_body, failedAction, _associatedFeature, capturedAction, e));
                 throw;
             }
         }

@@ -17,10 +17,10 @@ namespace AlreTro.Modification
 				return int1 > int2;
 			if (ins1.TryGetOperandAsLong(out var long1) && ins2.TryGetOperandAsLong(out var long2))
 				return long1 > long2;
-			if (ins1.TryGetOperandAsInt(out var int1_2) && ins2.TryGetOperandAsLong(out var long1_1))
-				return int1_2 > long1_1;
-			if (ins1.TryGetOperandAsLong(out var long1_2) && ins2.TryGetOperandAsInt(out var int1_1))
-				return long1_2 > int1_1;
+			if (ins1.TryGetOperandAsInt(out var mixedInt1) && ins2.TryGetOperandAsLong(out var mixedLong2))
+				return mixedInt1 > mixedLong2;
+			if (ins1.TryGetOperandAsLong(out var mixedLong1) && ins2.TryGetOperandAsInt(out var mixedInt2))
+				return mixedLong1 > mixedInt2;
 			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
 		}
 
@@ -37,10 +37,10 @@ namespace AlreTro.Modification
 				return int1 > int2;
 			if (ins1.TryGetOperandAsULong(out var long1) && ins2.TryGetOperandAsULong(out var long2))
 				return long1 > long2;
-			if (ins1.TryGetOperandAsUInt(out var int1_2) && ins2.TryGetOperandAsULong(out var long1_1))
-				return int1_2 > long1_1;
-			if (ins1.TryGetOperandAsULong(out var long1_2) && ins2.TryGetOperandAsUInt(out var int1_1))
-				return long1_2 > int1_1;
+			if (ins1.TryGetOperandAsUInt(out var mixedInt1) && ins2.TryGetOperandAsULong(out var mixedLong2))
+				return mixedInt1 > mixedLong2;
+			if (ins1.TryGetOperandAsULong(out var mixedLong1) && ins2.TryGetOperandAsUInt(out var mixedInt2))
+				return mixedLong1 > mixedInt2;
 			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
 		}
 
@@ -57,10 +57,10 @@ namespace AlreTro.Modification
 				return int1 == int2;
 			if (ins1.TryGetOperandAsLong(out var long1) && ins2.TryGetOperandAsLong(out var long2))
 				return long1 == long2;
-			if (ins1.TryGetOperandAsInt(out var int1_2) && ins2.TryGetOperandAsLong(out var long1_1))
-				return int1_2 == long1_1;
-			if (ins1.TryGetOperandAsLong(out var long1_2) && ins2.TryGetOperandAsInt(out var int1_1))
-				return long1_2 == int1_1;
+			if (ins1.TryGetOperandAsInt(out var mixedInt1) && ins2.TryGetOperandAsLong(out var mixedLong2))
+				return mixedInt1 == mixedLong2;
+			if (ins1.TryGetOperandAsLong(out var mixedLong1) && ins2.TryGetOperandAsInt(out var mixedInt2))
+				return mixedLong1 == mixedInt2;
 			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
 		}
 	}

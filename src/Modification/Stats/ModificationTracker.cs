@@ -119,13 +119,13 @@ namespace AlreTro.Modification.Stats
             }
 
             var result = 0;
-            foreach (var method in _methodsEdited.Values)
+            foreach (var editsByMethod in _methodsEdited.Values)
             {
-                foreach (var method1 in method.Values)
+                foreach (var edits in editsByMethod.Values)
                 {
-                    if (!linkedMethodsOnly || _context.Annotations.IsMarked(method1.First().Method))
+                    if (!linkedMethodsOnly || _context.Annotations.IsMarked(edits.First().Method))
                     {
-                        result -= method1.Sum(item => item.Net);
+                        result -= edits.Sum(item => item.Net);
                     }
                 }
             }
