@@ -67,11 +67,11 @@ namespace AlreTro.Modification
 			return _applicableFeatures.Contains(feature);
 		}
 
-		public void Initialize(List<Feature> featuresInPipeLine)
+		public void Initialize(List<Feature> featuresInPipeline)
 		{
 			_applicableFeatures = new HashSet<Feature>();
 			var features = Context.Features;
-			foreach (var feature in featuresInPipeLine)
+			foreach (var feature in featuresInPipeline)
 			{
 				if (features.IsEnabledFor(feature, Method))
 				{

@@ -13,7 +13,7 @@ namespace AlreTro.Modification
             Target = target;
         }
 
-        public static TargetedInstruction Create(Instruction targetedBy, Instruction target, int switchIndex, Instruction[] bySwitchTargets)
+        public static TargetedInstruction Create(Instruction targetedBy, Instruction target, int switchIndex, Instruction[] switchTargets)
         {
             if (switchIndex == -1)
             {
@@ -21,7 +21,7 @@ namespace AlreTro.Modification
             }
             else
             {
-                return new SwitchTargetedInstruction(targetedBy, target, switchIndex, bySwitchTargets);
+                return new SwitchTargetedInstruction(targetedBy, target, switchIndex, switchTargets);
             }
         }
 
@@ -35,11 +35,11 @@ namespace AlreTro.Modification
             private readonly int _switchIndex;
             private readonly Instruction[] _switchTargets;
 
-            public SwitchTargetedInstruction(Instruction targetedBy, Instruction target, int switchIndex, Instruction[] bySwitchTargets) :
+            public SwitchTargetedInstruction(Instruction targetedBy, Instruction target, int switchIndex, Instruction[] switchTargets) :
                 base(targetedBy, target)
             {
                 _switchIndex = switchIndex;
-                _switchTargets = bySwitchTargets;
+                _switchTargets = switchTargets;
             }
 
             public override void Update(Instruction newTarget)

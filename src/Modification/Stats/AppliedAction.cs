@@ -24,32 +24,32 @@ namespace AlreTro.Modification.Stats
         public override int TotalAdds => Adds?.Length ?? 0;
         public override int TotalRemoves => Removes?.Length ?? 0;
 
-        public override void AppendForLogging(StringBuilder builder, int baseIdent)
+        public override void AppendForLogging(StringBuilder builder, int baseIndent)
         {
             if (Removes?.Length > 0)
             {
-                builder.AppendLine("Removed:".Indent(baseIdent));
+                builder.AppendLine("Removed:".Indent(baseIndent));
                 foreach (var instruction in Removes)
                 {
-                    builder.AppendLine($"{instruction}".Indent(baseIdent + 2));
+                    builder.AppendLine($"{instruction}".Indent(baseIndent + 2));
                 }
             }
 
             if (Adds?.Length > 0)
             {
-                builder.AppendLine("Added:".Indent(baseIdent));
+                builder.AppendLine("Added:".Indent(baseIndent));
                 foreach (var add in Adds)
                 {
-                    builder.AppendLine($"{add}".Indent(baseIdent + 2));
+                    builder.AppendLine($"{add}".Indent(baseIndent + 2));
                 }
             }
 
             if (ExceptionHandlerRemoves?.Length > 0)
             {
-                builder.AppendLine($"Exception Handler Removes:".Indent(baseIdent));
+                builder.AppendLine($"Exception Handler Removes:".Indent(baseIndent));
                 foreach (var remove in ExceptionHandlerRemoves)
                 {
-                    builder.AppendLine($"{remove}".Indent(baseIdent + 2));
+                    builder.AppendLine($"{remove}".Indent(baseIndent + 2));
                 }
             }
         }

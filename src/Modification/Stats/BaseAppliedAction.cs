@@ -9,7 +9,7 @@ namespace AlreTro.Modification.Stats
 
         public abstract int TotalAdds { get; }
         public abstract int TotalRemoves { get; }
-        public abstract void AppendForLogging(StringBuilder builder, int baseIdent);
+        public abstract void AppendForLogging(StringBuilder builder, int baseIndent);
 
         protected BaseAppliedAction(IModificationAction action)
         {

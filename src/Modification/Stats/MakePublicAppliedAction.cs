@@ -18,9 +18,9 @@ namespace AlreTro.Modification.Stats
         public override int TotalAdds => 0;
         public override int TotalRemoves => 0;
 
-        public override void AppendForLogging(StringBuilder builder, int baseIdent)
+        public override void AppendForLogging(StringBuilder builder, int baseIndent)
         {
-            builder.AppendLine($"Field Made Public {_field}".Indent(baseIdent));
+            builder.AppendLine($"Field Made Public {_field}".Indent(baseIndent));
         }
     }
 }

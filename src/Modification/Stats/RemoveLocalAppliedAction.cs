@@ -24,9 +24,9 @@ namespace AlreTro.Modification.Stats
         public override int TotalAdds => 0;
         public override int TotalRemoves => 0;
 
-        public override void AppendForLogging(StringBuilder builder, int baseIdent)
+        public override void AppendForLogging(StringBuilder builder, int baseIndent)
         {
-            builder.AppendLine($"Removed Local [{_originalIndex}] of type {_variable.VariableType}".Indent(baseIdent));
+            builder.AppendLine($"Removed Local [{_originalIndex}] of type {_variable.VariableType}".Indent(baseIndent));
         }
     }
 }
