@@ -65,7 +65,7 @@ namespace AlreTro.Modification.Stack
 
             public bool LoadInstructionOtherThanFirstIsTargeted => AnyTargeted(_underlying.LoadInstructions.Skip(1));
 
-            public bool ParameterInstructionOtherThanFirstIsTargeted => AnyTargeted(Extensions.AllInstructions(_details.Parameters).Skip(1));
+            public bool ParameterInstructionOtherThanFirstIsTargeted => AnyTargeted(StackItemUtils.AllInstructions(_details.Parameters).Skip(1));
 
             private bool AnyTargeted(IEnumerable<Instruction> instructions) => instructions.Any(i => _inspector.Scan.TargetedBy(i).Any());
 

@@ -151,7 +151,7 @@ namespace AlreTro.Modification.Stack
         }
     }
 
-    public static class Extensions
+    public static class StackItemUtils
     {
         public static IEnumerable<Instruction> AllInstructions(IEnumerable<StackItem> items)
         {

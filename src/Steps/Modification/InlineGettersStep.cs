@@ -6,7 +6,7 @@ using AlreTro.Modification;
 using AlreTro.Modification.Stack;
 using AlreTro.Modification.Extensions;
 using Unity.IL2CPP.ILPreProcessor;
-using Ext = AlreTro.Modification.Stack.Extensions;
+using Ext = AlreTro.Modification.Stack.StackItemUtils;
 
 namespace AlreTro.Steps.Modification
 {
