@@ -31,7 +31,6 @@ namespace AlreTro.Steps
 		private readonly Dictionary<MethodDefinition, MethodModificationContext> _contextLookup = new Dictionary<MethodDefinition, MethodModificationContext>();
 
 		public ModificationStep(ModificationPipeline pipeline)
-			: base()
 		{
 			_pipeline = pipeline;
 		}
@@ -51,9 +50,9 @@ namespace AlreTro.Steps
 			}
 			using (Unity.MiniProfiling.MiniProfiler.Section("Modification: First Pass"))
 			{
-				foreach (MethodModificationContext item in _modifiableMethods)
+				foreach (MethodModificationContext methodContext in _modifiableMethods)
 				{
-					ProcessMethodWithChecks(item);
+					ProcessMethodWithChecks(methodContext);
 				}
 			}
 			using (Unity.MiniProfiling.MiniProfiler.Section("Modification: Reprocessing"))
@@ -68,9 +67,9 @@ namespace AlreTro.Steps
 			{
 				if (IsLinkable(assembly))
 				{
-					foreach (TypeDefinition item in assembly.AllDefinedTypes())
+					foreach (TypeDefinition type in assembly.AllDefinedTypes())
 					{
-						foreach (MethodDefinition method in item.Methods)
+						foreach (MethodDefinition method in type.Methods)
 						{
 							if (method.HasBody && IsLinkableMethod(method))
 							{
@@ -94,11 +93,11 @@ namespace AlreTro.Steps
 			}
 		}
 
-		protected void ProcessMethodWithChecks(MethodModificationContext method, bool reprocessing = false)
+		protected void ProcessMethodWithChecks(MethodModificationContext methodContext, bool reprocessing = false)
 		{
-			if (!_completed.Contains(method.Method))
+			if (!_completed.Contains(methodContext.Method))
 			{
-				ProcessMethod(method, reprocessing);
+				ProcessMethod(methodContext, reprocessing);
 			}
 		}
 
@@ -121,33 +120,32 @@ namespace AlreTro.Steps
 			return IsPreserveBodyAttribute(baseType);
 		}
 
-		protected void ProcessMethod(MethodModificationContext method, bool reprocessing)
+		protected void ProcessMethod(MethodModificationContext methodContext, bool reprocessing)
 		{
 			try
 			{
-				HashSet<MethodDefinition> value;
-				if (reprocessing && _waitingOnDependenciesTable.TryGetValue(method.Method, out value))
+				if (reprocessing && _waitingOnDependenciesTable.TryGetValue(methodContext.Method, out var dependencies))
 				{
-					value.Clear();
+					dependencies.Clear();
 				}
-				PassResult result = _pipeline.Apply(Context, this, method, method);
+				PassResult result = _pipeline.Apply(Context, this, methodContext, methodContext);
 				switch (result)
 				{
 				case PassResult.Modified:
-					Enqueue(method);
+					Enqueue(methodContext);
 					break;
 				case PassResult.NoneAvailable:
-					_completed.Add(method.Method);
+					_completed.Add(methodContext.Method);
 					break;
 				case PassResult.WaitingOnDependencies:
 					using (Unity.MiniProfiling.MiniProfiler.Section("Modification: Waiting on Recursive"))
 					{
-						if (reprocessing && IsMethodWaitingOnDependenciesRecursive(method.Method))
+						if (reprocessing && IsMethodWaitingOnDependenciesRecursive(methodContext.Method))
 						{
-							_flaggedAsRecursive.Add(method.Method);
+							_flaggedAsRecursive.Add(methodContext.Method);
 						}
 					}
-					EnqueueDependencies(method);
+					EnqueueDependencies(methodContext);
 					break;
 				default:
 					throw new System.ArgumentException($"Unhandled outcome {result}");
@@ -155,34 +153,34 @@ namespace AlreTro.Steps
 			}
 			catch (NonFatalNotImplementedEditException ex)
 			{
-				Context.LogMessage($"{"NonFatalNotImplementedEditException"} processing : `{method}`");
+				Context.LogMessage($"{nameof(NonFatalNotImplementedEditException)} processing : `{methodContext}`");
 				Context.LogMessage(ex.ToString());
 				Context.LogMessage(ex.StackTrace);
-				_completed.Add(method.Method);
+				_completed.Add(methodContext.Method);
 			}
-			catch (BadEditException ex2)
+			catch (BadEditException ex)
 			{
-				Context.LogMessage(MessageImportance.High, $"{"BadEditException"} processing : `{method}`");
-				Context.LogMessage(MessageImportance.High, ex2.ToString());
-				Context.LogMessage(MessageImportance.High, ex2.StackTrace);
+				Context.LogMessage(MessageImportance.High, $"{nameof(BadEditException)} processing : `{methodContext}`");
+				Context.LogMessage(MessageImportance.High, ex.ToString());
+				Context.LogMessage(MessageImportance.High, ex.StackTrace);
 			}
-			catch (AbortedEditException ex3)
+			catch (AbortedEditException ex)
 			{
-				Context.LogMessage($"{"AbortedEditException"} processing : `{method}`");
-				Context.LogMessage(ex3.ToString());
-				Context.LogMessage(ex3.StackTrace);
+				Context.LogMessage($"{nameof(AbortedEditException)} processing : `{methodContext}`");
+				Context.LogMessage(ex.ToString());
+				Context.LogMessage(ex.StackTrace);
 				if (LinkerOptions.SkipModificationExceptions)
 				{
-					_completed.Add(method.Method);
+					_completed.Add(methodContext.Method);
 					return;
 				}
 				throw;
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				Context.LogMessage(MessageImportance.High, $"Exception processing : `{method}`");
-				Context.LogMessage(MessageImportance.High, ex4.ToString());
-				Context.LogMessage(MessageImportance.High, ex4.StackTrace);
+				Context.LogMessage(MessageImportance.High, $"Exception processing : `{methodContext}`");
+				Context.LogMessage(MessageImportance.High, ex.ToString());
+				Context.LogMessage(MessageImportance.High, ex.StackTrace);
 				throw;
 			}
 		}
@@ -198,55 +196,55 @@ namespace AlreTro.Steps
 			queue.Enqueue(current);
 			while (queue.Count > 0)
 			{
-				MethodDefinition methodDefinition = queue.Dequeue();
-				if (_waitingOnDependenciesTable.TryGetValue(methodDefinition, out var value))
+				MethodDefinition candidate = queue.Dequeue();
+				if (_waitingOnDependenciesTable.TryGetValue(candidate, out var dependencies))
 				{
-					if (value.Contains(current))
+					if (dependencies.Contains(current))
 					{
 						return true;
 					}
-					foreach (MethodDefinition item in value.Where((MethodDefinition d) => !alreadyChecked.Contains(d)))
+					foreach (MethodDefinition dependency in dependencies.Where((MethodDefinition d) => !alreadyChecked.Contains(d)))
 					{
-						queue.Enqueue(item);
+						queue.Enqueue(dependency);
 					}
 				}
-				alreadyChecked.Add(methodDefinition);
+				alreadyChecked.Add(candidate);
 			}
 			return false;
 		}
 
-		private void Enqueue(MethodModificationContext method)
+		private void Enqueue(MethodModificationContext methodContext)
 		{
-			_reprocessing.AddLast(method);
+			_reprocessing.AddLast(methodContext);
 		}
 
 		private void EnqueueFront(IEnumerable<MethodDefinition> collection)
 		{
-			foreach (MethodDefinition item in collection)
+			foreach (MethodDefinition method in collection)
 			{
-				_reprocessing.AddFirst(_contextLookup[item]);
+				_reprocessing.AddFirst(_contextLookup[method]);
 			}
 		}
 
-		private void EnqueueDependencies(MethodModificationContext completed)
+		private void EnqueueDependencies(MethodModificationContext methodContext)
 		{
-			if (_waitingOnDependenciesTable.TryGetValue(completed.Method, out var value) && value.Count > 0)
+			if (_waitingOnDependenciesTable.TryGetValue(methodContext.Method, out var dependencies) && dependencies.Count > 0)
 			{
-				Enqueue(completed);
-				EnqueueFront(value.Where(CouldBeProcessedFurther));
+				Enqueue(methodContext);
+				EnqueueFront(dependencies.Where(CouldBeProcessedFurther));
 			}
 		}
 
 		public void ReenqueueAfter(MethodDefinition method, IEnumerable<MethodDefinition> dependencies)
 		{
-			if (!_waitingOnDependenciesTable.TryGetValue(method, out HashSet<MethodDefinition> value))
+			if (!_waitingOnDependenciesTable.TryGetValue(method, out HashSet<MethodDefinition> waitingOn))
 			{
-				value = new HashSet<MethodDefinition>();
-				_waitingOnDependenciesTable[method] = value;
+				waitingOn = new HashSet<MethodDefinition>();
+				_waitingOnDependenciesTable[method] = waitingOn;
 			}
 			foreach (MethodDefinition dependency in dependencies)
 			{
-				value.Add(dependency);
+				waitingOn.Add(dependency);
 			}
 		}
 
