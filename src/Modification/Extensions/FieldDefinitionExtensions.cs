@@ -7,7 +7,7 @@ namespace AlreTro.Modification.Extensions
 {
 	public static class FieldDefinitionExtensions
 	{
-		public static bool IsVisibileTo(this FieldDefinition field, MethodDefinition caller)
+		public static bool IsVisibleTo(this FieldDefinition field, MethodDefinition caller)
 		{
 			if (!field.IsPublic
 			    && caller.DeclaringType != field.DeclaringType

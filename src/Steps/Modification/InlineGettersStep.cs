@@ -93,7 +93,7 @@ namespace AlreTro.Steps.Modification
                                            IL__29: ldloca.s 'object'
                                            IL__2c: initobj 'object'	// It is at this point we replace this value to the 'self' pointer, stack affecting but requires no infrastructure for tracking copies
                                          */
-                                        var ldArgs = CovertToLoadAddress(callStackItem.Details.This.SelfOrDuplicated.Loads[0].Item);
+                                        var ldArgs = ConvertToLoadAddress(callStackItem.Details.This.SelfOrDuplicated.Loads[0].Item);
                                         pendingEdits.RemoveInstructionCollection(callStackItem.Details.This.AllInstructions);
                                         pendingEdits.Replace(callStackItem.Item, new ReplacementInstruction[] { ldArgs, info.ReplacementInstruction });
                                     }
@@ -117,7 +117,7 @@ namespace AlreTro.Steps.Modification
             }
         }
 
-        internal static ReplacementInstruction CovertToLoadAddress(Mono.Cecil.Cil.Instruction ins)
+        internal static ReplacementInstruction ConvertToLoadAddress(Mono.Cecil.Cil.Instruction ins)
         {
             return new ReplacementInstruction(ins.OpCode.ToLoadAddress(out var overrideOperand) , overrideOperand != null ? overrideOperand : ins.Operand);
         }
@@ -176,7 +176,7 @@ namespace AlreTro.Steps.Modification
 
             var makePublic = false;
             if (LinkerOptions.Dotnetruntime != DotnetRuntime.Il2Cpp && !fieldDefinition.IsPublic &&
-                !fieldDefinition.IsVisibileTo(caller))
+                !fieldDefinition.IsVisibleTo(caller))
             {
                 if (!LinkerOptions.AllowVisibilityChanges)
                     return false;
