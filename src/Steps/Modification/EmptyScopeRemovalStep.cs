@@ -129,9 +129,9 @@ namespace AlreTro.Steps.Modification
 
             // If our try block ends in a leave whose target lies outside another try block
             // that does not end in a leave and is nested inside or around our block...
-            var innerBlocksWithoutLeave = otherBlocks.Where(b => !b.TryEndsWithLeave);
-            var othersLeaveTarget = (Mono.Cecil.Cil.Instruction)candidate.Operand;
-            if (innerBlocksWithoutLeave.Where(b => othersLeaveTarget.IsOutsideOf(b) && b.InnerOrOuter(tryBlock)).Any())
+            var otherBlocksWithoutLeave = otherBlocks.Where(b => !b.TryEndsWithLeave);
+            var leaveTarget = (Mono.Cecil.Cil.Instruction)candidate.Operand;
+            if (otherBlocksWithoutLeave.Where(b => leaveTarget.IsOutsideOf(b) && b.InnerOrOuter(tryBlock)).Any())
                 return true;
 
             return false;

@@ -93,9 +93,9 @@ namespace AlreTro.Steps.Modification
                                            IL__29: ldloca.s 'object'
                                            IL__2c: initobj 'object'	// It is at this point we replace this value to the 'self' pointer, stack affecting but requires no infrastructure for tracking copies
                                          */
-                                        var ldArgs = ConvertToLoadAddress(callStackItem.Details.This.SelfOrDuplicated.Loads[0].Item);
+                                        var loadAddress = ConvertToLoadAddress(callStackItem.Details.This.SelfOrDuplicated.Loads[0].Item);
                                         pendingEdits.RemoveInstructionCollection(callStackItem.Details.This.AllInstructions);
-                                        pendingEdits.Replace(callStackItem.Item, new ReplacementInstruction[] { ldArgs, info.ReplacementInstruction });
+                                        pendingEdits.Replace(callStackItem.Item, new ReplacementInstruction[] { loadAddress, info.ReplacementInstruction });
                                     }
                                     else
                                     {
@@ -154,7 +154,7 @@ namespace AlreTro.Steps.Modification
             if (fieldDefinition == null)
                 return false;
 
-            FieldReference genericInstanceFieldImported;
+            FieldReference importedField;
             if (fieldReference.DeclaringType.IsGenericInstance)
             {
                 // In that case, we need to resolve the generic types
@@ -167,11 +167,11 @@ namespace AlreTro.Steps.Modification
                 var resolver = TypeResolver.For(call.CallInstruction.Method.DeclaringType, call.Original);
                 var concreteType = resolver.Resolve(fieldReference.DeclaringType);
                 var importedConcreteType = caller.Module.ImportReference(concreteType, caller);
-                genericInstanceFieldImported = caller.Module.ImportReference(new FieldReference(fieldReference.Name, caller.Module.ImportReference(fieldReference.FieldType, importedConcreteType), concreteType), caller);
+                importedField = caller.Module.ImportReference(new FieldReference(fieldReference.Name, caller.Module.ImportReference(fieldReference.FieldType, importedConcreteType), concreteType), caller);
             }
             else
             {
-                genericInstanceFieldImported = caller.Module.ImportReference(fieldReference);
+                importedField = caller.Module.ImportReference(fieldReference);
             }
 
             var makePublic = false;
@@ -184,7 +184,7 @@ namespace AlreTro.Steps.Modification
                 makePublic = true;
             }
 
-            info = new ReplacementMethodCallForField(call.Known, fieldInstruction.OpCode, fieldDefinition, genericInstanceFieldImported, makePublic);
+            info = new ReplacementMethodCallForField(call.Known, fieldInstruction.OpCode, fieldDefinition, importedField, makePublic);
             return true;
         }
     }

@@ -22,23 +22,23 @@ namespace AlreTro.Steps.Modification
             if (EnqueueUnprocessedCalls(method, calls))
                 return PassResult.WaitingOnDependencies;
 
-            KnowableCallInstruction[] knowables =
+            KnowableCallInstruction[] emptyCalls =
                 calls.Where(c => c.Known.EmptyBody() && AllowedToRemoveCall(c)).ToArray();
             
             using (var editor = Edit())
             {
-                foreach (var knowable in knowables)
+                foreach (var call in emptyCalls)
                 {
-                    CallStackItem evaluateForCall = Inspector.StackEvaluator.EvaluateForCall(knowable);
+                    CallStackItem callStackItem = Inspector.StackEvaluator.EvaluateForCall(call);
 
-                    if (evaluateForCall == null) continue;
-                    if (evaluateForCall.Inspections.LoadInstructionOtherThanFirstIsTargeted) continue;
-                    if (evaluateForCall.Inspections.AnyParameterCouldHaveSideEffects) continue;
-                    if (evaluateForCall.Inspections.ThisCouldHaveSideEffects) continue;
-                    if (evaluateForCall.Details.AnyParameterDoesNotHaveInstruction) continue;
-                    if (evaluateForCall.Details.ThisHasNoInstruction) continue;
+                    if (callStackItem == null) continue;
+                    if (callStackItem.Inspections.LoadInstructionOtherThanFirstIsTargeted) continue;
+                    if (callStackItem.Inspections.AnyParameterCouldHaveSideEffects) continue;
+                    if (callStackItem.Inspections.ThisCouldHaveSideEffects) continue;
+                    if (callStackItem.Details.AnyParameterDoesNotHaveInstruction) continue;
+                    if (callStackItem.Details.ThisHasNoInstruction) continue;
 
-                    editor.RemoveInstructionCollection(evaluateForCall.AllInstructions, null);
+                    editor.RemoveInstructionCollection(callStackItem.AllInstructions, null);
                     return editor.Apply();
                 }
             }
@@ -52,9 +52,9 @@ namespace AlreTro.Steps.Modification
             return candidate.ReturnType.IsVoid();
         }
 
-        private static bool IsBlackListed(MethodDefinition caller, MethodDefinition calle)
+        private static bool IsBlackListed(MethodDefinition caller, MethodDefinition callee)
         {
-            if (caller.Name == ".ctor" && calle.Name == ".ctor") return true;
+            if (caller.Name == ".ctor" && callee.Name == ".ctor") return true;
             return false;
         }
     }

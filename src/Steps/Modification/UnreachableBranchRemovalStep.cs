@@ -19,17 +19,17 @@ namespace AlreTro.Steps.Modification
 
         protected override PassResult Process(MethodDefinition method)
         {
-            var unprocessedBranches = Inspector.BranchEvaluator.EvaluateForwardConditionalBranches()
+            var knownBranches = Inspector.BranchEvaluator.EvaluateForwardConditionalBranches()
                 .Where(b => b.IsPathKnown).ToArray();
 
-            if (unprocessedBranches.Length == 0)
+            if (knownBranches.Length == 0)
             {
                 return PassResult.NoneAvailable;
             }
 
             using (var editor = Edit())
             {
-                foreach (var evaluation in unprocessedBranches)
+                foreach (var evaluation in knownBranches)
                 {
                     InstructionRange[] unreachableSequences = EvaluateUnreachable(evaluation);
 
@@ -37,15 +37,15 @@ namespace AlreTro.Steps.Modification
 
                     //Remove Inst Leading to the Branch
                     editor.RemoveInstructionCollection(evaluation.StackItem.AllInstructions, evaluation.DeterminedPath.Next);
-                    foreach (var invalid in unreachableSequences)
+                    foreach (var unreachable in unreachableSequences)
                     {
-                        InstructionRange validJoinMarked = invalid;
+                        InstructionRange rangeToRemove = unreachable;
                         if (extraInst?.Count > 0)
                         {
-                            validJoinMarked =
-                                new InstructionRange(invalid.Sequence.SkipWhile(ins => extraInst.Contains(ins)).ToArray());
+                            rangeToRemove =
+                                new InstructionRange(unreachable.Sequence.SkipWhile(ins => extraInst.Contains(ins)).ToArray());
                         }
-                        editor.RemoveRange(validJoinMarked, evaluation.DeterminedPath.Next);
+                        editor.RemoveRange(rangeToRemove, evaluation.DeterminedPath.Next);
                     }
                     return editor.Apply();
                 }
@@ -58,9 +58,9 @@ namespace AlreTro.Steps.Modification
         {
             if (!evaluationResult.IsPathKnown) throw new ArgumentException();
 
-            var unreachableInstructions = new UnreachablePaths(evaluationResult);
+            var unreachablePaths = new UnreachablePaths(evaluationResult);
 
-            var marked = Inspector.Follow(unreachableInstructions.ShouldFollow);
+            var marked = Inspector.Follow(unreachablePaths.ShouldFollow);
 
             return CollectUnmarkedSequences(evaluationResult.Body, marked);
         }
