@@ -59,8 +59,7 @@ namespace AlreTro.Steps
 			{
 				foreach (var unityRootAssemblyPath in _unityRootAssemblyPaths)
 				{
-					var assembly = ResolvePath(unityRootAssemblyPath);
-					yield return assembly;
+					yield return ResolvePath(unityRootAssemblyPath);
 				}
 			}
 		}

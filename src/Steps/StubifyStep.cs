@@ -36,8 +36,7 @@ namespace AlreTro.Steps
 						continue;
 
 					// never remove anything we were asked to preserve
-					var preserve = GetFirstPreservation(method.DeclaringType);
-					switch (preserve)
+					switch (GetFirstPreservation(method.DeclaringType))
 					{
 						case TypePreserve.All:
 						case TypePreserve.Methods:

@@ -1,6 +1,7 @@
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using AlreTro.Modification;
+using RuntimeArchitecture = System.Runtime.InteropServices.Architecture;
 
 namespace AlreTro.Steps.Modification
 {
@@ -26,8 +27,9 @@ namespace AlreTro.Steps.Modification
             var is64Bit = Context.Architecture.PointerSize == 8;
             var isArm = Context.Architecture.Name.StartsWith("ARM");
 
-            // System.Runtime.InteropServices.Architecture: X86, X64, Arm, Arm64
-            var processArchitecture = (isArm ? 2 : 0) + (is64Bit ? 1 : 0);
+            var processArchitecture = (int)(isArm
+                ? (is64Bit ? RuntimeArchitecture.Arm64 : RuntimeArchitecture.Arm)
+                : (is64Bit ? RuntimeArchitecture.X64 : RuntimeArchitecture.X86));
             value = 0;
             switch (method.DeclaringType.FullName + "::" + method.Name)
             {

@@ -64,10 +64,9 @@ namespace AlreTro.Steps.Modification
         {
             using (var pendingEdits = Edit())
             {
-                var betterFinally = tryBlock.Finally;
                 CheckAndAddTrailingNoOpRemovalIfNecessary(pendingEdits, tryBlock);
                 CheckAndAddLeadingNoOpRemovalIfNecessary(pendingEdits, tryBlock, otherTryBlocks);
-                pendingEdits.RemoveRange(betterFinally.Range);
+                pendingEdits.RemoveRange(tryBlock.Finally.Range);
 
                 foreach (var otherLeave in tryBlock.TryRange.Sequence.Where(ins => ins.IsLeave()))
                 {
