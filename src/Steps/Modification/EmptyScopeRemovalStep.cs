@@ -64,10 +64,9 @@ namespace AlreTro.Steps.Modification
         {
             using (var pendingEdits = Edit())
             {
-                var betterFinally = tryBlock.Finally;
                 CheckAndAddTrailingNoOpRemovalIfNecessary(pendingEdits, tryBlock);
                 CheckAndAddLeadingNoOpRemovalIfNecessary(pendingEdits, tryBlock, otherTryBlocks);
-                pendingEdits.RemoveRange(betterFinally.Range);
+                pendingEdits.RemoveRange(tryBlock.Finally.Range);
 
                 foreach (var otherLeave in tryBlock.TryRange.Sequence.Where(ins => ins.IsLeave()))
                 {
@@ -129,9 +128,9 @@ namespace AlreTro.Steps.Modification
 
             // If our try block ends in a leave whose target lies outside another try block
             // that does not end in a leave and is nested inside or around our block...
-            var innerBlocksWithoutLeave = otherBlocks.Where(b => !b.TryEndsWithLeave);
-            var othersLeaveTarget = (Mono.Cecil.Cil.Instruction)candidate.Operand;
-            if (innerBlocksWithoutLeave.Where(b => othersLeaveTarget.IsOutsideOf(b) && b.InnerOrOuter(tryBlock)).Any())
+            var otherBlocksWithoutLeave = otherBlocks.Where(b => !b.TryEndsWithLeave);
+            var leaveTarget = (Mono.Cecil.Cil.Instruction)candidate.Operand;
+            if (otherBlocksWithoutLeave.Where(b => leaveTarget.IsOutsideOf(b) && b.InnerOrOuter(tryBlock)).Any())
                 return true;
 
             return false;
