@@ -197,6 +197,7 @@ class Program { static void Main() { object a = new Cmd(); object b = new Model(
         }
 
         // An activatable class keeps its factory method, whose parameter may be the underlying type of the constructor's enum.
+        // Linked with the class libraries (-c=link), the facades go while the types Cecil projects for Windows metadata keep their scope.
         [Fact]
         public void WindowsRuntimeFactoryOfAConstructorTakingAnEnum()
         {
@@ -208,7 +209,7 @@ namespace Windows.Demo { public enum Kind { A } public interface IWidgetFactory 
                 w.Compile("G.exe", "class Program { static void Main() { object w = new Windows.Demo.Widget(Windows.Demo.Kind.A); } }", "Windows.dll");
                 MakeWindowsRuntime(w, false);
 
-                var result = w.Link("-d=lib", "-d=" + Path.Combine(Workspace.ClassLibDir, "Facades"), "--include-assembly=Game.exe");
+                var result = w.Link("-d=lib", "-d=" + Path.Combine(Workspace.ClassLibDir, "Facades"), "--include-assembly=Game.exe", "-c=link");
 
                 Assert.True(result.ExitCode == 0, result.Output);
                 Assert.Contains(w.Output("Windows.winmd").MainModule.GetType("Windows.Demo.IWidgetFactory").Methods, m => m.Name == "CreateInstance");

@@ -154,6 +154,7 @@ namespace Mono.Linker.Steps
         }
 
         // References to deleted assemblies go; types reached through them (facades) are pointed at their real assembly.
+        // A type that Cecil projects for Windows metadata keeps its scope: Cecil writes its own one back.
         void SweepReferences(AssemblyDefinition assembly)
         {
             foreach (var module in assembly.Modules)
@@ -161,7 +162,7 @@ namespace Mono.Linker.Steps
                 var deleted = new HashSet<AssemblyNameReference>(module.AssemblyReferences.Where(IsDeleted));
                 if (deleted.Count == 0)
                     continue;
-                foreach (var reference in module.GetTypeReferences().Where(t => t.Scope is AssemblyNameReference r && deleted.Contains(r)))
+                foreach (var reference in module.GetTypeReferences().Where(t => t.Scope is AssemblyNameReference r && deleted.Contains(r) && !t.IsWindowsRuntimeProjection))
                 {
                     var real = reference.TryResolve();
                     if (real == null || IsDeleted(real.Module.Assembly.Name))
